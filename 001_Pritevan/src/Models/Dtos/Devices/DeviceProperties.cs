@@ -1,0 +1,8 @@
+namespace Torvinix.ModelHelper.Models
+{
+	public class DeviceProperties
+	{
+		public string deviceIP { get; set; }
+		public ushort devicePort { get; set; }
+	}
+}

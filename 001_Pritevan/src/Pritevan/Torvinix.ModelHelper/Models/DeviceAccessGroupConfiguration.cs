@@ -1,0 +1,86 @@
+using System;
+using System.Linq;
+using System.Text;
+
+namespace Torvinix.ModelHelper.Models
+{
+    public class DeviceAccessGroupConfiguration
+    {
+        public uint accessGroupId { get; set; }
+        public string name { get; set; }
+        public DeviceAccessLevelConfiguration[] accessLevels { get; set; }
+        public uint[] floorLevels { get; set; }
+
+        public bool CompareData(DeviceAccessGroupConfiguration other)
+        {
+            if (other == null)
+            {
+                return false;
+            }
+            bool _accessLevelsCompareStatus = this.name.ToUpper().Equals(other.name.ToUpper());
+
+            if (this.accessLevels == null && other.accessLevels != null)
+            {
+                return false;
+            }
+            if (this.accessLevels != null && other.accessLevels == null)
+            {
+                return false;
+            }
+            if (this.accessLevels != null && other.accessLevels != null)
+            {
+                for (int i = 0; i < this.accessLevels.Length; i++)
+                {
+                    if (!other.accessLevels.Where(x => x.CompareData(this.accessLevels[i])).Any())
+                    {
+                        _accessLevelsCompareStatus = false;
+                        break;
+                    }
+                }
+            }
+            if (this.floorLevels == null && other.floorLevels != null)
+            {
+                return false;
+            }
+            if (this.floorLevels != null && other.floorLevels == null)
+            {
+                return false;
+            }
+            if (this.floorLevels != null && other.floorLevels != null)
+            {
+                for (int i = 0; i < this.floorLevels.Length; i++)
+                {
+                    if (!other.floorLevels.Where(x => x == this.floorLevels[i]).Any())
+                    {
+                        _accessLevelsCompareStatus = false;
+                        break;
+                    }
+                }
+            }
+            return _accessLevelsCompareStatus;
+        }
+
+        public override string ToString()
+        {
+            StringBuilder _accessLevelString = new StringBuilder();
+            _accessLevelString.Append(name);
+
+            if (accessLevels != null)
+            {
+                foreach (var _level in accessLevels)
+                {
+                    _accessLevelString.Append(_level.ToString());
+                }
+            }
+            if (floorLevels != null)
+            {
+                foreach (var _floor in floorLevels)
+                {
+                    _accessLevelString.Append(_floor.ToString());
+                }
+            }
+
+            return _accessLevelString.ToString();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace TorvinixDeviceSyncer.Services
+{
+    public interface IDeviceDownloader
+    {
+        Task DownloadAsync();
+        Task DownloadBiometricsAsync();
+    }
+}

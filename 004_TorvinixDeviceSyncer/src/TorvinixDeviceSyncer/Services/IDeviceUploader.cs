@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace TorvinixDeviceSyncer.Services
+{
+    public interface IDeviceUploader
+    {
+        Task UploadAsync();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace TorvinixDeviceSyncer.Services
+{
+    public interface ISynchronizer
+    {
+        Task SynchronizeAsync();
+    }
+}

@@ -1,0 +1,10 @@
+namespace Torvinix.ModelHelper.Models
+{
+    public enum CachedDeviceContactType
+    {
+        None,
+        Reader,
+        Input,
+        Output
+    }
+}

@@ -493,7 +493,7 @@ namespace Torvinix.RIOAPIHelper
                     StringBuilder reqStringBuiler = new StringBuilder();
                     reqStringBuiler.Append("<Request><RioBus><Interfaces>");
 
-                    foreach (string dev in interfaceCollection.Values)
+                    foreach (string dev in interfaceCollection.Where(i => i.Key != argInterfaceName).Select(i => i.Value))
                     {
                         reqStringBuiler.Append(dev);
                     }
@@ -539,10 +539,7 @@ namespace Torvinix.RIOAPIHelper
                             this.errorDescription = "";
                             if (this.ParseAuthenticationCookie(httpres.Cookies))
                             {
-                                if (!interfaceCollection.ContainsKey(argInterfaceName))
-                                {
-                                    interfaceCollection.TryAdd(argInterfaceName, newReqString.ToString());
-                                }
+                                interfaceCollection[argInterfaceName] = newReqString.ToString();
                                 signalToProceed.Set(); //This SIGNAL will start the polling, since polling not work unless atleast 1 device is defined.
                                 return Tuple.Create(true, newReqString.ToString());
                             }

@@ -645,7 +645,7 @@ namespace Torvinix.SDKHelper
         /// </summary>
         /// <param name="deviceId"></param>
         /// <returns></returns>
-        public (bool success, Exception e, List<DeviceDoorConfiguration> doors) GetAllDoors(uint deviceId)
+        public (bool status, Exception exception, List<DeviceDoorConfiguration> deviceDoorConfigurations) GetAllDoors(uint deviceId)
         {
             List<DeviceDoorConfiguration> desiredDeviceDoorConfigurations = new List<DeviceDoorConfiguration>();
             try
@@ -760,7 +760,7 @@ namespace Torvinix.SDKHelper
         /// </summary>
         /// <param name="deviceId"></param>
         /// <returns></returns>
-        public (bool success, Exception e, List<DeviceScheduleConfiguration> schedules) GetAllSchedules(uint deviceId)
+        public (bool status, Exception exception, List<DeviceScheduleConfiguration> deviceScheduleConfigurations) GetAllSchedules(uint deviceId)
         {
             List<DeviceScheduleConfiguration> desiredDeviceScheduleConfigurations = new List<DeviceScheduleConfiguration>();
             try

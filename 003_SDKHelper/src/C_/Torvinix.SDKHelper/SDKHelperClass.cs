@@ -1,11 +1,9 @@
 using System;
 using System.CodeDom;
 using System.Collections.Generic;
-using System.Configuration.Install;
 using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
-using System.Runtime.Remoting.Contexts;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -14,7 +12,7 @@ using Torvinix.ModelHelper.Models;
 using Genetec.Sdk.Diagnostics.Logging.Core;
 using Genetec.Sdk.Diagnostics.Logging;
 using Genetec.Sdk.Diagnostics;
-using static Torvinix.SDKHelper.API;
+using static Torvinix.API;
 using System.Configuration;
 
 namespace Torvinix.SDKHelper

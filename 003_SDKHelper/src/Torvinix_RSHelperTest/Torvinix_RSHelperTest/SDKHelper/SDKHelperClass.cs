@@ -4,7 +4,6 @@ using System.Text;
 using Torvinix.ModelHelper;
 using Torvinix.ModelHelper.Models;
 using Torvinix.SDKHelper;
-using static Torvinix.SDKHelper.LogHelper;
 namespace Torvinix.SDKHelper
 {
     public partial class SDKHelperClass
@@ -360,11 +359,11 @@ namespace Torvinix.SDKHelper
                     suDeviceSettings.deviceAuthenticationInfo.statusConfig.led[i] = new BS2LedStatusConfig();
                     suDeviceSettings.deviceAuthenticationInfo.statusConfig.led[i].enabled = statusConfig.led[i].enabled;
                     suDeviceSettings.deviceAuthenticationInfo.statusConfig.led[i].count = statusConfig.led[i].count;
-                    suDeviceSettings.deviceAuthenticationInfo.statusConfig.led[i].signal = new BS2LedSignal[statusConfig.led[i].signal.Length];
+                    suDeviceSettings.deviceAuthenticationInfo.statusConfig.led[i].signal = new Torvinix.ModelHelper.Models.BS2LedSignal[statusConfig.led[i].signal.Length];
 
                     for (int j = 0; j < statusConfig.led[i].signal.Length; j++)
                     {
-                        suDeviceSettings.deviceAuthenticationInfo.statusConfig.led[i].signal[j] = new BS2LedSignal();
+                        suDeviceSettings.deviceAuthenticationInfo.statusConfig.led[i].signal[j] = new Torvinix.ModelHelper.Models.BS2LedSignal();
                         suDeviceSettings.deviceAuthenticationInfo.statusConfig.led[i].signal[j].color = statusConfig.led[i].signal[j].color;
                         suDeviceSettings.deviceAuthenticationInfo.statusConfig.led[i].signal[j].duration = statusConfig.led[i].signal[j].duration;
                         suDeviceSettings.deviceAuthenticationInfo.statusConfig.led[i].signal[j].delay = statusConfig.led[i].signal[j].delay;
@@ -377,11 +376,11 @@ namespace Torvinix.SDKHelper
                     suDeviceSettings.deviceAuthenticationInfo.statusConfig.buzzer[i] = new BS2BuzzerStatusConfig();
                     suDeviceSettings.deviceAuthenticationInfo.statusConfig.buzzer[i].enabled = statusConfig.buzzer[i].enabled;
                     suDeviceSettings.deviceAuthenticationInfo.statusConfig.buzzer[i].count = statusConfig.buzzer[i].count;
-                    suDeviceSettings.deviceAuthenticationInfo.statusConfig.buzzer[i].signal = new BS2BuzzerSignal[statusConfig.buzzer[i].signal.Length];
+                    suDeviceSettings.deviceAuthenticationInfo.statusConfig.buzzer[i].signal = new Torvinix.ModelHelper.Models.BS2BuzzerSignal[statusConfig.buzzer[i].signal.Length];
 
                     for (int j = 0; j < statusConfig.buzzer[i].signal.Length; j++)
                     {
-                        suDeviceSettings.deviceAuthenticationInfo.statusConfig.buzzer[i].signal[j] = new BS2BuzzerSignal();
+                        suDeviceSettings.deviceAuthenticationInfo.statusConfig.buzzer[i].signal[j] = new Torvinix.ModelHelper.Models.BS2BuzzerSignal();
                         suDeviceSettings.deviceAuthenticationInfo.statusConfig.buzzer[i].signal[j].tone = statusConfig.buzzer[i].signal[j].tone;
                         suDeviceSettings.deviceAuthenticationInfo.statusConfig.buzzer[i].signal[j].fadeout = statusConfig.buzzer[i].signal[j].fadeout;
                         suDeviceSettings.deviceAuthenticationInfo.statusConfig.buzzer[i].signal[j].duration = statusConfig.buzzer[i].signal[j].duration;
@@ -570,7 +569,7 @@ namespace Torvinix.SDKHelper
 
                 if (!Convert.ToBoolean(deviceCapabilites.extendedMode))
                 {
-                    Torvinix.BS2LagacyAuth lagacyAuth = Torvinix.Util.BytesToStruct<Torvinix.BS2LagacyAuth>(ref capabilities.authSupported.auth);
+                    Torvinix.BS2LagacyAuth lagacyAuth = Util.BytesToStruct<Torvinix.BS2LagacyAuth>(ref capabilities.authSupported.auth);
                     suDeviceSettings.deviceAuthenticationInfo.lagacyAuth = new LagacyAuth
                     {
                         biometricAuthMask = lagacyAuth.biometricAuthMask,
@@ -580,7 +579,7 @@ namespace Torvinix.SDKHelper
                 }
                 else
                 {
-                    Torvinix.BS2ExtendedAuth extendedAuth = Torvinix.Util.BytesToStruct<Torvinix.BS2ExtendedAuth>(ref capabilities.authSupported.auth);
+                    Torvinix.BS2ExtendedAuth extendedAuth = Util.BytesToStruct<Torvinix.BS2ExtendedAuth>(ref capabilities.authSupported.auth);
                     suDeviceSettings.deviceAuthenticationInfo.extendedAuth = new ExtendedAuth
                     {
                         faceAuthMask = extendedAuth.faceAuthMask,

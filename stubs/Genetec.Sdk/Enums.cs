@@ -12,13 +12,50 @@ namespace Genetec.Sdk
         CustomEntity,
         Door,
         Schedule,
-        Visitor
+        Visitor,
+        Device,
+        Role,
+        SystemConfiguration
     }
 
     public enum AccessPointType
     {
         None,
         Entrance,
-        Exit
+        Exit,
+        Rex,
+        EntrySensor
+    }
+
+    public enum CardholderState
+    {
+        Active,
+        Expired,
+        Inactive
+    }
+
+    public enum CredentialState
+    {
+        Active,
+        Inactive
+    }
+
+    public enum CredentialType
+    {
+        Card,
+        Pin
+    }
+
+    public enum State
+    {
+        NotRunning,
+        Running,
+        Warning
+    }
+
+    public enum ReportType
+    {
+        CardholderConfiguration,
+        Custom
     }
 }

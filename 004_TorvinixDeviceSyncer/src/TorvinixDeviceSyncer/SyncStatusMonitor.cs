@@ -157,6 +157,7 @@ namespace TorvinixDeviceSyncer
 
         public void Shutdown()
         {
+            _shutdownRequested = true;
         }
 
         public void OnSyncTasksInfoRequestReceived(SyncStatusInfoRequest request, RequestCompletion<SyncStatusInfo> response)

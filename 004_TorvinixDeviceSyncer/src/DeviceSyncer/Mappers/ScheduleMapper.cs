@@ -30,7 +30,7 @@ namespace TorvinixDeviceSyncer.Mappers
                     {
                         WeeklySchedule = new WeeklySchedule()
                         {
-                            Schedules = schedule.scheduleUnion.weekly.schedule.Where(x => x.numPeriods != 0).Select(daySchedule => new DaySchedule()
+                            Schedules = schedule.scheduleUnion.weekly.schedule.Select(daySchedule => new DaySchedule()
                             {
                                 NumPeriods = daySchedule.numPeriods,
                                 Periods = daySchedule.periods.Where(x => x.endTime != 0).Select(period => new TimePeriod()
@@ -48,7 +48,7 @@ namespace TorvinixDeviceSyncer.Mappers
                         {
                             StartDate = Convert.ToUInt16(schedule.scheduleUnion.daily.startDate),
                             NumDays = schedule.scheduleUnion.daily.numDays,
-                            Schedules = schedule.scheduleUnion.daily.schedule.Where(x => x.numPeriods != 0).Select(daySchedule => new DaySchedule()
+                            Schedules = schedule.scheduleUnion.daily.schedule.Take(schedule.scheduleUnion.daily.numDays).Select(daySchedule => new DaySchedule()
                             {
                                 NumPeriods = daySchedule.numPeriods,
                                 Periods = daySchedule.periods.Where(x => x.endTime != 0).Select(period => new TimePeriod()

@@ -10,7 +10,6 @@ using Genetec.Sdk;
 using Genetec.Sdk.Diagnostics.Logging.Core;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Entities.CustomFields;
-using Genetec.Sdk.Entities.InventoryFilters;
 using Genetec.Sdk.Queries;
 using TorvinixDeviceSyncer.Tools;
 
@@ -56,6 +55,9 @@ namespace TorvinixDeviceSyncer.Repositories
 
         // AccessRule Guid -> Device GUIDs
         private readonly Dictionary<Guid, HashSet<Guid>> _accessRuleDeviceMapping = new Dictionary<Guid, HashSet<Guid>>();
+
+        // AccessRule Guid -> Door GUIDs
+        private readonly Dictionary<Guid, HashSet<Guid>> _accessRuleDoorMapping = new Dictionary<Guid, HashSet<Guid>>();
 
         // CardHolder Guid -> Hash of the CardHolder object
         private readonly Dictionary<Guid, int> _hashMappings = new Dictionary<Guid, int>();
@@ -305,6 +307,8 @@ namespace TorvinixDeviceSyncer.Repositories
                 }
 
                 _accessRuleDeviceMapping[accessRule.Guid].Add(deviceGuid);
+                _accessRuleDoorMapping.TryAdd(accessRule.Guid, new HashSet<Guid>());
+                _accessRuleDoorMapping[accessRule.Guid].Add(accessPoint.Door);
             }
         }
 
@@ -461,6 +465,7 @@ namespace TorvinixDeviceSyncer.Repositories
             _deviceIdMappings.Clear();
             _cardCredentials.Clear();
             _accessRuleDeviceMapping.Clear();
+            _accessRuleDoorMapping.Clear();
 
             _doorsIds.Clear();
             _schedulesIds.Clear();
@@ -790,15 +795,9 @@ namespace TorvinixDeviceSyncer.Repositories
         {
             var doors = new List<Door>();
 
-            if (_accessRuleDeviceMapping.TryGetValue(genetecAccessRuleGuid, out var deviceGuids))
+            if (_accessRuleDoorMapping.TryGetValue(genetecAccessRuleGuid, out var doorGuids))
             {
-                foreach (var deviceGuid in deviceGuids)
-                {
-                    if (_deviceIdMappings.TryGetValue(deviceGuid, out var torvinixDeviceId))
-                    {
-                        doors.AddRange(_allEntitiesByDevice[torvinixDeviceId].DoorEntities.Values);
-                    }
-                }
+                doors.AddRange(doorGuids.Where(doorGuid => _allEntities.ContainsKey(doorGuid)).Select(doorGuid => (Door)_allEntities[doorGuid].Entity));
             }
 
             return doors;

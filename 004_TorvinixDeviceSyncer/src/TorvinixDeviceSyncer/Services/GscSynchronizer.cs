@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 
 using Genetec.Sdk;
-using Genetec.Sdk.AccessControl.Credentials.CardCredentials;
 using Genetec.Sdk.Credentials;
 using Genetec.Sdk.Entities;
 
@@ -220,7 +219,7 @@ internal class GscSynchronizer : IGscSynchronizer
                                                                var deviceAccessLevelId =
                                                                    (_repository.GetTorvinixDoorId(x.Guid) * 100 + deviceScheduleId) %
                                                                    32768;
-                                                               var deviceDoorSchedule = doors.Select(door =>
+                                                               var deviceDoorSchedule = new[] { x }.Select(door =>
                                                                {
                                                                    return new DoorSchedule
                                                                           {

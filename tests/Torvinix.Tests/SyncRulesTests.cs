@@ -1,0 +1,113 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using TorvinixDeviceSyncer.Mappers;
+using TorvinixDeviceSyncer.Models;
+using TorvinixDeviceSyncer.Repositories;
+using TorvinixDeviceSyncer.Services;
+using Xunit;
+
+namespace Torvinix.Tests
+{
+    // The rules the sync rests on: change detection, user classification, schedule mapping.
+    public class SyncRulesTests
+    {
+        private static DeviceUser User(uint id, string name, string pin, params uint[] groups) =>
+            new DeviceUser(id) { Name = name, Pin = pin == null ? null : Encoding.UTF8.GetBytes(pin), AccessGroupId = groups };
+
+        [Fact]
+        public async Task CommitFlagsOnlyNewChangedAndRemovedUsers()
+        {
+            var device = new SyncDevice(1);
+            var pinHash = Enumerable.Range(1, 32).Select(i => (byte)(i * 7)).ToArray();
+            using (await device.Transaction.LockAsync(SyncDevice.TransactionMode.Init))
+            {
+                // As read from the device: the PIN as the device's hash, empty arrays.
+                device.OnUserPulled(new DeviceUser(1) { Name = "Alice", Pin = pinHash, AccessGroupId = new uint[] { 1, 2 } });
+                device.OnUserPulled(new DeviceUser(2) { Name = "Bob", Cards = new[] { new UserCard { CardType = 1, CardData = "00AB" } } });
+                device.OnUserPulled(new DeviceUser(3) { Name = "Carol" });
+                device.OnUserPulled(new DeviceUser(4) { Name = "Dave", Pin = Encoding.UTF8.GetBytes("1111") });
+            }
+
+            using (await device.Transaction.LockAsync(SyncDevice.TransactionMode.Commit))
+            {
+                // As Security Center gives them: PIN digits, null where nothing is set.
+                device.CommitUser(User(1, "Alice", "4321", 1, 2));
+                device.CommitUser(new DeviceUser(2) { Name = "Bob", Cards = new[] { new UserCard { CardType = 1, CardData = "00ab" } } });
+                device.CommitUser(new DeviceUser(3) { Name = "Carol", Pin = null, AccessGroupId = null, Cards = null });
+                device.CommitUser(User(4, "Dave", "2222"));
+                device.CommitUser(User(5, "Erin", null));
+            }
+
+            Assert.Equal(2, device.UsersToSync.Count);
+            Assert.Equal(SyncStatus.Updated, device.UsersToSync[4].Status);
+            Assert.Equal(SyncStatus.New, device.UsersToSync[5].Status);
+            Assert.False(device.UsersToSync.ContainsKey(1) || device.UsersToSync.ContainsKey(2) || device.UsersToSync.ContainsKey(3));
+
+            Assert.NotEqual(User(1, "Alice", "4321", 1, 2), User(1, "Alice", null, 1, 2));
+            Assert.NotEqual(User(1, "Alice", "4321", 1, 2), User(1, "Alice", "4321", 1));
+            Assert.NotEqual(new DeviceUser(1) { Cards = new[] { new UserCard { CardType = 1, CardData = "01" } } }, new DeviceUser(1) { Cards = new[] { new UserCard { CardType = 26, CardData = "01" } } });
+        }
+
+        [Fact]
+        public async Task UsersNotCommittedAreDeleted()
+        {
+            var device = new SyncDevice(1);
+            using (await device.Transaction.LockAsync(SyncDevice.TransactionMode.Init))
+            {
+                device.OnUserPulled(User(1, "Alice", null));
+                device.OnUserPulled(User(2, "Bob", null));
+            }
+            using (await device.Transaction.LockAsync(SyncDevice.TransactionMode.Commit))
+            {
+                device.CommitUser(User(1, "Alice", null));
+            }
+
+            Assert.Equal(SyncStatus.Deleted, device.UsersToSync.Single().Value.Status);
+            Assert.Equal(2u, device.UsersToSync.Single().Key);
+        }
+
+        [Fact]
+        public void ClassifierGroupsUsersByWhatTheDeviceMustDo()
+        {
+            var changedBiometrics = new DeviceUser(3) { Status = SyncStatus.Updated };
+            changedBiometrics.Biometrics.Status = SyncStatus.Updated;
+            var users = new[]
+            {
+                new DeviceUser(1) { Status = SyncStatus.New }, new DeviceUser(2) { Status = SyncStatus.Updated },
+                changedBiometrics, new DeviceUser(4) { Status = SyncStatus.Deleted }, new DeviceUser(5) { Status = SyncStatus.New }
+            };
+
+            var groups = new UserClassifier().ClassifyUsers(users);
+
+            Assert.Equal(new uint[] { 1, 5 }, groups["NewUsers"].Select(u => u.Id));
+            Assert.Equal(2u, groups["NonBiometricUpdatedUsers"].Single().Id);
+            Assert.Equal(3u, groups["BiometricUpdatedUsers"].Single().Id);
+            Assert.Equal(4u, groups["DeletedUsers"].Single().Id);
+        }
+
+        [Fact]
+        public async Task SchedulesMapToTheDeviceAndBackUnchanged()
+        {
+            var site = new SyncSite(541000010);
+            var repository = new GscRepository(site.Engine, site.CustomFieldService, site.Role);
+            await repository.InitializeAsync();
+            await repository.LoadEntitiesAsync();
+
+            var fromGsc = repository.GetSchedulesByDevice(site.DeviceId).MapFromGenetecSchedulesToDeviceSchedules(repository, null).ToList();
+            var weekly = fromGsc.Single(s => !s.IsDaily);
+            var daily = fromGsc.Single(s => s.IsDaily);
+            Assert.Equal(7, weekly.ScheduleUnion.WeeklySchedule.Schedules.Length);
+            Assert.Equal(0, weekly.ScheduleUnion.WeeklySchedule.Schedules[0].NumPeriods);
+            Assert.Equal(new TimePeriod { StartTime = 480, EndTime = 1080 }, weekly.ScheduleUnion.WeeklySchedule.Schedules[1].Periods.Single());
+            Assert.Equal(new[] { new TimePeriod { StartTime = 300, EndTime = 420 }, new TimePeriod { StartTime = 1200, EndTime = 1439 } },
+                daily.ScheduleUnion.DailySchedule.Schedules.Single().Periods);
+
+            var onDevice = fromGsc.MapFromDeviceScheduleToBS2Schedule().ToArray();
+            var back = Tuple.Create(onDevice, (uint)onDevice.Length).MapFromBS2ScheduleToDeviceSchedule().ToList();
+
+            Assert.Equal(fromGsc, back);
+        }
+    }
+}

@@ -739,11 +739,6 @@ namespace Torvinix.SDKHelper
                         throw new Exception($"Error while fetching doors from device: {rValue}");
                     }
 
-                    if (numDoors > 0)
-                    {
-                        API.BS2_ReleaseObject(doorsPtr);
-                    }
-
                     return new Tuple<IntPtr, uint>(doorsPtr, numDoors);
                 }
                 catch (Exception ex)

@@ -488,7 +488,7 @@ namespace Torvinix.SDKHelper
                             }
                             else
                             {
-                                updateFlag &= ~BS2UserMaskEnum.PIN;
+                                updateFlag |= BS2UserMaskEnum.PIN;
                             }
                             usersToSend[x].cardObjs = user.cardObjs;
                             usersToSend[x].user.infoMask |= (uint)BS2UserMaskEnum.PHOTO;
@@ -591,7 +591,7 @@ namespace Torvinix.SDKHelper
                             }
                             else
                             {
-                                updateFlag &= ~BS2UserMaskEnum.PIN;
+                                updateFlag |= BS2UserMaskEnum.PIN;
                             }
 
                             userBlobEx[x].fingerObjs = IntPtr.Zero;

@@ -537,7 +537,7 @@ namespace TorvinixDeviceSyncer
                 SyncedAccessLevelCount = task.SyncDevice.AccessLevels.Count,
                 SyncedAccessGroupCount = task.SyncDevice.AccessGroups.Count,
                 SyncedUserCount = task.SyncDevice.Users.Count,
-                SyncedAccessibleUserCount = task.SyncDevice.Users.Where(x => x.Value.AccessGroupId.Length > 1 && x.Value.AccessGroupId.Any(id => task.SyncDevice.AccessGroups.Any(ac => ac.Key == id && !ac.Value.Name.Contains("NT")))).Count(),
+                SyncedAccessibleUserCount = task.SyncDevice.Users.Where(x => x.Value.AccessGroupId.Length > 0 && x.Value.AccessGroupId.Any(id => task.SyncDevice.AccessGroups.Any(ac => ac.Key == id && !ac.Value.Name.Contains("NT")))).Count(),
                 SyncingDoorCount = task.SyncDevice.DoorsToSync.Count,
                 SyncingScheduleCount = task.SyncDevice.SchedulesToSync.Count,
                 SyncingAccessLevelCount = task.SyncDevice.AccessLevelsToSync.Count,

@@ -308,6 +308,12 @@ namespace Torvinix.SDKHelper
 					throw new Exception("Error while setting Device Serial Configuration (BS2_SetRS485Config): " + err);
 				}
 
+				err = (BS2ErrorCode)API.BS2_SetWlanConfig(sdkContext, deviceId, ref wlanconfig);
+				if (err != BS2ErrorCode.BS_SDK_SUCCESS && err != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+				{
+					throw new Exception("Error while setting Device Network Configuration (BS2_SetWlanConfig): " + err);
+				}
+
 				return new Tuple<bool, Exception>(true, null);
 			}
 			catch (Exception ex)

@@ -334,7 +334,7 @@ namespace Torvinix.SDKHelper
                 suDeviceSettings.deviceAuthenticationInfo.displayConfig.bgTheme = displayConfig.bgTheme;
                 suDeviceSettings.deviceAuthenticationInfo.displayConfig.dateFormat = displayConfig.dateFormat;
                 suDeviceSettings.deviceAuthenticationInfo.displayConfig.menuTimeout = displayConfig.menuTimeout;
-                suDeviceSettings.deviceAuthenticationInfo.displayConfig.msgTimeout = displayConfig.msgTimeout;
+                suDeviceSettings.deviceAuthenticationInfo.displayConfig.msgTimeout = (ushort)(displayConfig.msgTimeout / 1000);
                 suDeviceSettings.deviceAuthenticationInfo.displayConfig.backlightTimeout = displayConfig.backlightTimeout;
                 suDeviceSettings.deviceAuthenticationInfo.displayConfig.displayDateTime = displayConfig.displayDateTime;
                 suDeviceSettings.deviceAuthenticationInfo.displayConfig.useVoice = displayConfig.useVoice;

@@ -71,8 +71,6 @@ namespace Torvinix.SDKHelper
                                 accessLevelPtr = (IntPtr)((long)accessLevelPtr + accessLevelSize);
                             }
 
-                            API.BS2_ReleaseObject(accessLevelsPtr);
-
                             //Access level already exists in device, therefore updating it.
                             if (isUpdate)
                             {
@@ -80,13 +78,13 @@ namespace Torvinix.SDKHelper
                             }
                             else //Access level doesn't exist in the device, therefore creating it.
                             {
-                                argAL.id = numAccessLevels + 1;
+                                argAL.id = numAccessLevels + 1 + (uint)j;
                                 argAccessGroupConf.accessLevels[j].accessLevelId = argAL.id;
                             }
                         }
                         else
                         {
-                            argAL.id = 1; //onlyy first time if there are no access levels at all
+                            argAL.id = 1 + (uint)j; //onlyy first time if there are no access levels at all
                             argAccessGroupConf.accessLevels[j].accessLevelId = argAL.id;
                         }
 
@@ -129,6 +127,7 @@ namespace Torvinix.SDKHelper
                         //Add access level to the list
                         accessLevelList.Add(argAL);
                     }
+                    API.BS2_ReleaseObject(accessLevelsPtr);
 
                     //Modify the Access levels received from SDK and send it back to the device
                     if (accessLevelList.Count > 0)

@@ -97,6 +97,7 @@ namespace Torvinix
             var levels = Sim.Read<BS2AuthOperatorLevel>(operatorLevelObjs, operatorLevelCount);
             return Sim.Run(context, deviceId, d =>
             {
+                if (levels.Any(l => d.FindUser(l.userID) == null)) return Sim.Err(BS2ErrorCode.BS_SDK_ERROR_NOT_FOUND); // operators are users of the device
                 foreach (var l in levels) d.OperatorLevels[Convert.ToBase64String(l.userID)] = l.level;
                 return Sim.Ok;
             });

@@ -106,7 +106,7 @@ namespace Torvinix
             return Sim.Run(context, deviceId, d =>
             {
                 foreach (var id in ids)
-                    if (d.Users.RemoveAll(u => Sim.SameId(u.Id, id)) > 0) d.AddEvent(BS2EventCodeEnum.USER_DELETE_SUCCESS, id);
+                    if (d.Users.RemoveAll(u => Sim.SameId(u.Id, id)) > 0) { d.OperatorLevels.Remove(Convert.ToBase64String(id)); d.AddEvent(BS2EventCodeEnum.USER_DELETE_SUCCESS, id); }
                 return Sim.Ok;
             });
         }

@@ -193,6 +193,10 @@ namespace Torvinix
         public int DoorCount { get { lock (Sim.Sync) return Doors.Count; } }
         public byte[] Resource(byte type, byte index) { lock (Sim.Sync) return Resources.TryGetValue((type, index), out var b) ? (byte[])b.Clone() : null; }
         public uint Time => Sim.Now(this);
+        /// <summary>The operator level the device gives a user (0: none).</summary>
+        public byte OperatorLevel(string userId) { lock (Sim.Sync) return OperatorLevels.TryGetValue(Convert.ToBase64String(Sim.Copy(new BS2AuthOperatorLevel { userID = Encoding.UTF8.GetBytes(userId) }).userID), out var l) ? l : (byte)0; }
+        /// <summary>Whether the device has enabled an RS-485 slave of its bus (null: no such slave).</summary>
+        public bool? SlaveEnabled(uint slaveId) { lock (Sim.Sync) return Slaves.Where(s => s.deviceID == slaveId).Select(s => (bool?)(s.enableOSDP == 1)).FirstOrDefault(); }
 
         /// <summary>Puts an RS-485 slave device on one of its channels.</summary>
         public void AddSlave(uint id, BS2DeviceTypeEnum type, byte channel = 0)

@@ -29,7 +29,7 @@ namespace Torvinix.Tests
         [Fact]
         public void CreatesUpdatesReadsAndRemovesAccessRules()
         {
-            using var site = new SdkSite();
+            using var site = new DeviceSite();
             var sdk = site.Sdk;
             uint dev = site.Connected(BS2DeviceTypeEnum.CORESTATION_40);
             sdk.CreateOrUpdateDoorInDevice(dev, SdkDoorTests.Door("Front", dev, 5));
@@ -73,7 +73,7 @@ namespace Torvinix.Tests
         [Fact]
         public async Task SetsReadsAndDeletesAccessRulesV2()
         {
-            using var site = new SdkSite();
+            using var site = new DeviceSite();
             var sdk = site.Sdk;
             uint dev = site.Connected(BS2DeviceTypeEnum.CORESTATION_40);
             var levels = new[] { (11u, "Day", 1u), (12u, "Night", 3u) }.Select(x =>

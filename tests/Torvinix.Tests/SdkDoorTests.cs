@@ -33,7 +33,7 @@ namespace Torvinix.Tests
         [Fact]
         public void CreatesUpdatesReadsAndRemovesDoors()
         {
-            using var site = new SdkSite();
+            using var site = new DeviceSite();
             var sdk = site.Sdk;
             uint dev = site.Connected(BS2DeviceTypeEnum.CORESTATION_40);
 
@@ -61,7 +61,7 @@ namespace Torvinix.Tests
         [Fact]
         public async Task SetsReadsAndDeletesDoorsV2()
         {
-            using var site = new SdkSite();
+            using var site = new DeviceSite();
             var sdk = site.Sdk;
             uint dev = site.Connected(BS2DeviceTypeEnum.CORESTATION_40);
 
@@ -80,35 +80,6 @@ namespace Torvinix.Tests
             await Assert.ThrowsAnyAsync<Exception>(() => sdk.GetAllDoorsV2(4242));
             await Assert.ThrowsAnyAsync<Exception>(() => sdk.setDoorsV2(4242, new[] { RawDoor(1, "X", dev) }));
             await Assert.ThrowsAnyAsync<Exception>(() => sdk.DeleteDoorsV2(4242, new uint[] { 1 }));
-        }
-    }
-}
-
-namespace Torvinix.Tests
-{
-    // Until the shared DeviceSite lands: an initialized SDKHelperClass and its simulated devices (loopback), gone on Dispose.
-    internal sealed class SdkSite : IDisposable
-    {
-        private static uint nextId = 7500001;
-        private static ushort nextPort = 54001;
-        private readonly System.Collections.Generic.List<uint> ids = new System.Collections.Generic.List<uint>();
-        public readonly SDKHelperClass Sdk = new SDKHelperClass();
-
-        public SdkSite() => Assert.True(Sdk.InitializeSDK(nextPort++));
-
-        public uint Connected(BS2DeviceTypeEnum type)
-        {
-            uint id = nextId++;
-            DeviceSimulator.AddDevice(id, type, "127.0.1." + id % 250);
-            ids.Add(id);
-            Assert.True(Sdk.ConnectDevice("127.0.1." + id % 250, out uint connected));
-            return connected;
-        }
-
-        public void Dispose()
-        {
-            Sdk.ReleaseSDK();
-            ids.ForEach(id => DeviceSimulator.RemoveDevice(id));
         }
     }
 }

@@ -33,7 +33,7 @@ namespace Torvinix.Tests
         [Fact]
         public void CreatesUpdatesReadsAndRemovesSchedules()
         {
-            using var site = new SdkSite();
+            using var site = new DeviceSite();
             var sdk = site.Sdk;
             uint dev = site.Connected(BS2DeviceTypeEnum.FACE_READER);
 
@@ -62,7 +62,7 @@ namespace Torvinix.Tests
         [Fact]
         public async Task SetsReadsAndDeletesSchedulesV2()
         {
-            using var site = new SdkSite();
+            using var site = new DeviceSite();
             var sdk = site.Sdk;
             uint dev = site.Connected(BS2DeviceTypeEnum.FACE_READER);
             var weekly = Util.AllocateStructure<CSP_BS2Schedule>();

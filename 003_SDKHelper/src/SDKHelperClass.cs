@@ -477,9 +477,9 @@ namespace Torvinix.SDKHelper
                         IntPtr tempUserIdsPtr = userIdsPtr;
                         BS2UserBlob[] userBlobs = new BS2UserBlob[numBlobLimit];
                         {
-                            for (uint i = 0; i < userIdArray.Length;)
+                            for (uint i = 0; i < userIds.Count;)
                             {
-                                var blobCount = (uint)userIdArray.Length - i;
+                                var blobCount = (uint)userIds.Count - i;
 
                                 if (blobCount > numBlobLimit)
                                 {

@@ -559,7 +559,7 @@ namespace Torvinix.SDKHelper
                 IntPtr arrayPtr = userOperatorLevelPtr;
                 foreach (var operatorID in operatorIDs)
                 {
-                    Byte[] bytes = BitConverter.GetBytes(operatorID);
+                    Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(operatorID.ToString());
                     Array.Clear(authOperatorLevel.userID, 0, 32);
                     Array.Copy(bytes, authOperatorLevel.userID, bytes.Length);
 
@@ -666,7 +666,7 @@ namespace Torvinix.SDKHelper
                 foreach (var operatorID in operatorIDs)
                 {
                     Array.Clear(userIdByte, 0, userIdByte.Length);
-                    Byte[] bytes = BitConverter.GetBytes(operatorID);
+                    Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(operatorID.ToString());
                     Array.Copy(bytes, userIdByte, Math.Min(bytes.Length, userIdByte.Length));
 
                     Marshal.Copy(userIdByte, 0, arrayPtr, userIdByte.Length);

@@ -348,8 +348,8 @@ namespace Torvinix.SDKHelper
                 {
                     var userIdbuf = IntPtr.Zero;
                     var userIDs = new uint[1] { userID };
-                    userIdbuf = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)) * userIDs.Length);
-                    Marshal.WriteInt32(userIdbuf, (int)userIDs[0]);
+                    userIdbuf = Marshal.AllocHGlobal(Constants.BS2_USER_ID_SIZE * userIDs.Length);
+                    Marshal.Copy(Encoding.UTF8.GetBytes(userIDs[0].ToString().PadRight(Constants.BS2_USER_ID_SIZE, '\0')), 0, userIdbuf, Constants.BS2_USER_ID_SIZE);
                     BS2UserSmallBlob[] buff = new BS2UserSmallBlob[1];
                     BS2ErrorCode result = (BS2ErrorCode)API.BS2_GetUserSmallInfos(sdkContext, deviceId,userIdbuf,1,buff);
                     if (result != BS2ErrorCode.BS_SDK_SUCCESS)
@@ -443,7 +443,7 @@ namespace Torvinix.SDKHelper
 
                     // Set the created user as setup admin
                     byte[] bytes;
-                    bytes = Encoding.UTF8.GetBytes("su");
+                    bytes = Encoding.UTF8.GetBytes("ssu");
                     Array.Clear(operator_level.userID, 0, Constants.BS2_USER_ID_SIZE);
                     Array.Copy(bytes, operator_level.userID, bytes.Length);
 

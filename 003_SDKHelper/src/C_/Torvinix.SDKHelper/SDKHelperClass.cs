@@ -263,7 +263,7 @@ namespace Torvinix.SDKHelper
                 if (ret != BS2ErrorCode.BS_SDK_SUCCESS)
                 {
                     // Some devices do not support this function.
-                    if (ret == BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED || ret == BS2ErrorCode.BS_SDK_ERROR_CANNOT_FIND_DEVICE)
+                    if (ret != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
                     {
                         throw new Exception("Error while getting user from device (BS2_GetUserList): " + ret.ToString());
                     }

@@ -223,7 +223,12 @@ namespace Genetec.Sdk.Entities
 
     public class Role : Entity
     {
+        private string m_specificConfiguration;
+
         public Role(string name) : base(EntityType.Role, name) { }
+
+        /// <summary>The role's own configuration, in the form its plug-in reads.</summary>
+        public string SpecificConfiguration { get => m_specificConfiguration; set => Set(ref m_specificConfiguration, value); }
 
         public RestrictedConfiguration RestrictedConfiguration { get; } = new RestrictedConfiguration();
     }

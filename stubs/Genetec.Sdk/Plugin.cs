@@ -13,6 +13,9 @@ namespace Genetec.Sdk.Plugin
         /// <summary>The Guid of the plug-in's role.</summary>
         public Guid PluginGuid { get; private set; }
 
+        /// <summary>Set by the host: the connection string of the plug-in's database.</summary>
+        public string DatabaseConnectionString { get; set; }
+
         /// <summary>Host side: loads the plug-in for its role and starts it.</summary>
         public void Start(Engine engine, Guid roleGuid)
         {

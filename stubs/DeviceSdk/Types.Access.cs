@@ -279,7 +279,8 @@ namespace Torvinix
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 20)] public BS2TemplateEx[] templateEx;
     }
 
-    /// <summary>One device log record (what BS2_GetLog returns and the monitoring callback receives).</summary>
+    /// <summary>One device log record (what BS2_GetLog returns and the monitoring callback receives).
+    /// A presented card gives ACCESS_GRANTED / ACCESS_DENIED (userID and cardID) or IDENTIFY_FAIL (cardID only), with the door it was read at.</summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct BS2Event
     {

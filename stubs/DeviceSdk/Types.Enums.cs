@@ -39,8 +39,11 @@ namespace Torvinix
     public enum BS2EventCodeEnum : ushort
     {
         IDENTIFY_SUCCESS = 0x1100,
+        /// <summary>A card no user of the device holds (cardID set, no userID): the device cannot decide.</summary>
         IDENTIFY_FAIL = 0x1300,
+        /// <summary>A user's card at a door the user's access groups allow now (userID and cardID set).</summary>
         ACCESS_GRANTED = 0x1400,
+        /// <summary>A user's card that the device's rules refuse: no level for the door, outside the schedule, expired or blocked (userID and cardID set).</summary>
         ACCESS_DENIED = 0x1500,
         USER_ENROLL_SUCCESS = 0x2000,
         USER_UPDATE_SUCCESS = 0x2100,

@@ -102,6 +102,7 @@ namespace Torvinix.SDKHelper
             {
                 IntPtr devicePtr = IntPtr.Zero;
                 uint deviceCount = 0;
+                List<AvailableWiegandDevices> addedWiegandDevices = new List<AvailableWiegandDevices>();
 
                 BS2ErrorCode status = (BS2ErrorCode)API.BS2_GetWiegandDevices(sdkContext, deviceId, out devicePtr,
                     out deviceCount);
@@ -118,6 +119,7 @@ namespace Torvinix.SDKHelper
                     {
                         uint walkDeviceId =
                             Convert.ToUInt32(System.Runtime.InteropServices.Marshal.ReadInt32(devicePtr, i * 4));
+                        addedWiegandDevices.Add(new AvailableWiegandDevices { Index = i, WiegandDeviceID = walkDeviceId });
                     }
 
                     API.BS2_ReleaseObject(devicePtr);
@@ -128,7 +130,7 @@ namespace Torvinix.SDKHelper
                 }
 
                 return new Tuple<bool, List<AvailableWiegandDevices>, Exception>(true,
-                    new List<AvailableWiegandDevices>(), null);
+                    addedWiegandDevices, null);
             }
             catch (Exception ex)
             {

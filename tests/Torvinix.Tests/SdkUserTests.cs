@@ -124,12 +124,13 @@ namespace Torvinix.Tests
                 var f = Util.AllocateStructure<BS2FaceExWarped>();
                 f.templateEx[0].data[0] = 5;
                 (b.user.numFaces, b.faceExObjs) = ((byte)faces, faces > 0 ? Alloc(Enumerable.Repeat(f, faces).ToArray()) : IntPtr.Zero);
+                (b.user.numFingers, b.fingerObjs) = (1, Alloc(Util.AllocateStructure<BS2Fingerprint>()));
                 return b;
             }
 
             await sdk.EnrollUserExV2(dev, new[] { FaceUser("201", "Cy", 1, Card(0x21)), FaceUser("202", "Di", 2) });
             var usage = sdk.GetUserFromDevice(dev).Item3;
-            Assert.Equal((2, 1, 3), (usage.userCountOnDevice, usage.cardCountOnDevice, usage.faceCountOnDevice));
+            Assert.Equal((2, 1, 2, 3), (usage.userCountOnDevice, usage.cardCountOnDevice, usage.fingerCountOnDevice, usage.faceCountOnDevice));
 
             await sdk.PartialUpdateUsersFaceExV2(dev, new[] { FaceUser("201", "Cy Ray", 2), FaceUser("202", "Di Fox", 0, Card(0x22), Card(0x23)) });
             var details = await sdk.GetUserDetailsV2(dev, new() { 201, 202 });
@@ -140,13 +141,13 @@ namespace Torvinix.Tests
         }
 
         [Fact]
-        public void ReadsAndRemovesCardholdersByGuid()
+        public async Task ReadsAndRemovesCardholdersByGuid()
         {
             using var site = new DeviceSite();
             var sdk = site.Sdk;
             uint dev = site.Connected(BS2DeviceTypeEnum.FINGER_READER);
             var ids = new[] { Guid.NewGuid(), Guid.NewGuid() };
-            sdk.EnrollUserV2(dev, ids.Select((g, i) => User(g.ToString("N").ToUpper(), "Holder" + i, "", 1, Card((byte)(i + 1)))).Append(User("7", "Mapped", "", 1)).ToList()).Wait();
+            await sdk.EnrollUserV2(dev, ids.Select((g, i) => User(g.ToString("N").ToUpper(), "Holder" + i, "", 1, Card((byte)(i + 1)))).Append(User("7", "Mapped", "", 1)).ToList());
 
             var (ok, _, listed) = sdk.GetAllUserIdList(dev);
             Assert.True(ok);

@@ -270,4 +270,17 @@ namespace Torvinix
             return u;
         }
     }
+
+    /// <summary>Stand-in only: the fingerprints and faces a simulated device holds for a user, for tests to read back.</summary>
+    public static class SimDeviceBiometrics
+    {
+        public static (BS2Fingerprint[] Fingers, BS2FaceExWarped[] FacesEx) Biometrics(this SimDevice device, string userId)
+        {
+            lock (Sim.Sync)
+            {
+                var u = device.Users.FirstOrDefault(x => Sim.Text(x.Id) == userId);
+                return (u?.Fingers.Select(Sim.Copy).ToArray() ?? Array.Empty<BS2Fingerprint>(), u?.FacesEx.Select(Sim.Copy).ToArray() ?? Array.Empty<BS2FaceExWarped>());
+            }
+        }
+    }
 }

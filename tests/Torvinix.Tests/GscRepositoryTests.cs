@@ -10,7 +10,7 @@ namespace Torvinix.Tests
     // The Security Center data the sync rests on (job 5), on the Genetec stand-in.
     public class GscRepositoryTests
     {
-        private static async Task<GscRepository> Loaded(SyncSite site)
+        internal static async Task<GscRepository> Loaded(SyncSite site)
         {
             var repository = new GscRepository(site.Engine, site.CustomFieldService, site.Role);
             await repository.InitializeAsync();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using Newtonsoft.Json;
 using TorvinixDeviceSyncer.Models;
 
@@ -14,6 +15,37 @@ namespace TorvinixDeviceSyncer.GscRequests
         public string Serialize()
         {
             return JsonConvert.SerializeObject(this);
+        }
+
+        /// <summary>The request from the filter data of the custom report (the extractor's side).</summary>
+        public static BiometricsDataRequest Deserialize(string filterData)
+        {
+            return JsonConvert.DeserializeObject<BiometricsDataRequest>(filterData);
+        }
+    }
+
+    /// <summary>
+    /// The result table of the custom report: the columns BiometricsDataActionProvider.FillBiometricData writes
+    /// and BiometricExtension.GetBiometricDataFromExtractor reads (Type 0 = face, 1 = fingerprint).
+    /// </summary>
+    public static class BiometricsDataTable
+    {
+        public static DataTable AddColumns(DataTable table)
+        {
+            table.Columns.Add("Guid", typeof(Guid));
+            table.Columns.Add("Type", typeof(int));
+            foreach (var name in new[] { "FaceIndex", "FaceFlag", "Flag", "Reserved", "NumOfTemplate", "Index" })
+            {
+                table.Columns.Add(name, typeof(byte));
+            }
+            table.Columns.Add("Reserved2", typeof(ushort));
+            table.Columns.Add("ImageLen", typeof(ushort));
+            foreach (var name in new[] { "ImageData", "TemplateData", "Data" })
+            {
+                table.Columns.Add(name, typeof(byte[]));
+            }
+            table.Columns.Add("LASTUPDATEDDATE", typeof(DateTime));
+            return table;
         }
     }
 

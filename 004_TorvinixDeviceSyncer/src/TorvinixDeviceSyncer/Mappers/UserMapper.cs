@@ -212,7 +212,7 @@ namespace TorvinixDeviceSyncer.Mappers
                         userID = Encoding.UTF8.GetBytes(deviceUser.Id.ToString()),
                         numCards = (byte)deviceUser.Cards.Length,
                         numFingers = (byte)deviceUser.Biometrics.UserFingerprints.Fingerprints.Length,
-                        numFaces = (byte)deviceUser.Biometrics.UserFaces.Faces.Length,
+                        numFaces = (byte)deviceUser.Biometrics.UserFaces.Faces.Count(x => x.FaceFlag == 1),
                     };
 
                     var blob = new BS2UserFaceExBlob()
@@ -318,7 +318,7 @@ namespace TorvinixDeviceSyncer.Mappers
                     {
                         BS2Fingerprint bs2fp = Util.AllocateStructure<BS2Fingerprint>();
 
-                        bs2fp.index = (byte)i;
+                        bs2fp.index = userFingerPrints[i].Index;
                         bs2fp.flag = (byte)0;
                         Array.Clear(bs2fp.data, 0, bs2fp.data.Length);
                         Array.Copy(userFingerPrints[i].Data, bs2fp.data, userFingerPrints[i].Data.Length);

@@ -203,12 +203,19 @@ namespace TorvinixDeviceSyncer.Services
                 {
                     var userGroups = _userClassifier.ClassifyUsers(userBatch);
 
-                    await uploadUserGroupAsync(userGroups, _newUsersKey, _torvinixDeviceRepository.UploadNewUsersAsync);
+                    await uploadUserGroupAsync(userGroups, _newUsersKey, uploadNewUsers);
                     await uploadUserGroupAsync(userGroups, _nonBiometricUpdatedUsersKey, _torvinixDeviceRepository.UploadUpdatedUsersWithoutBiometricAsync);
                     await uploadUserGroupAsync(userGroups, _biometricUpdatedUsersKey, uploadBiometricUpdatedUsers);
                     await uploadUserGroupAsync(userGroups, _deleteddUsersKey, _torvinixDeviceRepository.DeleteUsersAsync);
                 }
             }
+        }
+
+        // New users are enrolled with their biometrics, whose times are kept as for updated users.
+        private async Task uploadNewUsers(uint deviceId, IEnumerable<DeviceUser> deviceUsers)
+        {
+            await _torvinixDeviceRepository.UploadNewUsersAsync(deviceId, deviceUsers);
+            await _biometricsRepository.UpdateBiometricsTimestampsAsync(deviceId, deviceUsers.Select(x => x.Biometrics).ToList());
         }
 
         private async Task uploadBiometricUpdatedUsers(uint deviceId, IEnumerable<DeviceUser> deviceUsers)

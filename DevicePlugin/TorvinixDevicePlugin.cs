@@ -71,7 +71,7 @@ namespace Torvinix.DevicePlugin
             Engine.RequestManager.AddRequestHandler<SyncStatusMonitor.SyncStatusInfoRequest, SyncStatusMonitor.SyncStatusInfo>(_statusMonitor.OnSyncTasksInfoRequestReceived);
             Engine.RequestManager.AddRequestHandler(biometrics.CreateAction());
             Engine.ReportManager.AddCustomReportHandler(CustomReportId.Value,
-                (filter, table) => biometrics.FillBiometricData(JsonConvert.DeserializeObject<BiometricsDataRequest>(filter), table));
+                (filter, table) => biometrics.FillBiometricData(BiometricsDataRequest.Deserialize(filter), BiometricsDataTable.AddColumns(table)));
             _syncManager.Start();
             _statusMonitor.Start();
 

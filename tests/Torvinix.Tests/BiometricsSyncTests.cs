@@ -211,6 +211,25 @@ namespace Torvinix.Tests
         }
 
         [Fact]
+        public async Task BiometricUpdateOfAUserReadFromTheDeviceKeepsItsPin()
+        {
+            using var site = new DeviceSite();
+            var id = site.Connected(BS2DeviceTypeEnum.VISUAL_FACE_READER);
+            var device = new RepositoryFactoryForDevicePlugin().CreateTorvinixDeviceRepository(site.Sdk);
+            await device.UploadNewUsersAsync(id, new[] { new DeviceUser(101) { Name = "Bob", Pin = Encoding.UTF8.GetBytes("4321") } });
+            var bob = (await device.GetUsers(id)).Single();
+            var pinHash = bob.Pin;
+
+            // After a restart the device's users are read back with the PIN as the device's hash.
+            bob.Biometrics.UserFaces = new UserFaces(T1) { Faces = new[] { new UserFace { FaceFlag = 1, ImageData = new byte[16], TemplateData = new byte[512] } } };
+            await device.UploadUpdatedUsersWithBiometricAsync(id, new[] { bob });
+
+            var updated = (await device.GetUsers(id)).Single();
+            Assert.Equal(1, updated.NumFaces);
+            Assert.Equal(pinHash, updated.Pin);
+        }
+
+        [Fact]
         public void UploadBlobCarriesTheFaceExCountAndTheFingerprintIndexes()
         {
             var user = new DeviceUser(5) { Name = "Alice" };

@@ -570,7 +570,13 @@ namespace Torvinix.SDKHelper
                             System.Array.Copy(user.accessGroupId, 0, userBlobEx[x].accessGroupId, 0, user.accessGroupId.Length);
 
                             //pin
-                            if (Encoding.UTF8.GetString(user.pin) != "")
+                            if (user.pin.Length == C.BS2_PIN_HASH_SIZE)
+                            {
+                                // a user read from the device holds the device's PIN hash: sent as it is
+                                System.Array.Copy(user.pin, userBlobEx[x].pin, user.pin.Length);
+                                updateFlag |= BS2UserMaskEnum.PIN;
+                            }
+                            else if (Encoding.UTF8.GetString(user.pin) != "")
                             {
                                 var pin_bytes = Marshal.StringToHGlobalAnsi(Encoding.UTF8.GetString(user.pin).Trim());
                                 IntPtr pin_extended = Marshal.AllocHGlobal((int)C.BS2_PIN_HASH_SIZE);

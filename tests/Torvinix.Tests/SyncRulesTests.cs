@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
+using Torvinix.SDKHelper;
 using TorvinixDeviceSyncer.Mappers;
 using TorvinixDeviceSyncer.Models;
 using TorvinixDeviceSyncer.Repositories;
@@ -85,6 +87,22 @@ namespace Torvinix.Tests
             Assert.Equal(2u, groups["NonBiometricUpdatedUsers"].Single().Id);
             Assert.Equal(3u, groups["BiometricUpdatedUsers"].Single().Id);
             Assert.Equal(4u, groups["DeletedUsers"].Single().Id);
+        }
+
+        [Fact]
+        public void AccessLevelsOnTheAlwaysScheduleReadBackUnchanged()
+        {
+            // GscSynchronizer gives a rule on the "Always" schedule the device's own schedule 1.
+            var level = Util.AllocateStructure<BS2AccessLevel>();
+            level.id = 1001;
+            level.numDoorSchedules = 1;
+            level.doorSchedules[0] = new BS2DoorSchedule { doorID = 10, scheduleID = 1 };
+            var buffer = Marshal.AllocHGlobal(Marshal.SizeOf<BS2AccessLevel>());
+            Marshal.StructureToPtr(level, buffer, false);
+            var read = Tuple.Create(buffer, 1u).MapFromBS2AccessLevelToDeviceAccessLevel(new[] { new DeviceDoor(10) }, Array.Empty<DeviceSchedule>()).Single();
+            Marshal.FreeHGlobal(buffer);
+
+            Assert.Equal(new DoorSchedule { DoorId = 10, ScheduleId = 1 }, read.DoorSchedules.Single());
         }
 
         [Fact]

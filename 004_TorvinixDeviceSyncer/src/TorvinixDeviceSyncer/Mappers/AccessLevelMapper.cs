@@ -33,7 +33,7 @@ namespace TorvinixDeviceSyncer.Mappers
                     {                        
                         resultDeviceAccessLevel.DoorSchedules[j] = new DoorSchedule();
                         resultDeviceAccessLevel.DoorSchedules[j].DoorId = deviceDoors.Where(x => x.Id == resultDeviceAccessLevels.doorSchedules[j].doorID).Select(y => y.Id).FirstOrDefault();
-                        resultDeviceAccessLevel.DoorSchedules[j].ScheduleId = deviceSchedules.Where(x => x.Id == resultDeviceAccessLevels.doorSchedules[j].scheduleID).Select(y => y.Id).FirstOrDefault(); ;
+                        resultDeviceAccessLevel.DoorSchedules[j].ScheduleId = resultDeviceAccessLevels.doorSchedules[j].scheduleID == 1 ? 1 : deviceSchedules.Where(x => x.Id == resultDeviceAccessLevels.doorSchedules[j].scheduleID).Select(y => y.Id).FirstOrDefault(); ;
                     }                    
                     resultingDeviceAccessLevels.Add(resultDeviceAccessLevel);
                     curDeviceAccessLevelObj = curDeviceAccessLevelObj + structSize;

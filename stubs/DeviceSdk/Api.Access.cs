@@ -17,21 +17,8 @@ namespace Torvinix
             });
         }
 
-        public static int BS2_GetAllAccessLevel(IntPtr context, uint deviceId, out IntPtr accessLevelObjs, out uint numAccessLevel)
-        {
-            IntPtr p = IntPtr.Zero;
-            uint n = 0;
-            int rc = Sim.Run(context, deviceId, d =>
-            {
-                var all = d.AccessLevels.Values.ToList();
-                n = (uint)all.Count;
-                p = n > 0 ? Sim.ToBuffer(all) : IntPtr.Zero;
-                return Sim.Ok;
-            });
-            accessLevelObjs = p;
-            numAccessLevel = n;
-            return rc;
-        }
+        public static int BS2_GetAllAccessLevel(IntPtr context, uint deviceId, out IntPtr accessLevelObjs, out uint numAccessLevel) =>
+            Sim.RunList(context, deviceId, d => d.AccessLevels.Values.ToList(), out accessLevelObjs, out numAccessLevel);
 
         public static int BS2_RemoveAccessLevel(IntPtr context, uint deviceId, IntPtr accessLevelIds, uint accessLevelIdCount)
         {
@@ -60,21 +47,8 @@ namespace Torvinix
             });
         }
 
-        public static int BS2_GetAllAccessGroup(IntPtr context, uint deviceId, out IntPtr accessGroupObjs, out uint numAccessGroup)
-        {
-            IntPtr p = IntPtr.Zero;
-            uint n = 0;
-            int rc = Sim.Run(context, deviceId, d =>
-            {
-                var all = d.AccessGroups.Values.ToList();
-                n = (uint)all.Count;
-                p = n > 0 ? Sim.ToBuffer(all) : IntPtr.Zero;
-                return Sim.Ok;
-            });
-            accessGroupObjs = p;
-            numAccessGroup = n;
-            return rc;
-        }
+        public static int BS2_GetAllAccessGroup(IntPtr context, uint deviceId, out IntPtr accessGroupObjs, out uint numAccessGroup) =>
+            Sim.RunList(context, deviceId, d => d.AccessGroups.Values.ToList(), out accessGroupObjs, out numAccessGroup);
 
         public static int BS2_RemoveAccessGroup(IntPtr context, uint deviceId, IntPtr accessGroupIds, uint accessGroupIdCount)
         {

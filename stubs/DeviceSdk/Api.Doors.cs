@@ -18,21 +18,8 @@ namespace Torvinix
             });
         }
 
-        public static int BS2_GetAllDoor(IntPtr context, uint deviceId, out IntPtr doorObjs, out uint numDoor)
-        {
-            IntPtr p = IntPtr.Zero;
-            uint n = 0;
-            int rc = Sim.Run(context, deviceId, d =>
-            {
-                var doors = d.Doors.Values.ToList();
-                n = (uint)doors.Count;
-                p = n > 0 ? Sim.ToBuffer(doors) : IntPtr.Zero;
-                return Sim.Ok;
-            });
-            doorObjs = p;
-            numDoor = n;
-            return rc;
-        }
+        public static int BS2_GetAllDoor(IntPtr context, uint deviceId, out IntPtr doorObjs, out uint numDoor) =>
+            Sim.RunList(context, deviceId, d => d.Doors.Values.ToList(), out doorObjs, out numDoor);
 
         public static int BS2_RemoveDoor(IntPtr context, uint deviceId, IntPtr doorIds, uint doorIdCount)
         {

@@ -8,21 +8,8 @@ namespace Torvinix
     public static partial class API
     {
         /// <summary>Events after eventId (by id), at most amount of them (0: all).</summary>
-        public static int BS2_GetLog(IntPtr context, uint deviceId, uint eventId, uint amount, out IntPtr logObjs, out uint numLog)
-        {
-            IntPtr p = IntPtr.Zero;
-            uint n = 0;
-            int rc = Sim.Run(context, deviceId, d =>
-            {
-                var events = d.EventLog.Where(e => e.id > eventId).Take(amount == 0 ? int.MaxValue : (int)amount).ToList();
-                n = (uint)events.Count;
-                p = n > 0 ? Sim.ToBuffer(events) : IntPtr.Zero;
-                return Sim.Ok;
-            });
-            logObjs = p;
-            numLog = n;
-            return rc;
-        }
+        public static int BS2_GetLog(IntPtr context, uint deviceId, uint eventId, uint amount, out IntPtr logObjs, out uint numLog) =>
+            Sim.RunList(context, deviceId, d => d.EventLog.Where(e => e.id > eventId).Take(amount == 0 ? int.MaxValue : (int)amount).ToList(), out logObjs, out numLog);
 
         public static int BS2_ClearLog(IntPtr context, uint deviceId) => Sim.Run(context, deviceId, d =>
         {

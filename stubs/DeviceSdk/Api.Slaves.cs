@@ -7,22 +7,10 @@ namespace Torvinix
 {
     public static partial class API
     {
-        public static int BS2_GetSlaveDevice(IntPtr context, uint deviceId, out IntPtr slaveDeviceObjs, out uint slaveDeviceCount)
-        {
-            IntPtr p = IntPtr.Zero;
-            uint n = 0;
-            int rc = Sim.Run(context, deviceId, d =>
-            {
-                if (d.P.Rs485Channels == 0) return Sim.Err(BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED);
-                var slaves = d.Slaves.Select(s => new BS2Rs485SlaveDevice { deviceID = s.deviceID, deviceType = s.deviceType, enableOSDP = s.enableOSDP, connected = s.connected }).ToList();
-                n = (uint)slaves.Count;
-                p = n > 0 ? Sim.ToBuffer(slaves) : IntPtr.Zero;
-                return Sim.Ok;
-            });
-            slaveDeviceObjs = p;
-            slaveDeviceCount = n;
-            return rc;
-        }
+        public static int BS2_GetSlaveDevice(IntPtr context, uint deviceId, out IntPtr slaveDeviceObjs, out uint slaveDeviceCount) =>
+            Sim.RunList(context, deviceId, d => d.P.Rs485Channels == 0 ? null
+                : d.Slaves.Select(s => new BS2Rs485SlaveDevice { deviceID = s.deviceID, deviceType = s.deviceType, enableOSDP = s.enableOSDP, connected = s.connected }).ToList(),
+                out slaveDeviceObjs, out slaveDeviceCount);
 
         /// <summary>Takes the enabled flags of the listed slaves (the others stay as they are).</summary>
         public static int BS2_SetSlaveDevice(IntPtr context, uint deviceId, IntPtr slaveDeviceObjs, uint slaveDeviceCount)
@@ -34,20 +22,9 @@ namespace Torvinix
         /// <summary>Slaves on one channel (channelPort 255: all channels).</summary>
         public static int BS2_GetSlaveExDevice(IntPtr context, uint deviceId, uint channelPort, out IntPtr slaveDeviceObjs, out uint outchannelPort, out uint slaveDeviceCount)
         {
-            IntPtr p = IntPtr.Zero;
-            uint n = 0;
-            int rc = Sim.Run(context, deviceId, d =>
-            {
-                if (!d.P.Rs485Ex) return Sim.Err(BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED);
-                var slaves = d.Slaves.Where(s => channelPort == 255 || s.channelInfo == channelPort).ToList();
-                n = (uint)slaves.Count;
-                p = n > 0 ? Sim.ToBuffer(slaves) : IntPtr.Zero;
-                return Sim.Ok;
-            });
-            slaveDeviceObjs = p;
             outchannelPort = channelPort;
-            slaveDeviceCount = n;
-            return rc;
+            return Sim.RunList(context, deviceId, d => !d.P.Rs485Ex ? null : d.Slaves.Where(s => channelPort == 255 || s.channelInfo == channelPort).ToList(),
+                out slaveDeviceObjs, out slaveDeviceCount);
         }
 
         public static int BS2_SetSlaveExDevice(IntPtr context, uint deviceId, byte channelPort, IntPtr slaveDeviceObjs, uint slaveDeviceCount)

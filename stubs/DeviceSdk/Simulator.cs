@@ -390,6 +390,27 @@ namespace Torvinix
             return rc;
         }
 
+        /// <summary>
+        /// Hands back, in a new SDK buffer, what list gives of the device (no buffer when it gives nothing);
+        /// list gives null where the device does not support the call.
+        /// </summary>
+        public static int RunList<T>(IntPtr ctx, uint deviceId, Func<SimDevice, IList<T>> list, out IntPtr items, out uint count) where T : struct
+        {
+            IntPtr p = IntPtr.Zero;
+            uint n = 0;
+            int rc = Run(ctx, deviceId, d =>
+            {
+                var all = list(d);
+                if (all == null) return Err(BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED);
+                n = (uint)all.Count;
+                p = n > 0 ? ToBuffer(all) : IntPtr.Zero;
+                return Ok;
+            });
+            items = p;
+            count = n;
+            return rc;
+        }
+
         /// <summary>Queues a callback to run once the state lock is released.</summary>
         public static void Post(Action a) => (pending ??= new List<Action>()).Add(a);
 

@@ -6,12 +6,6 @@ namespace TorvinixDeviceSyncer.Helpers
     internal static class BatchExtensions
     {
         /// <summary>Splits the items into consecutive batches of at most size items.</summary>
-        public static IEnumerable<IEnumerable<T>> Batch<T>(this IList<T> items, uint size)
-        {
-            for (var start = 0; start < items.Count; start += (int)size)
-            {
-                yield return items.Skip(start).Take((int)size).ToList();
-            }
-        }
+        public static IEnumerable<IEnumerable<T>> Batch<T>(this IList<T> items, uint size) => items.Chunk((int)size);
     }
 }

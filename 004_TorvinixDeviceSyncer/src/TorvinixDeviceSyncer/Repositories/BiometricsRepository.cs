@@ -9,6 +9,7 @@ using Genetec.Sdk.Entities.CustomFields;
 using Newtonsoft.Json;
 using TorvinixDeviceSyncer.GscRequests;
 using TorvinixDeviceSyncer.Models;
+using TorvinixDeviceSyncer.Tools;
 
 namespace TorvinixDeviceSyncer.Repositories
 {
@@ -51,12 +52,7 @@ namespace TorvinixDeviceSyncer.Repositories
             {
                 foreach (var entityType in UserEntityTypes)
                 {
-                    var customField = _customFieldService.CustomFields.FirstOrDefault(x => x.EntityType == entityType && x.Name == TimestampsCustomFieldName);
-                    if (customField == null)
-                    {
-                        customField = new CustomField(TimestampsCustomFieldName, entityType, string.Empty);
-                        await _customFieldService.AddCustomFieldAsync(customField);
-                    }
+                    var customField = await _customFieldService.GetOrAddCustomFieldAsync(TimestampsCustomFieldName, entityType, string.Empty);
                     lock (_timestamps)
                     {
                         _customFields[entityType] = customField;

@@ -28,15 +28,21 @@ namespace TorvinixDeviceSyncer.Tools
             var customFields = new List<CustomField>();
             foreach (var entityType in TorvinixIdEntityTypes)
             {
-                var customField = customFieldService.CustomFields.FirstOrDefault(x => x.EntityType == entityType && x.Name == TorvinixIdCustomFieldName);
-                if (customField == null)
-                {
-                    customField = new CustomField(TorvinixIdCustomFieldName, entityType, 0u);
-                    await customFieldService.AddCustomFieldAsync(customField);
-                }
-                customFields.Add(customField);
+                customFields.Add(await customFieldService.GetOrAddCustomFieldAsync(TorvinixIdCustomFieldName, entityType, 0u));
             }
             return customFields;
+        }
+
+        /// <summary>The custom field of that name on that entity type; added, with its default value, when missing.</summary>
+        public static async Task<CustomField> GetOrAddCustomFieldAsync(this ICustomFieldService customFieldService, string name, EntityType entityType, object defaultValue)
+        {
+            var customField = customFieldService.CustomFields.FirstOrDefault(x => x.EntityType == entityType && x.Name == name);
+            if (customField == null)
+            {
+                customField = new CustomField(name, entityType, defaultValue);
+                await customFieldService.AddCustomFieldAsync(customField);
+            }
+            return customField;
         }
 
         /// <summary>Loads the entities the sync reads into the engine's cache.</summary>

@@ -42,6 +42,13 @@ namespace Torvinix.Tests
             Assert.Equal(new[] { site.FrontDoor }, repository.GetGenetecDoorsByAccessRule(site.Staff.Guid));
             Assert.Equal("4321", ((Genetec.Sdk.Credentials.KeypadCredentialFormat)repository.GetGenetecCredentials(site.Bob.Guid).Single().Format).Code);
             Assert.Empty(repository.GetGenetecCredentials(site.Dave.Guid));
+
+            // A reload with nothing changed is no change to sync.
+            for (int i = 0; i < 10; i++)
+            {
+                await repository.LoadEntitiesAsync();
+                Assert.False(repository.LastChangeTimestamp > repository.LastFetchTimestamp);
+            }
         }
 
         [Fact]

@@ -456,7 +456,7 @@ namespace TorvinixDeviceSyncer.Repositories
             await fillTorvinixIdsAsync();
 
             _lastFetchTimestamp = DateTime.UtcNow;
-            _lastChangeTimestamp = DateTime.UtcNow;
+            _lastChangeTimestamp = _lastFetchTimestamp;
         }
 
         private void clearData()

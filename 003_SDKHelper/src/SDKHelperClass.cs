@@ -30,6 +30,7 @@ namespace Torvinix.SDKHelper
                     List<BS2AccessLevel> accessLevelList = new List<BS2AccessLevel>();
                     IntPtr accessLevelsPtr = IntPtr.Zero;
                     uint numAccessLevels = 0;
+                    uint maxAccessLevelId = 0;
                     BS2ErrorCode rtValue = (BS2ErrorCode)API.BS2_GetAllAccessLevel(sdkContext, deviceId, out accessLevelsPtr, out numAccessLevels);
                     if (rtValue != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
@@ -48,6 +49,7 @@ namespace Torvinix.SDKHelper
                             for (int i = 0; i < numAccessLevels; i++)
                             {
                                 BS2AccessLevel accessLevel = (BS2AccessLevel)Marshal.PtrToStructure(accessLevelPtr, typeof(BS2AccessLevel));
+                                maxAccessLevelId = Math.Max(maxAccessLevelId, accessLevel.id);
 
                                 // get levelName from accessLevel
                                 string levelName = "";
@@ -78,7 +80,7 @@ namespace Torvinix.SDKHelper
                             }
                             else //Access level doesn't exist in the device, therefore creating it.
                             {
-                                argAL.id = numAccessLevels + 1 + (uint)j;
+                                argAL.id = maxAccessLevelId + 1 + (uint)j;
                                 argAccessGroupConf.accessLevels[j].accessLevelId = argAL.id;
                             }
                         }
@@ -164,9 +166,11 @@ namespace Torvinix.SDKHelper
                 IntPtr accessGroupPtr = accessGroupsPtr;
                 int accessGroupSize = Marshal.SizeOf(typeof(BS2AccessGroup));
                 bool isFound = false;
+                uint maxAccessGroupId = 0;
                 for (int i = 0; i < numAccessGroups; i++)
                 {
                     BS2AccessGroup accessGroup = (BS2AccessGroup)Marshal.PtrToStructure(accessGroupPtr, typeof(BS2AccessGroup));
+                    maxAccessGroupId = Math.Max(maxAccessGroupId, accessGroup.id);
 
                     string groupName = "";
                     for (int k = accessGroup.name.Length - 1; k >= 0; k--)
@@ -192,7 +196,7 @@ namespace Torvinix.SDKHelper
 
                 if (!isFound)
                 {
-                    argAccessGroupConf.accessGroupId = numAccessGroups + 1;
+                    argAccessGroupConf.accessGroupId = maxAccessGroupId + 1;
                 }
 
                 BS2AccessGroup ag = Util.AllocateStructure<BS2AccessGroup>();

@@ -55,9 +55,14 @@ namespace Torvinix.Tests
             Assert.Equal(new[] { "Staff: Day,Lobby", "Guests: Visit,Lobby" }, groups.Select(g => g.name + ": " + string.Join(",", g.accessLevels.Select(l => l.name))));
             Assert.True(groups[0].CompareData(staff));
 
-            Assert.True(sdk.RemoveAccessRuleFromDevice(dev, guests).Item1); // its levels and the group
-            Assert.Equal(new[] { "Day" }, sdk.GetAllAccessLevels(dev).deviceAccessLevelConfigurations.Select(l => l.name));
-            Assert.Equal(new[] { "Staff" }, sdk.GetAllAccessGroups(dev).deviceAccessGroupConfigurations.Select(g => g.name));
+            Assert.True(sdk.RemoveAccessRuleFromDevice(dev, staff).Item1); // its levels and the group
+            Assert.Equal(new[] { "Visit" }, sdk.GetAllAccessLevels(dev).deviceAccessLevelConfigurations.Select(l => l.name));
+            Assert.Equal(new[] { "Guests" }, sdk.GetAllAccessGroups(dev).deviceAccessGroupConfigurations.Select(g => g.name));
+            var cold = new DeviceAccessGroupConfiguration { name = "Kühlhaus", accessLevels = new[] { Level("Kälte", ("Back", "Office")) } };
+            Assert.True(sdk.CreateOrUpdateAccessGroupInDevice(dev, ref cold, doors, schedules).Item1); // ids past the highest, not the count
+            Assert.Equal("3: 4", cold.accessGroupId + ": " + cold.accessLevels.Single().accessLevelId);
+            Assert.Equal(new[] { "Visit", "Kälte" }, sdk.GetAllAccessLevels(dev).deviceAccessLevelConfigurations.Select(l => l.name));
+            Assert.Equal(new[] { "Guests", "Kühlhaus" }, sdk.GetAllAccessGroups(dev).deviceAccessGroupConfigurations.Select(g => g.name));
             Assert.True(sdk.DeleteAllAGsInDevice(dev).Item1);
             Assert.Empty(sdk.GetAllAccessGroups(dev).deviceAccessGroupConfigurations);
             Assert.NotEmpty(sdk.GetAllAccessLevels(dev).deviceAccessLevelConfigurations);

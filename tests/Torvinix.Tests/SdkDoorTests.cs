@@ -48,6 +48,8 @@ namespace Torvinix.Tests
 
             Assert.True(sdk.RemoveDoorFromDevice(dev, 1).Item1);
             Assert.Equal(new[] { "Back" }, sdk.GetAllDoors(dev).deviceDoorConfigurations.Select(d => d.name));
+            Assert.Equal((true, null, 3u), sdk.CreateOrUpdateDoorInDevice(dev, Door("Kühlhaus", dev, 5)).ToValueTuple()); // past the highest id, not the count
+            Assert.Equal(new[] { "Back", "Kühlhaus" }, sdk.GetAllDoors(dev).deviceDoorConfigurations.Select(d => d.name));
             Assert.True(sdk.DeleteAllDoorsInDevice(dev).Item1);
             Assert.Empty(sdk.GetAllDoors(dev).deviceDoorConfigurations);
 

@@ -149,9 +149,11 @@ namespace Torvinix.SDKHelper
                 IntPtr pDoor = pDoorHead;
                 int sizeOfDoor = Marshal.SizeOf(typeof(BS2Door));
                 bool doorExist = false;
+                uint maxDoorId = 0;
                 for (int i = 0; i < nDoor; i++)
                 {
                     BS2Door door = (BS2Door)Marshal.PtrToStructure(pDoor, typeof(BS2Door));
+                    maxDoorId = Math.Max(maxDoorId, door.doorID);
                     string fetchedName = "";
                     for (int z = door.name.Length - 1; z >= 0; z--)
                     {
@@ -237,7 +239,7 @@ namespace Torvinix.SDKHelper
 
                 if (doorExist == false)
                 {
-                    uint tempNewId = nDoor + 1;                               
+                    uint tempNewId = maxDoorId + 1;                               
 
                     BS2Door tempDoor = Util.AllocateStructure<BS2Door>();     
 

@@ -42,11 +42,11 @@ namespace Torvinix.SDKHelper
         }
 
         /// <summary>
-        /// Text of a fixed device buffer: NUL padding and characters outside printable ASCII removed
+        /// Text of a fixed device buffer: NUL padding and control characters removed, the rest (UTF-8 names) kept
         /// </summary>
         public static string RemoveUnicodeCharactersFromString(string text)
         {
-            return text == null ? string.Empty : new string(text.Where(c => c >= ' ' && c <= '~').ToArray());
+            return text == null ? string.Empty : new string(text.Where(c => !char.IsControl(c)).ToArray());
         }
 
         /// <summary>

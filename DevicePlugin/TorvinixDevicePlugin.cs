@@ -33,7 +33,7 @@ namespace Torvinix.DevicePlugin
     /// DeviceProperties (no IP: the device dials in) and DeviceConfiguration in one JSON object.
     /// Cloud Link reader i and output i stand for the device's door on relay port i.
     /// </summary>
-    public class TorvinixDevicePlugin : Genetec.Sdk.Plugin.Plugin
+    public class TorvinixDevicePlugin : Genetec.Sdk.Plugin.Plugin, IEntitiesHandler
     {
         private readonly Logger _logger;
         private readonly SDKHelperClass _sdk = new SDKHelperClass();
@@ -74,6 +74,9 @@ namespace Torvinix.DevicePlugin
                 (filter, table) => biometrics.FillBiometricData(BiometricsDataRequest.Deserialize(filter), BiometricsDataTable.AddColumns(table)));
             _syncManager.Start();
             _statusMonitor.Start();
+            Engine.EntitiesAdded += HandleEntitiesAdded;
+            Engine.EntitiesInvalidated += HandleEntitiesInvalidated;
+            Engine.EntitiesRemoved += HandleEntitiesRemoved;
 
             // A device is set up when it connects: at once for those connected by IP, later for those that dial in.
             _sdk.DeviceConnectionEvent += OnDeviceConnection;
@@ -112,6 +115,13 @@ namespace Torvinix.DevicePlugin
             }
             devices.Select(d => d.Config.cloudlinkunit.channelname).Distinct().ToList().ForEach(rio.StartPollingTask);
         }
+
+        // Security Center changes: the sync engine syncs 30 s after the last one it counts.
+        public void HandleEntitiesAdded(object sender, EntitiesAddedEventArgs e) => _syncManager.GscRepository.UpdateLastChangeTimestamp(e.Entities, GscEntityChangeType.Added);
+
+        public void HandleEntitiesInvalidated(object sender, EntitiesInvalidatedEventArgs e) => _syncManager.GscRepository.UpdateLastChangeTimestamp(e.Entities, GscEntityChangeType.Updated);
+
+        public void HandleEntitiesRemoved(object sender, EntitiesRemovedEventArgs e) => _syncManager.GscRepository.UpdateLastChangeTimestamp(e.Entities, GscEntityChangeType.Removed);
 
         private void OnDeviceConnection(object sender, EventArgs e)
         {
@@ -203,6 +213,12 @@ namespace Torvinix.DevicePlugin
 
         protected override void Dispose(bool disposing)
         {
+            if (_syncManager != null)
+            {
+                Engine.EntitiesAdded -= HandleEntitiesAdded;
+                Engine.EntitiesInvalidated -= HandleEntitiesInvalidated;
+                Engine.EntitiesRemoved -= HandleEntitiesRemoved;
+            }
             foreach (var rio in _units.Values)
             {
                 rio.Dispose();

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using CloudLink;
+using Genetec.Sdk.Credentials;
+using Genetec.Sdk.Entities;
+using Genetec.Sdk.Entities.Coverages;
 using Newtonsoft.Json;
 using Torvinix.DevicePlugin;
 using Torvinix.ModelHelper.Models;
@@ -72,6 +76,20 @@ namespace Torvinix.Tests
                 Assert.True(unlocked());
                 Assert.Contains(iface.Swipes, s => s.CardCode == "1A2B3C4D" && !s.Online && s.Granted == (alice.code == (ushort)BS2EventCodeEnum.ACCESS_GRANTED).ToString());
                 Assert.Contains(iface.Swipes, s => s.CardCode == "C0FFEE01" && s.Online && s.Granted == "True");
+
+                // A credential added, a schedule changed, a cardholder deleted: each is a change for the sync engine.
+                var repository = ((SyncManager)typeof(TorvinixDevicePlugin).GetField("_syncManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin)).GscRepository;
+                foreach (Action change in new Action[]
+                {
+                    () => site.Engine.Add(new Credential("Erin's card", new RawCardCredentialFormat("E1", 8))),
+                    () => site.OfficeHours.Coverage = new DailyCoverage(),
+                    () => site.Engine.Remove(site.Dave.Guid),
+                })
+                {
+                    var before = DateTime.UtcNow;
+                    change();
+                    Assert.True(repository.LastChangeTimestamp >= before);
+                }
             }
             finally
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Genetec.Sdk.Entities;
 using Torvinix.SDKHelper;
 using TorvinixDeviceSyncer;
 using TorvinixDeviceSyncer.GscRequests;
@@ -68,6 +69,9 @@ namespace Torvinix.Tests
         public async Task FirstSyncPutsSecurityCenterOnTheDevice()
         {
             using var rig = new SyncRig(541100001, "127.0.0.11");
+            // A Staff door on another Torvinix device of the plug-in gives this device no access level.
+            rig.Site.Engine.Add(new CustomEntity("Other unit", SyncStatusMonitor.TorvinixDeviceCustomEntityTypeGuid) { IsOwnedByPlugin = true, XmlExtra = "541100099" });
+            rig.Site.AddDoor("Other unit's door", rig.Site.Engine.Add(new Device("Other unit", "TorvinixDevice_541100099")), 0).AddAccessRule(rig.Site.Staff.Guid);
             await rig.StartAsync();
             var id = rig.Site.DeviceId;
 

@@ -73,12 +73,12 @@ namespace Torvinix.Tests
             return Engine.Add(cardholder);
         }
 
-        private Door AddDoor(string name, Device reader, int port)
+        public Door AddDoor(string name, Device reader, int port)
         {
             var door = new Door(name);
             door.DoorSideOut.Reader.Device = reader.Guid;
-            door.DoorLockDevice = Engine.Add(new Device($"{name} lock", $"TorvinixDevice_{DeviceId}_Output{port}")).Guid;
-            door.DoorSideOut.EntrySensor.Device = Engine.Add(new Device($"{name} sensor", $"TorvinixDevice_{DeviceId}_Input{port}")).Guid;
+            door.DoorLockDevice = Engine.Add(new Device($"{name} lock", $"{reader.PhysicalName}_Output{port}")).Guid;
+            door.DoorSideOut.EntrySensor.Device = Engine.Add(new Device($"{name} sensor", $"{reader.PhysicalName}_Input{port}")).Guid;
             return Engine.Add(door);
         }
     }

@@ -183,7 +183,7 @@ internal class GscSynchronizer : IGscSynchronizer
         {
             var accessRuleId = _repository.GetTorvinixAccessGroupId(accessRuleKvp.Key);
 
-            var doors = _repository.GetGenetecDoorsByAccessRule(accessRuleKvp.Key);
+            var doors = _repository.GetGenetecDoorsByAccessRule(accessRuleKvp.Key).Where(door => _repository.GetDoorsByDevice(_syncDevice.DeviceID).ContainsKey(door.Guid)).ToList();
             _logger.TraceDebug($"Door count {doors.Count}");
             foreach (var genetecDoor in doors)
             {

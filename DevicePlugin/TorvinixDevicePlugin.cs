@@ -99,6 +99,7 @@ namespace Torvinix.DevicePlugin
         {
             string[] host = unit.unithost.Split(':');
             var rio = new RIOHelper(unit.unitguid, host[0], host.Length > 1 ? ushort.Parse(host[1]) : (ushort)443, unit.unituname, unit.unitpwd, new ConcurrentDictionary<string, string>());
+            rio.CloudLinkConnectionEvent += (sender, e) => OnCloudLinkConnection(unit, (CloudLinkConnectionEventArgs)e);
             if (!rio.LoginAsync().GetAwaiter().GetResult())
             {
                 _logger.TraceError($"Cloud Link {unit.unithost}: login failed. {rio.GetLastErrorDescription()}");
@@ -114,6 +115,18 @@ namespace Torvinix.DevicePlugin
                 _logger.TraceInformation($"Cloud Link {unit.unithost}: interface {c.interfaceName} of device {device.Id} " + (created.Item1 ? "created" : "not created: " + created.Item2));
             }
             devices.Select(d => d.Config.cloudlinkunit.channelname).Distinct().ToList().ForEach(rio.StartPollingTask);
+        }
+
+        private void OnCloudLinkConnection(CloudLinkModel unit, CloudLinkConnectionEventArgs args)
+        {
+            if (args.cloudLinkConnected)
+            {
+                _logger.TraceInformation($"Cloud Link {unit.unithost} is reachable again");
+            }
+            else
+            {
+                _logger.TraceWarning($"Cloud Link {unit.unithost} is unreachable");
+            }
         }
 
         // Security Center changes: the sync engine syncs 30 s after the last one it counts.

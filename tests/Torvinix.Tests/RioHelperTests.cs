@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -21,9 +23,9 @@ namespace Torvinix.Tests
 
         public Task DisposeAsync() => unit.DisposeAsync().AsTask();
 
-        private RIOHelper Client(string password = Password, string host = "127.0.0.1")
+        private RIOHelper Client(string password = Password, string host = "127.0.0.1", int port = 0)
         {
-            return new RIOHelper(Guid.NewGuid(), host, (ushort)unit.Port, "admin", password, new ConcurrentDictionary<string, string>());
+            return new RIOHelper(Guid.NewGuid(), host, (ushort)(port == 0 ? unit.Port : port), "admin", password, new ConcurrentDictionary<string, string>());
         }
 
         private static List<string> L(params string[] labels) => labels.ToList();
@@ -126,12 +128,19 @@ namespace Torvinix.Tests
         [Fact]
         public async Task UnreachableUnitRaisesDisconnected()
         {
-            var rio = Client(host: "cloudlink.invalid"); // cannot be resolved
-            var raised = new List<bool>();
-            rio.CloudLinkConnectionEvent += (s, e) => raised.Add(((CloudLinkConnectionEventArgs)e).cloudLinkConnected);
-            Assert.False(await rio.LoginAsync());
-            Assert.Equal(new[] { false }, raised);
-            Assert.False(rio.isCloudlinkReachable);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int refused = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            // A name that cannot be resolved, and a loopback port where nothing listens.
+            foreach (var rio in new[] { Client(host: "cloudlink.invalid"), Client(port: refused) })
+            {
+                var raised = new List<bool>();
+                rio.CloudLinkConnectionEvent += (s, e) => raised.Add(((CloudLinkConnectionEventArgs)e).cloudLinkConnected);
+                Assert.False(await rio.LoginAsync());
+                Assert.Equal(new[] { false }, raised);
+                Assert.False(rio.isCloudlinkReachable);
+            }
         }
     }
 }

@@ -1680,7 +1680,8 @@ namespace Torvinix.RIOAPIHelper
                     argExStatus == WebExceptionStatus.RequestCanceled ||
                     argExStatus == WebExceptionStatus.SecureChannelFailure ||
                     argExStatus == WebExceptionStatus.SendFailure ||
-                    argExStatus == WebExceptionStatus.TrustFailure;
+                    argExStatus == WebExceptionStatus.TrustFailure ||
+                    argExStatus == WebExceptionStatus.UnknownError; // .NET Core and later: a refused, reset or closed connection or a failed TLS handshake
         }
         #endregion
 

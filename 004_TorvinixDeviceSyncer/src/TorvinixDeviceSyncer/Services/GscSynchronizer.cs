@@ -179,11 +179,12 @@ internal class GscSynchronizer : IGscSynchronizer
     {
         var deviceAccessRuleKvpList = _repository.GetAccessRulesByDevice(_syncDevice.DeviceID);
         _logger.TraceDebug($"Access Rule count {deviceAccessRuleKvpList.Count}");
+        var deviceDoors = _repository.GetDoorsByDevice(_syncDevice.DeviceID);
         return deviceAccessRuleKvpList.Select(accessRuleKvp =>
         {
             var accessRuleId = _repository.GetTorvinixAccessGroupId(accessRuleKvp.Key);
 
-            var doors = _repository.GetGenetecDoorsByAccessRule(accessRuleKvp.Key).Where(door => _repository.GetDoorsByDevice(_syncDevice.DeviceID).ContainsKey(door.Guid)).ToList();
+            var doors = _repository.GetGenetecDoorsByAccessRule(accessRuleKvp.Key).Where(door => deviceDoors.ContainsKey(door.Guid)).ToList();
             _logger.TraceDebug($"Door count {doors.Count}");
             foreach (var genetecDoor in doors)
             {

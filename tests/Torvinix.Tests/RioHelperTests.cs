@@ -86,6 +86,8 @@ namespace Torvinix.Tests
             await AddDoor(rio, "Chan B", "dev1");
             Assert.True(await rio.UpdateDeviceConnectionStatusAsync("Chan B", "dev1", true));
             Assert.True(await rio.ChangeInputStatus("Chan B", "dev1", "In1", "Active"));
+            // The unit's self-signed certificate is accepted on the helper's requests only: another HTTPS request of the process gets no answer.
+            Assert.Null((await Assert.ThrowsAsync<WebException>(() => WebRequest.CreateHttp($"https://127.0.0.1:{unit.Port}/Login").GetResponseAsync())).Response);
             Assert.True(await rio.OfflineCardSwipeAsync("Chan B", "dev1", "Rd1", "2024-05-01T10:00:00Z", "26", "5678", "true"));
 
             InterfaceState dev = Iface("Chan B", "dev1");

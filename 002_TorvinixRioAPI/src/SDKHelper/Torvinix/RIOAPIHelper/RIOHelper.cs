@@ -95,12 +95,14 @@ namespace Torvinix.RIOAPIHelper
 
 
         static ManualResetEventSlim signalToProceed = new ManualResetEventSlim(false);
+        //A Cloud Link unit serves a self-signed certificate: accepted on this helper's own requests only.
+        static readonly RemoteCertificateValidationCallback unitCertificateValidationCallback;
         #region - Constructor -
         static RIOHelper()
         {
             ServicePointManager.DefaultConnectionLimit = 3000;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)delegate (object a, X509Certificate b, X509Chain c, SslPolicyErrors d)
+            unitCertificateValidationCallback = (RemoteCertificateValidationCallback)delegate (object a, X509Certificate b, X509Chain c, SslPolicyErrors d)
             {
                 return true;
             };
@@ -184,6 +186,7 @@ namespace Torvinix.RIOAPIHelper
                     _logger.TraceDebug(new TraceEntry() { Message = "Login Request payload", DetailedMessage = "Url: \n" + webUrl + "\n\n\nRequest: \n" + "username=" + HttpUtility.UrlEncode(m_username) + "&password=*****" });
 
                     HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(webUrl);
+                    httpReq.ServerCertificateValidationCallback = unitCertificateValidationCallback;
                     httpReq.Method = "POST";
                     httpReq.ContentType = "application/xml";
                     httpReq.CookieContainer = new CookieContainer();
@@ -359,6 +362,7 @@ namespace Torvinix.RIOAPIHelper
                     _logger.TraceDebug(new TraceEntry() { Message = "Request payload to create new device in Cloud Link", DetailedMessage = "Url: \n" + webUrl + "\n\n\nRequest: \n" + reqString });
 
                     HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(webUrl);
+                    httpReq.ServerCertificateValidationCallback = unitCertificateValidationCallback;
                     httpReq.Method = "PUT";
                     httpReq.ContentType = "application/xml";
                     if (httpReq.CookieContainer == null)
@@ -504,6 +508,7 @@ namespace Torvinix.RIOAPIHelper
                     _logger.TraceDebug(new TraceEntry() { Message = "Request payload for updation/creation of new interface(device) in cloud link", DetailedMessage = "Url: \n" + webUrl + "\n\n\nRequest: \n" + reqStringBuiler.ToString() });
 
                     HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(webUrl);
+                    httpReq.ServerCertificateValidationCallback = unitCertificateValidationCallback;
                     httpReq.Method = "PUT";
                     httpReq.ContentType = "application/xml";
                     if (httpReq.CookieContainer == null)
@@ -637,6 +642,7 @@ namespace Torvinix.RIOAPIHelper
                     _logger.TraceDebug(new TraceEntry() { Message = "Request payload for deletion of interface(device) in cloud link", DetailedMessage = "Url: \n" + webUrl + "\n\n\nRequest: \n" + reqStringBuiler.ToString() + "\n\n\nData To Delete: \nChannel Label: " + argChannelName + ", Interface Label: " + argInterfaceName });
 
                     HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(webUrl);
+                    httpReq.ServerCertificateValidationCallback = unitCertificateValidationCallback;
                     httpReq.Method = "PUT";
                     httpReq.ContentType = "application/xml";
                     if (httpReq.CookieContainer == null)
@@ -741,6 +747,7 @@ namespace Torvinix.RIOAPIHelper
                 try
                 {
                     HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(webUrl);
+                    httpReq.ServerCertificateValidationCallback = unitCertificateValidationCallback;
                     httpReq.Method = "DELETE";
                     if (httpReq.CookieContainer == null)
                     {
@@ -841,6 +848,7 @@ namespace Torvinix.RIOAPIHelper
                     _logger.TraceDebug(new TraceEntry() { Message = "Request payload for updating the connection status of interface.", DetailedMessage = "Url: \n" + webUrl + "\n\n\nRequest: \n" + reqString });
 
                     HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(webUrl);
+                    httpReq.ServerCertificateValidationCallback = unitCertificateValidationCallback;
                     httpReq.Method = "POST";
                     httpReq.ContentType = "application/xml";
                     if (httpReq.CookieContainer == null)
@@ -943,10 +951,6 @@ namespace Torvinix.RIOAPIHelper
                 }
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)delegate (object a, X509Certificate b, X509Chain c, SslPolicyErrors d)
-                {
-                    return true;
-                };
 
                 webUrl = string.Format("https://{0}:{1}/ExternalIntegrations/{2}/Update", m_ipAddress, m_port, argChannelName);
 
@@ -956,6 +960,7 @@ namespace Torvinix.RIOAPIHelper
                     _logger.TraceDebug(new TraceEntry() { Message = "Request payload for updating the input status of interface.", DetailedMessage = "Url: \n" + webUrl + "\n\n\nRequest: \n" + reqString });
 
                     HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(webUrl);
+                    httpReq.ServerCertificateValidationCallback = unitCertificateValidationCallback;
                     httpReq.Method = "POST";
                     httpReq.ContentType = "application/xml";
                     if (httpReq.CookieContainer == null)
@@ -1066,6 +1071,7 @@ namespace Torvinix.RIOAPIHelper
                     _logger.TraceDebug(new TraceEntry() { Message = "Request payload for card swipe to cloud link.", DetailedMessage = "Url: \n" + webUrl + "\n\n\nRequest: \n" + reqString });
 
                     HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(webUrl);
+                    httpReq.ServerCertificateValidationCallback = unitCertificateValidationCallback;
                     httpReq.Method = "POST";
                     httpReq.ContentType = "application/xml";
                     httpReq.Accept = "application/xml";
@@ -1179,6 +1185,7 @@ namespace Torvinix.RIOAPIHelper
                     _logger.TraceDebug(new TraceEntry() { Message = "Request payload for offline event report to cloud link.", DetailedMessage = "Url: \n" + webUrl + "\n\n\nRequest: \n" + reqString });
 
                     HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(webUrl);
+                    httpReq.ServerCertificateValidationCallback = unitCertificateValidationCallback;
                     httpReq.Method = "POST";
                     httpReq.ContentType = "application/xml";
                     httpReq.Accept = "application/xml";
@@ -1365,6 +1372,7 @@ namespace Torvinix.RIOAPIHelper
                     _logger.TraceDebug(new TraceEntry() { Message = "Requesting for polling session: ", DetailedMessage = "URL: " + webUrl + "\r\nMethod: GET" });
 
                     HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(webUrl);
+                    httpReq.ServerCertificateValidationCallback = unitCertificateValidationCallback;
                     httpReq.Method = "GET";
                     httpReq.ContentType = "application/xml";
                     httpReq.Accept = "application/xml";
@@ -1476,6 +1484,7 @@ namespace Torvinix.RIOAPIHelper
                     _logger.TraceDebug(new TraceEntry() { Message = "Requesting for long polling: ", DetailedMessage = "URL: " + webUrl + "\r\nMethod: GET" });
 
                     HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(webUrl);
+                    httpReq.ServerCertificateValidationCallback = unitCertificateValidationCallback;
                     httpReq.Method = "GET";
                     httpReq.ContentType = "application/xml";
                     httpReq.Accept = "application/xml";

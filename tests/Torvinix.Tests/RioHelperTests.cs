@@ -135,14 +135,22 @@ namespace Torvinix.Tests
             int refused = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             // A name that cannot be resolved, and a loopback port where nothing listens.
-            foreach (var rio in new[] { Client(host: "cloudlink.invalid"), Client(port: refused) })
+            var clients = new[] { Client(host: "cloudlink.invalid"), Client(port: refused) };
+            var raised = clients.ToDictionary(rio => rio, rio => new List<bool>());
+            foreach (var rio in clients)
             {
-                var raised = new List<bool>();
-                rio.CloudLinkConnectionEvent += (s, e) => raised.Add(((CloudLinkConnectionEventArgs)e).cloudLinkConnected);
+                rio.CloudLinkConnectionEvent += (s, e) => raised[rio].Add(((CloudLinkConnectionEventArgs)e).cloudLinkConnected);
                 Assert.False(await rio.LoginAsync());
-                Assert.Equal(new[] { false }, raised);
+                Assert.Equal(new[] { false }, raised[rio]);
                 Assert.False(rio.isCloudlinkReachable);
             }
+
+            // A unit comes up on that port: the first request that succeeds raises connected.
+            await using var later = new CloudLinkUnit("admin", Password, new string[0], refused) { LogToConsole = false };
+            await later.StartAsync();
+            Assert.True(await clients[1].LoginAsync());
+            Assert.Equal(new[] { false, true }, raised[clients[1]]);
+            Assert.True(clients[1].isCloudlinkReachable);
         }
     }
 }

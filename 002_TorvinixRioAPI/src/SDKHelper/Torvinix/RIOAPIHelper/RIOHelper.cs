@@ -200,6 +200,7 @@ namespace Torvinix.RIOAPIHelper
                     }
                     
                     HttpWebResponse httpres = (HttpWebResponse)await httpReq.GetResponseAsync();
+                    HandleAvailabilityCallBack(WebExceptionStatus.Success);
 
                     using (Stream resStream = httpres.GetResponseStream())
                     {
@@ -380,6 +381,7 @@ namespace Torvinix.RIOAPIHelper
                     }
 
                     HttpWebResponse httpres = (HttpWebResponse)await httpReq.GetResponseAsync();
+                    HandleAvailabilityCallBack(WebExceptionStatus.Success);
 
                     using (Stream resStream = httpres.GetResponseStream())
                     {
@@ -526,6 +528,7 @@ namespace Torvinix.RIOAPIHelper
                     }
 
                     HttpWebResponse httpres = (HttpWebResponse)await httpReq.GetResponseAsync();
+                    HandleAvailabilityCallBack(WebExceptionStatus.Success);
 
                     using (Stream resStream = httpres.GetResponseStream())
                     {
@@ -660,6 +663,7 @@ namespace Torvinix.RIOAPIHelper
                     }
 
                     HttpWebResponse httpres = (HttpWebResponse)await httpReq.GetResponseAsync();
+                    HandleAvailabilityCallBack(WebExceptionStatus.Success);
 
                     using (Stream resStream = httpres.GetResponseStream())
                     {
@@ -756,6 +760,7 @@ namespace Torvinix.RIOAPIHelper
                     httpReq.CookieContainer.Add(this.authenticationCookie);
 
                     HttpWebResponse httpres = (HttpWebResponse)await httpReq.GetResponseAsync();
+                    HandleAvailabilityCallBack(WebExceptionStatus.Success);
 
                     using (Stream resStream = httpres.GetResponseStream())
                     {
@@ -866,6 +871,7 @@ namespace Torvinix.RIOAPIHelper
                     }
 
                     HttpWebResponse httpres = (HttpWebResponse)await httpReq.GetResponseAsync();
+                    HandleAvailabilityCallBack(WebExceptionStatus.Success);
                     using (Stream resStream = httpres.GetResponseStream())
                     {
                         using (StreamReader sr = new StreamReader(resStream))
@@ -978,6 +984,7 @@ namespace Torvinix.RIOAPIHelper
                     }
 
                     HttpWebResponse httpres = (HttpWebResponse)await httpReq.GetResponseAsync();
+                    HandleAvailabilityCallBack(WebExceptionStatus.Success);
 
                     using (Stream resStream = httpres.GetResponseStream())
                     {
@@ -1090,6 +1097,7 @@ namespace Torvinix.RIOAPIHelper
                     }
 
                     HttpWebResponse httpres = (HttpWebResponse)await httpReq.GetResponseAsync();
+                    HandleAvailabilityCallBack(WebExceptionStatus.Success);
 
                     using (Stream resStream = httpres.GetResponseStream())
                     {
@@ -1204,6 +1212,7 @@ namespace Torvinix.RIOAPIHelper
                     }
 
                     HttpWebResponse httpres = (HttpWebResponse)await httpReq.GetResponseAsync();
+                    HandleAvailabilityCallBack(WebExceptionStatus.Success);
 
                     using (Stream resStream = httpres.GetResponseStream())
                     {
@@ -1383,6 +1392,7 @@ namespace Torvinix.RIOAPIHelper
                     httpReq.CookieContainer.Add(this.authenticationCookie);
 
                     HttpWebResponse httpres = (HttpWebResponse)await httpReq.GetResponseAsync();
+                    HandleAvailabilityCallBack(WebExceptionStatus.Success);
 
                     using (Stream resStream = httpres.GetResponseStream())
                     {
@@ -1495,6 +1505,7 @@ namespace Torvinix.RIOAPIHelper
                     httpReq.CookieContainer.Add(this.authenticationCookie);
 
                     HttpWebResponse httpres = (HttpWebResponse)await httpReq.GetResponseAsync();
+                    HandleAvailabilityCallBack(WebExceptionStatus.Success);
 
                     using (Stream resStream = httpres.GetResponseStream())
                     {

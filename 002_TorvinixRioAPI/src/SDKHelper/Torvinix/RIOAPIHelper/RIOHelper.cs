@@ -621,9 +621,9 @@ namespace Torvinix.RIOAPIHelper
                 }
                 webUrl = string.Format("https://{0}:{1}/ExternalIntegrations/{2}", m_ipAddress, m_port, argChannelName);
 
+                string devToRemove = null;
                 try
                 {
-                    string devToRemove;
                     if (interfaceCollection.ContainsKey(argInterfaceName))
                     {
                         if (!interfaceCollection.TryRemove(argInterfaceName, out devToRemove))
@@ -695,6 +695,10 @@ namespace Torvinix.RIOAPIHelper
                 {
                     _logger.TraceError(new TraceEntry() { Exception = webEx, Message = "Web error while requesting for deletion of interface(device) in cloud link!", DetailedMessage = "Url: \n" + webUrl });
                     HandleAvailabilityCallBack(webEx.Status);
+                    if (devToRemove != null)
+                    {
+                        interfaceCollection.TryAdd(argInterfaceName, devToRemove); //Still on the unit: kept for later updates.
+                    }
                     var httpResp = (HttpWebResponse)webEx.Response;
                     if (httpResp != null)
                     {
@@ -1288,11 +1292,11 @@ namespace Torvinix.RIOAPIHelper
                 _logger.TraceInformation("Starting Polling Task: Parameters passed [Channel Name: " + argChannelName + "]");
                 if (!this.pollingTaskCollection.ContainsKey(argChannelName))
                 {
-                    this.pollingTaskCollection.TryAdd(argChannelName, new TaskFactory().StartNew(new Action<object>(async (argVal) =>
+                    this.pollingTaskCollection.TryAdd(argChannelName, new TaskFactory().StartNew(new Func<object, Task>(async (argVal) =>
                     {
                         string t = argChannelName.ToString();
                         await this.InternalPollingTask(t);
-                    }), argChannelName));
+                    }), argChannelName).Unwrap());
                 }
             }
             catch (Exception ex)
@@ -1431,7 +1435,7 @@ namespace Torvinix.RIOAPIHelper
                         {
                             _logger.TraceDebug("Cloudlink is still initializing.... Retrying login");
                             await this.LoginAsync();
-                            return await this.StartPollingSessionAsync(argChannelName);
+                            return null; //The polling loop asks for a new session after this login.
                         }
                     }
                     else
@@ -1738,9 +1742,10 @@ namespace Torvinix.RIOAPIHelper
         /// </summary>
         private void HandlePollingResponseCallBack(LongPollingResponse argPollingResp)
         {
-            if (this.pollingResponseEvent != null)
+            EventHandler pollingResponseCallback = this.pollingResponseEvent;
+            if (pollingResponseCallback != null)
             {
-                this.pollingResponseEvent(this, new PollingResponseEventArgs()
+                pollingResponseCallback(this, new PollingResponseEventArgs()
                 {
                     cloudLinkUnitGuid = this.m_unitGuid,
                     pollingResp = argPollingResp

@@ -22,7 +22,7 @@ namespace Torvinix.DevicePlugin
     /// <summary>The role's configuration (JSON): the plug-in's settings and the Cloud Link units it serves.</summary>
     public class TorvinixDevicePluginConfiguration
     {
-        public DevicePluginGlobalSettings settings { get; set; }
+        public DevicePluginGlobalSettings settings { get; set; } = new DevicePluginGlobalSettings();
         public List<CloudLinkModel> cloudlinkunits { get; set; } = new List<CloudLinkModel>();
     }
 
@@ -55,7 +55,7 @@ namespace Torvinix.DevicePlugin
         protected override void OnPluginStart()
         {
             var role = Engine.GetEntity<Role>(PluginGuid);
-            var configuration = JsonConvert.DeserializeObject<TorvinixDevicePluginConfiguration>(role.SpecificConfiguration);
+            var configuration = JsonConvert.DeserializeObject<TorvinixDevicePluginConfiguration>(role.SpecificConfiguration) ?? new TorvinixDevicePluginConfiguration();
             _settings = configuration.settings;
             _devices = Engine.GetEntities<CustomEntity>(EntityType.CustomEntity)
                 .Where(e => e.CustomEntityType == SyncStatusMonitor.TorvinixDeviceCustomEntityTypeGuid && e.IsOwnedByPlugin)

@@ -97,5 +97,14 @@ namespace Torvinix.Tests
                 DeviceSimulator.RemoveDevice(id);
             }
         }
+
+        [Fact]
+        public void PluginStartsWithTheEmptyConfigurationOfANewRole()
+        {
+            var engine = new Genetec.Sdk.Engine();
+            var role = engine.Add(new Role("Torvinix plug-in") { SpecificConfiguration = "" });
+            using var plugin = new TorvinixDevicePlugin();
+            plugin.Start(engine, role.Guid);
+        }
     }
 }

@@ -103,6 +103,7 @@ namespace Torvinix.DevicePlugin
             if (!rio.LoginAsync().GetAwaiter().GetResult())
             {
                 _logger.TraceError($"Cloud Link {unit.unithost}: login failed. {rio.GetLastErrorDescription()}");
+                rio.Dispose();
                 return;
             }
             _units[unit.unitguid] = rio;

@@ -1,3 +1,4 @@
+using System.Linq;
 using Torvinix.ModelHelper.Models;
 using Xunit;
 
@@ -25,6 +26,17 @@ namespace Torvinix.Tests
             var daily = new DeviceScheduleConfiguration { name = "Office", isDaily = true, scheduleUnion = new ScheduleUnion { dailySchedule = new DailySchedule { numDays = 1, schedules = new DaySchedule[0] } } };
             Assert.False(Weekly("Office", 480, 1020).CompareData(daily));
             Assert.False(Weekly("Office", 480, 1020).CompareData(null));
+
+            // Fewer days, or a day off moved to another day of the week, is another schedule.
+            DeviceScheduleConfiguration Off(int day, int days = 7)
+            {
+                var schedule = Weekly("Office", 480, 1020);
+                schedule.scheduleUnion.weeklySchedule.schedules = schedule.scheduleUnion.weeklySchedule.schedules.Take(days).ToArray();
+                schedule.scheduleUnion.weeklySchedule.schedules[day] = new DaySchedule { numPeriods = 0, periods = new TimePeriod[0] };
+                return schedule;
+            }
+            Assert.False(Off(0, 5).CompareData(Off(0)));
+            Assert.False(Off(0).CompareData(Off(1)));
         }
 
         [Fact]
@@ -64,6 +76,17 @@ namespace Torvinix.Tests
             var noLevels = Group("Main");
             noLevels.accessLevels = null;
             Assert.False(Group("Main").CompareData(noLevels));
+
+            // Other levels, floors or door schedules besides the same ones make another group or level.
+            var moreLevels = Group("Main");
+            moreLevels.accessLevels = moreLevels.accessLevels.Concat(Group("Back").accessLevels).ToArray();
+            Assert.False(Group("Main").CompareData(moreLevels));
+            var moreFloors = Group("Main");
+            moreFloors.floorLevels = new uint[] { 1, 2 };
+            Assert.False(Group("Main").CompareData(moreFloors));
+            var moreDoors = Group("Main").accessLevels[0];
+            moreDoors.doorSchedules = moreDoors.doorSchedules.Concat(Group("Back").accessLevels[0].doorSchedules).ToArray();
+            Assert.False(Group("Main").accessLevels[0].CompareData(moreDoors));
         }
     }
 }

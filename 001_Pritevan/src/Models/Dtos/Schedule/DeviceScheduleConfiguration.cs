@@ -74,9 +74,13 @@ namespace Torvinix.ModelHelper.Models
 			}
 			else if (schedules != null && other.schedules != null)
 			{
+				if (schedules.Length != other.schedules.Length)
+				{
+					return false;
+				}
 				for (int i = 0; i < schedules.Length; i++)
 				{
-					if (!other.schedules.Where(x => x.CompareData(schedules[i])).Any())
+					if (!other.schedules[i].CompareData(schedules[i]))
 					{
 						isEqual = false;
 						break;
@@ -117,9 +121,13 @@ namespace Torvinix.ModelHelper.Models
 			}
 			else if (schedules != null && other.schedules != null)
 			{
+				if (schedules.Length != other.schedules.Length)
+				{
+					return false;
+				}
 				for (int i = 0; i < schedules.Length; i++)
 				{
-					if (!other.schedules.Where(x => x.CompareData(schedules[i])).Any())
+					if (!other.schedules[i].CompareData(schedules[i]))
 					{
 						isEqual = false;
 						break;

@@ -62,7 +62,7 @@ namespace Torvinix.ModelHelper.Models
             {
                 for (int i = 0; i < this.schedules.Count; i++)
                 {
-                    if (!other.schedules.Where(x => x.CompareData(this.schedules[i])).Any())
+                    if (i >= other.schedules.Count || !other.schedules[i].CompareData(this.schedules[i]))
                     {
                         commonEq = false;
                         break;
@@ -95,7 +95,7 @@ namespace Torvinix.ModelHelper.Models
             {
                 for (int i = 0; i < this.schedules.Count; i++)
                 {
-                    if (!other.schedules.Where(x => x.CompareData(this.schedules[i])).Any())
+                    if (i >= other.schedules.Count || !other.schedules[i].CompareData(this.schedules[i]))
                     {
                         commonEq = false; 
                         break;

@@ -29,6 +29,10 @@ namespace Torvinix.ModelHelper.Models
             }
             if (this.accessLevels != null && other.accessLevels != null)
             {
+                if (this.accessLevels.Length != other.accessLevels.Length)
+                {
+                    return false;
+                }
                 for (int i = 0; i < this.accessLevels.Length; i++)
                 {
                     if (!other.accessLevels.Where(x => x.CompareData(this.accessLevels[i])).Any())
@@ -48,6 +52,10 @@ namespace Torvinix.ModelHelper.Models
             }
             if (this.floorLevels != null && other.floorLevels != null)
             {
+                if (this.floorLevels.Length != other.floorLevels.Length)
+                {
+                    return false;
+                }
                 for (int i = 0; i < this.floorLevels.Length; i++)
                 {
                     if (!other.floorLevels.Where(x => x == this.floorLevels[i]).Any())

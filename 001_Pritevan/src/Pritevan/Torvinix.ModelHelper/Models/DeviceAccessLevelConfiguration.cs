@@ -27,6 +27,10 @@ namespace Torvinix.ModelHelper.Models
             bool _doorSchedulesCompareStatus = this.name.ToUpper().Equals(other.name.ToUpper());
             if (this.doorSchedules != null && other.doorSchedules != null)
             {
+                if (this.doorSchedules.Length != other.doorSchedules.Length)
+                {
+                    return false;
+                }
                 for (int i = 0; i < this.doorSchedules.Length; i++)
                 {
                     if (!other.doorSchedules.Where(x => x.CompareData(this.doorSchedules[i])).Any())

@@ -12,6 +12,7 @@ using TorvinixDeviceSyncer.GscRequests;
 using TorvinixDeviceSyncer.Mappers;
 using TorvinixDeviceSyncer.Models;
 using TorvinixDeviceSyncer.Repositories;
+using TorvinixDeviceSyncer.Services;
 using Xunit;
 
 namespace Torvinix.Tests
@@ -208,6 +209,41 @@ namespace Torvinix.Tests
             (DateTime, DateTime)[] Times(List<DeviceBiometrics> list) => list.Select(b => (b.UserFaces.Timestamp, b.UserFingerprints.Timestamp)).ToArray();
             Assert.Equal(new[] { (T2, T1), (DateTime.MinValue, DateTime.MinValue) }, Times(await repository.GetDeviceBiometricsTimestampsAsync(7, new List<uint> { alice, bob })));
             Assert.Equal(new[] { (T3, DateTime.MinValue) }, Times(await repository.GetDeviceBiometricsTimestampsAsync(8, new List<uint> { alice })));
+        }
+
+        [Fact]
+        public async Task UploadUsersRecordsTheBiometricTimesOfNewAndChangedUsers()
+        {
+            using var devices = new DeviceSite();
+            var id = devices.Connected(BS2DeviceTypeEnum.VISUAL_FACE_READER);
+            var site = new SyncSite(id);
+            var gsc = await GscRepositoryTests.Loaded(site);
+            var biometrics = new BiometricsRepository(site.Engine, gsc, site.CustomFieldService, null, Guid.Empty);
+            await biometrics.InitializeAsync();
+            uint alice = gsc.GetTorvinixUserId(site.Alice.Guid), bob = gsc.GetTorvinixUserId(site.Bob.Guid);
+            var repository = new RepositoryFactoryForDevicePlugin().CreateTorvinixDeviceRepository(devices.Sdk);
+            await repository.UploadNewUsersAsync(id, new[] { new DeviceUser(bob) { Name = "Bob" } });
+            var device = new SyncDevice(id);
+            using (await device.Transaction.LockAsync(SyncDevice.TransactionMode.Init))
+            {
+                device.OnUserPulled((await repository.GetUsers(id)).Single());
+            }
+            using (await device.Transaction.LockAsync(SyncDevice.TransactionMode.Commit))
+            {
+                var newUser = new DeviceUser(alice) { Name = "Alice" };
+                newUser.Biometrics.UserFaces = new UserFaces(T1) { Faces = new[] { new UserFace { FaceFlag = 1, ImageData = new byte[16], TemplateData = new byte[512] } } };
+                device.CommitUser(newUser);
+                device.CommitUser(new DeviceUser(bob) { Name = "Bob" });
+                device.CommitBiometrics(new DeviceBiometrics(bob) { UserFingerprints = new UserFingerprints(T2) { Fingerprints = new[] { new UserFingerprint { Index = 1, Data = new byte[768] } } } });
+            }
+
+            using (await device.Transaction.LockAsync(SyncDevice.TransactionMode.Push))
+            {
+                await new DeviceUploader(device, devices.Sdk, repository, new UserClassifier(), biometrics).UploadUsersAsync();
+            }
+
+            var recorded = await biometrics.GetDeviceBiometricsTimestampsAsync(id, new List<uint> { alice, bob });
+            Assert.Equal(new[] { (T1, DateTime.MinValue), (DateTime.MinValue, T2) }, recorded.Select(b => (b.UserFaces.Timestamp, b.UserFingerprints.Timestamp)));
         }
 
         [Fact]

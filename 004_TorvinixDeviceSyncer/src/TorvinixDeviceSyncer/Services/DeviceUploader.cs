@@ -240,9 +240,9 @@ namespace TorvinixDeviceSyncer.Services
             {
                 var userGroups = _userClassifier.ClassifyUsers(userBatch);
 
-                await uploadUserGroupAsync(userGroups, _newUsersKey, _torvinixDeviceRepository.UploadNewUsersAsync);
+                await uploadUserGroupAsync(userGroups, _newUsersKey, uploadNewUsers);
                 await uploadUserGroupAsync(userGroups, _nonBiometricUpdatedUsersKey, _torvinixDeviceRepository.UploadUpdatedUsersWithoutBiometricAsync);
-                await uploadUserGroupAsync(userGroups, _biometricUpdatedUsersKey, _torvinixDeviceRepository.UploadUpdatedUsersWithBiometricAsync);
+                await uploadUserGroupAsync(userGroups, _biometricUpdatedUsersKey, uploadBiometricUpdatedUsers);
                 await uploadUserGroupAsync(userGroups, _deleteddUsersKey, _torvinixDeviceRepository.DeleteUsersAsync);
             }
         }

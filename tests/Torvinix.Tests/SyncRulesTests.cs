@@ -121,6 +121,7 @@ namespace Torvinix.Tests
             Assert.Equal(new TimePeriod { StartTime = 480, EndTime = 1080 }, weekly.ScheduleUnion.WeeklySchedule.Schedules[1].Periods.Single());
             Assert.Equal(new[] { new TimePeriod { StartTime = 300, EndTime = 420 }, new TimePeriod { StartTime = 1200, EndTime = 1439 } },
                 daily.ScheduleUnion.DailySchedule.Schedules.Single().Periods);
+            Assert.Equal((uint)(site.Cleaning.CreatedOn - DateTime.UnixEpoch).TotalSeconds, daily.ScheduleUnion.DailySchedule.StartDate);
 
             var onDevice = fromGsc.MapFromDeviceScheduleToBS2Schedule().ToArray();
             var back = Tuple.Create(onDevice, (uint)onDevice.Length).MapFromBS2ScheduleToDeviceSchedule().ToList();

@@ -46,7 +46,7 @@ namespace TorvinixDeviceSyncer.Mappers
                     {
                         DailySchedule = new DailySchedule()
                         {
-                            StartDate = Convert.ToUInt16(schedule.scheduleUnion.daily.startDate),
+                            StartDate = schedule.scheduleUnion.daily.startDate,
                             NumDays = schedule.scheduleUnion.daily.numDays,
                             Schedules = schedule.scheduleUnion.daily.schedule.Take(schedule.scheduleUnion.daily.numDays).Select(daySchedule => new DaySchedule()
                             {
@@ -150,7 +150,7 @@ namespace TorvinixDeviceSyncer.Mappers
                 {
                     DailySchedule = new DailySchedule
                     {
-                        StartDate = (ushort)(convertToUnixTimestamp(schedule.CreatedOn)),
+                        StartDate = convertToUnixTimestamp(schedule.CreatedOn),
                         NumDays = 1,
                         Schedules =
                         [

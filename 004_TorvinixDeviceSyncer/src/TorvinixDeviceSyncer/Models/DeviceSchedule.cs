@@ -94,7 +94,7 @@ namespace TorvinixDeviceSyncer.Models
 
     public class DailySchedule
     {
-        public ushort StartDate { get; set; }
+        public uint StartDate { get; set; }
 
         public byte NumDays { get; set; }
 

@@ -106,6 +106,27 @@ namespace Torvinix.Tests
         }
 
         [Fact]
+        public void AccessGroupsReadBackWithTheirOwnLevels()
+        {
+            var levels = new[] { new uint[] { 1001, 1002 }, new uint[] { 1003 } };
+            var size = Marshal.SizeOf<BS2AccessGroup>();
+            var buffer = Marshal.AllocHGlobal(size * levels.Length);
+            for (int i = 0; i < levels.Length; i++)
+            {
+                var group = Util.AllocateStructure<BS2AccessGroup>();
+                group.id = (uint)i + 1;
+                group.numOflevelUnion.numAccessLevels = (byte)levels[i].Length;
+                levels[i].CopyTo(group.levelUnion.accessLevels, 0);
+                Marshal.StructureToPtr(group, buffer + i * size, false);
+            }
+            var known = new[] { new DeviceAccessLevel(1001), new DeviceAccessLevel(1002), new DeviceAccessLevel(1003) };
+            var read = Tuple.Create(buffer, (uint)levels.Length).MapFromBS2AccessGroupToDeviceAccessGroup(known).ToList();
+            Marshal.FreeHGlobal(buffer);
+
+            Assert.Equal(levels, read.Select(g => g.AccessLevels));
+        }
+
+        [Fact]
         public async Task SchedulesMapToTheDeviceAndBackUnchanged()
         {
             var site = new SyncSite(541000010);

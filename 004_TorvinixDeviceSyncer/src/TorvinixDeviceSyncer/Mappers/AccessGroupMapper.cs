@@ -21,9 +21,9 @@ namespace TorvinixDeviceSyncer.Mappers
                 return new DeviceAccessGroup(resultDoors.id)
                 {
                     Name = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(resultDoors.name)),
-                    AccessLevels = deviceAccessLevels.Select(x => x.Id).ToArray()
+                    AccessLevels = resultDoors.levelUnion.accessLevels.Take(resultDoors.numOflevelUnion.numAccessLevels).ToArray()
                 };                
-            });
+            }).ToList();
         }
 
         public static IEnumerable<BS2AccessGroup> MapFromDeviceAccessGroupToBS2AccessGroup(this IEnumerable<DeviceAccessGroup> deviceAccessGroups)

@@ -273,11 +273,15 @@ namespace Torvinix.Tests
             user.Biometrics.UserFingerprints.Fingerprints = new[] { new UserFingerprint { Index = 3, Data = new byte[768] }, new UserFingerprint { Index = 7, Data = new byte[768] } };
 
             var blob = UserMapper.MapDeviceUserToBS2UserBlobEx(new[] { user }).Single();
+            var withoutBiometrics = UserMapper.MapDeviceUserToBS2UserBlobEx(new[] { user }, false).Single();
+            var plain = UserMapper.MapDeviceUserToBS2UserBlob(new[] { user }, false).Single();
 
             Assert.Equal(1, blob.user.numFaces);
             var size = Marshal.SizeOf<BS2Fingerprint>();
             Assert.Equal(new byte[] { 3, 7 }, Enumerable.Range(0, blob.user.numFingers).Select(i => Marshal.PtrToStructure<BS2Fingerprint>(blob.fingerObjs + i * size).index));
-            foreach (var buffer in new[] { blob.cardObjs, blob.faceExObjs, blob.fingerObjs })
+            Assert.Equal(((byte)0, (byte)0, IntPtr.Zero), (withoutBiometrics.user.numFaces, withoutBiometrics.user.numFingers, withoutBiometrics.faceExObjs));
+            Assert.Equal(((byte)0, (byte)0, IntPtr.Zero), (plain.user.numFaces, plain.user.numFingers, plain.faceObjs));
+            foreach (var buffer in new[] { blob.cardObjs, blob.faceExObjs, blob.fingerObjs, withoutBiometrics.cardObjs, withoutBiometrics.fingerObjs, plain.cardObjs })
             {
                 Marshal.FreeHGlobal(buffer);
             }

@@ -104,8 +104,6 @@ namespace TorvinixDeviceSyncer.Mappers
                     {
                         userID = Encoding.UTF8.GetBytes(deviceUser.Id.ToString()),
                         numCards = (byte)deviceUser.Cards.Length,
-                        numFingers = (byte)deviceUser.Biometrics.UserFingerprints.Fingerprints.Length,
-                        numFaces = (byte)deviceUser.Biometrics.UserFaces.Faces.Length,
                     },
                     setting = new BS2UserSetting()
                     {
@@ -163,6 +161,7 @@ namespace TorvinixDeviceSyncer.Mappers
                     var sizeOfBS2Faces = sizeOfBS2Face * faces.Count;
 
                     blob.faceObjs = Marshal.AllocHGlobal(sizeOfBS2Faces);
+                    blob.user.numFaces = (byte)faces.Count;
 
                     var faceObjs = blob.faceObjs;
 
@@ -207,12 +206,13 @@ namespace TorvinixDeviceSyncer.Mappers
 
                 foreach (var deviceUser in deviceUsers)
                 {
+                    var biometrics = shouldIncludeBiometricData ? deviceUser.Biometrics : new DeviceBiometrics(deviceUser.Id);
                     var user = new BS2User()
                     {
                         userID = Encoding.UTF8.GetBytes(deviceUser.Id.ToString()),
                         numCards = (byte)deviceUser.Cards.Length,
-                        numFingers = (byte)deviceUser.Biometrics.UserFingerprints.Fingerprints.Length,
-                        numFaces = (byte)deviceUser.Biometrics.UserFaces.Faces.Count(x => x.FaceFlag == 1),
+                        numFingers = (byte)biometrics.UserFingerprints.Fingerprints.Length,
+                        numFaces = (byte)biometrics.UserFaces.Faces.Count(x => x.FaceFlag == 1),
                     };
 
                     var blob = new BS2UserFaceExBlob()
@@ -267,7 +267,7 @@ namespace TorvinixDeviceSyncer.Mappers
                         cardObjs += sizeOfBS2CardSNCard;
                     }
 
-                    var faces = deviceUser.Biometrics.UserFaces.Faces.Where(x => x.FaceFlag == 1).ToList();
+                    var faces = biometrics.UserFaces.Faces.Where(x => x.FaceFlag == 1).ToList();
 
                     if (faces.Count > 0)
                     {
@@ -309,7 +309,7 @@ namespace TorvinixDeviceSyncer.Mappers
 
                     var fingerObjs = IntPtr.Zero;
 
-                    var userFingerPrints = deviceUser.Biometrics.UserFingerprints.Fingerprints;
+                    var userFingerPrints = biometrics.UserFingerprints.Fingerprints;
 
                     blob.fingerObjs = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BS2Fingerprint)) * blob.user.numFingers);
                     fingerObjs = blob.fingerObjs;

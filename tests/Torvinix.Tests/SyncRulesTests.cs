@@ -127,6 +127,22 @@ namespace Torvinix.Tests
         }
 
         [Fact]
+        public async Task DownloadFailsWhenTheDeviceHoldsAUserItCannotRead()
+        {
+            using var site = new DeviceSite();
+            var id = site.Connected(BS2DeviceTypeEnum.VISUAL_FACE_READER);
+            // A user enrolled at the device itself, with an ID that is not a number.
+            var blobs = UserMapper.MapDeviceUserToBS2UserBlobEx(new[] { new DeviceUser(1) { Name = "Guest" } });
+            var guest = blobs[0];
+            guest.user.userID = Encoding.UTF8.GetBytes("guest");
+            blobs[0] = guest;
+            await site.Sdk.EnrollUserExV2(id, blobs);
+            var repository = new RepositoryFactoryForDevicePlugin().CreateTorvinixDeviceRepository(site.Sdk);
+
+            await Assert.ThrowsAsync<FormatException>(() => new DeviceDownloader(new SyncDevice(id), repository, null).DownloadAsync());
+        }
+
+        [Fact]
         public async Task SchedulesMapToTheDeviceAndBackUnchanged()
         {
             var site = new SyncSite(541000010);

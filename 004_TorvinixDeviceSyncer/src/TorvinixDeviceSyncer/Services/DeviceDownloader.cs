@@ -60,6 +60,7 @@ namespace TorvinixDeviceSyncer.Services
                 catch(Exception e)
                 {
                     System.Console.WriteLine("An error occurred: " + e.Message);
+                    throw;
                 }
 
             }

@@ -36,7 +36,7 @@ namespace TorvinixDeviceSyncer.Models
 
         public override int GetHashCode()
         {
-            return this.Id.GetHashCode() ^ (this.UserFaces?.Timestamp.GetHashCode() ?? 0) ^ (this.UserFingerprints?.Timestamp.GetHashCode() ?? 0);
+            return (this.UserFaces?.Timestamp.GetHashCode() ?? 0) ^ (this.UserFingerprints?.Timestamp.GetHashCode() ?? 0);
         }
 
         public override string ToString()

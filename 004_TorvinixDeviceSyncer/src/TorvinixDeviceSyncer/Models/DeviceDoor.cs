@@ -65,8 +65,7 @@ namespace TorvinixDeviceSyncer.Models
 
         public override int GetHashCode()
         {
-            return this.Id.GetHashCode() ^
-                (this.Name ?? string.Empty).GetHashCode() ^
+            return (this.Name ?? string.Empty).GetHashCode() ^
                 this.EntryDeviceID.GetHashCode() ^
                 this.AutoLockTimeout.GetHashCode();
         }

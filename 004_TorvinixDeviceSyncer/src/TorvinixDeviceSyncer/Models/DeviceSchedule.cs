@@ -40,7 +40,7 @@ namespace TorvinixDeviceSyncer.Models
 
         public override int GetHashCode()
         {
-            return this.Id.GetHashCode() ^ (this.Name ?? string.Empty).GetHashCode() ^ this.IsDaily.GetHashCode();
+            return (this.Name ?? string.Empty).GetHashCode() ^ this.IsDaily.GetHashCode();
         }
 
         public override string ToString()

@@ -65,7 +65,7 @@ namespace TorvinixDeviceSyncer.Models
 
         public override int GetHashCode()
         {
-            return this.Id.GetHashCode() ^ (this.Name ?? string.Empty).GetHashCode();
+            return (this.Name ?? string.Empty).GetHashCode();
         }
 
         public override string ToString()

@@ -43,8 +43,7 @@ namespace TorvinixDeviceSyncer.Models
         }
         public override int GetHashCode()
         {
-            return this.Id.GetHashCode() ^
-                this.Name.GetHashCode() ^
+            return this.Name.GetHashCode() ^
                 ((IStructuralEquatable)this.FloorLevels).GetHashCode(EqualityComparer<uint>.Default) ^
                 ((IStructuralEquatable)this.AccessLevels).GetHashCode(EqualityComparer<uint>.Default);
         }

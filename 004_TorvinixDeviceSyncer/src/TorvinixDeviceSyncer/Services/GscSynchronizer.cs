@@ -361,7 +361,7 @@ internal class GscSynchronizer : IGscSynchronizer
             if (credFormat.StartsWith("01:"))
             {
                 idCounts.Add(Convert.ToUInt32(credFormat.Split(':')[1]));
-                cardDetails[0] = Convert.ToInt64(cardDetails[0], 16).ToString();
+                cardDetails[0] = BigInteger.Parse("0" + cardDetails[0], System.Globalization.NumberStyles.HexNumber).ToString();
             }
             else
             {
@@ -431,7 +431,7 @@ internal class GscSynchronizer : IGscSynchronizer
         catch (Exception e)
         {
             _logger.TraceError(e);
-            return null;
+            throw;
         }
     }
 
@@ -440,7 +440,7 @@ internal class GscSynchronizer : IGscSynchronizer
         if (argCredFormat.StartsWith("01:"))
         {
             argCardDetails[0] =
-                Convert.ToInt64(argCardDetails[0], 16).ToString();
+                BigInteger.Parse("0" + argCardDetails[0], System.Globalization.NumberStyles.HexNumber).ToString();
             return new List<uint>
                    {
                        Convert.ToUInt32(argCredFormat.Split(':')[1])

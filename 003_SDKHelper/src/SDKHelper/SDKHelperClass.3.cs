@@ -482,16 +482,18 @@ namespace Torvinix.SDKHelper
         /// Card info
         /// Fingerprint template
         /// Face template
+        /// (cards, fingerprints and faces stay in SDK buffers: release each blob with ReleaseUserBlobObjects)
         /// </returns>
         private List<BS2UserBlob> GetUserDatas(uint deviceId, List<uint> userIds)
         {
             List<BS2UserBlob> users = new List<BS2UserBlob>();
+            System.IntPtr user_ids = IntPtr.Zero;
             try
             {
                 //Request a maximum of userCount number of users from the device at once
                 const uint userCount = 1024;
                 //Marshal the user ids
-                System.IntPtr user_ids = Marshal.AllocHGlobal(userIds.Count * Constants.BS2_USER_ID_SIZE);
+                user_ids = Marshal.AllocHGlobal(userIds.Count * Constants.BS2_USER_ID_SIZE);
 
                 //Convert the user ids to a byte array 
                 byte[] source = new byte[userIds.Count * Constants.BS2_USER_ID_SIZE];
@@ -499,8 +501,9 @@ namespace Torvinix.SDKHelper
                 int pos = 0;
                 foreach (uint userId in userIds)
                 {
-                    //UserIDs need to be at a 32 byte offset
-                    Array.Copy(BitConverter.GetBytes(userId), 0, source, pos, sizeof(uint));
+                    //UserIDs are text, each at a 32 byte offset
+                    byte[] id_bytes = Encoding.UTF8.GetBytes(userId.ToString());
+                    Array.Copy(id_bytes, 0, source, pos, id_bytes.Length);
                     pos += Constants.BS2_USER_ID_SIZE;
 
                 }
@@ -525,29 +528,32 @@ namespace Torvinix.SDKHelper
                         for (uint i = 0; i < requestCount; i++)
                         {
                             users.Add(userArray[i]);
-                            if (userArray[i].cardObjs != IntPtr.Zero)
-                                API.BS2_ReleaseObject(userArray[i].cardObjs);
-                            if (userArray[i].fingerObjs != IntPtr.Zero)
-                                API.BS2_ReleaseObject(userArray[i].fingerObjs);
-                            if (userArray[i].faceObjs != IntPtr.Zero)
-                                API.BS2_ReleaseObject(userArray[i].faceObjs);
                         }
                         successCount += requestCount;
                         tempUserIds += (int)requestCount * Constants.BS2_USER_ID_SIZE;
                     }
                     else
                     {
-                        //received error from API -> break
+                        //received error from API -> the caller gets it
                         Console.WriteLine("Got error({0}).", (BS2ErrorCode)result);
-                        break;
+                        throw new Exception("GetUserDatas failed with : " + (BS2ErrorCode)result);
                     }
                 }
-                API.BS2_ReleaseObject(user_ids);
                 return users;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return new List<BS2UserBlob>();
+                users.ForEach(ReleaseUserBlobObjects);
+                _logger.TraceError(new TraceEntry()
+                {
+                    Message = $"Error while fetching Users from device [ID: {deviceId}]",
+                    Exception = ex
+                });
+                throw ex;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(user_ids);
             }
         }
     }

@@ -201,6 +201,8 @@ namespace Torvinix.Tests
 
             Assert.False(sdk.CheckSsuV2(4242));
             Assert.False(sdk.CreateSuperAdminUser(4242, "4321").Item1);
+            await Assert.ThrowsAnyAsync<Exception>(() => sdk.CreateSuperAdminUserV2(4242, "4321")); // the failure reaches the caller
+            await Assert.ThrowsAnyAsync<Exception>(() => sdk.CreateSuperAdminUserAsync(4242, "4321"));
         }
 
         [Fact]

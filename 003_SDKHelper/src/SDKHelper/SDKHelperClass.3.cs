@@ -374,7 +374,12 @@ namespace Torvinix.SDKHelper
         {
             await Task.Run(() =>
             {
-                return CreateSuperAdminUser(deviceId, pin);
+                var created = CreateSuperAdminUser(deviceId, pin);
+                if (!created.Item1)
+                {
+                    throw created.Item2;
+                }
+                return created;
             });
         }
 
@@ -467,6 +472,7 @@ namespace Torvinix.SDKHelper
                         Message = $"Error while creating Super Admin user in device [ID: {deviceId}]",
                         Exception = ex
                     });
+                    throw ex;
                 }
                 return;
             });

@@ -108,6 +108,23 @@ namespace Torvinix.Tests
         }
 
         [Fact]
+        public async Task PartialUpdateWithBiometricsSendsFingersAndFaces()
+        {
+            using var site = new DeviceSite();
+            var sdk = site.Sdk;
+            uint dev = site.Connected(BS2DeviceTypeEnum.VISUAL_FACE_READER);
+            await sdk.EnrollUserV2(dev, new[] { User("101", "Ann", "", 1, Card(0x12)) });
+            var ann = User("101", "Ann Lee", "", 1, Card(0x12));
+            (ann.user.numFingers, ann.fingerObjs) = (2, Alloc(Util.AllocateStructure<BS2Fingerprint>(), Util.AllocateStructure<BS2Fingerprint>()));
+            var face = Util.AllocateStructure<BS2Face>();
+            face.imageLen = 10;
+            (ann.user.numFaces, ann.faceObjs) = (1, Alloc(face));
+            await sdk.PartialUpdateUsersV2(dev, new[] { ann }, true);
+            var details = await sdk.GetUserDetailsV2(dev, new() { 101 });
+            Assert.Equal("Ann Lee 1/2/1", $"{Text(details[0].name)} {details[0].user.numCards}/{details[0].user.numFingers}/{details[0].user.numFaces}");
+        }
+
+        [Fact]
         public async Task EnrollsAndUpdatesVisualFaceUsers()
         {
             using var site = new DeviceSite();

@@ -437,8 +437,8 @@ namespace Torvinix.SDKHelper
                             System.Array.Copy(name_bytes, 0, usersToSend[x].name, 0, name_bytes.Length);
 
 
-                            usersToSend[x].user.infoMask |= (uint)BS2UserMaskEnum.NAME;
-                            usersToSend[x].user.infoMask |= (uint)BS2UserMaskEnum.PHOTO;
+                            bS2User.infoMask |= (uint)BS2UserMaskEnum.NAME;
+                            bS2User.infoMask |= (uint)BS2UserMaskEnum.PHOTO;
 
 
                             bS2User.authGroupID = 0;
@@ -491,6 +491,13 @@ namespace Torvinix.SDKHelper
                                 updateFlag |= BS2UserMaskEnum.PIN;
                             }
                             usersToSend[x].cardObjs = user.cardObjs;
+                            if (isBiometricUpdated)
+                            {
+                                usersToSend[x].user.numFingers = user.user.numFingers;
+                                usersToSend[x].user.numFaces = user.user.numFaces;
+                                usersToSend[x].fingerObjs = user.fingerObjs;
+                                usersToSend[x].faceObjs = user.faceObjs;
+                            }
                             usersToSend[x].user.infoMask |= (uint)BS2UserMaskEnum.PHOTO;
                             usersToSend[x].user.infoMask |= (uint)BS2UserMaskEnum.SETTING;
                             usersToSend[x].user.infoMask |= (uint)BS2UserMaskEnum.DATA;

@@ -115,6 +115,10 @@ namespace Torvinix.Tests
             await sdk.DeleteAllAccesevelsV2(dev);
             Assert.Equal(0u, (await sdk.GetAllAccessGroupsV2(dev)).Item2);
             Assert.Equal(0u, (await sdk.GetAllAccessLevelsV2(dev)).Item2);
+            var partly = Util.AllocateStructure<BS2AccessLevel>(); // 128 door schedule slots, one in use
+            (partly.id, partly.name, partly.numDoorSchedules, partly.doorSchedules[0]) = (13, Encoding.UTF8.GetBytes("Lobby"), 1, new BS2DoorSchedule { doorID = 1, scheduleID = 1 });
+            await sdk.setAccessLevelsV2(dev, new[] { partly });
+            Assert.Equal(1, Read<BS2AccessLevel>((await sdk.GetAllAccessLevelsV2(dev)).ToValueTuple()).Single().numDoorSchedules);
 
             await Assert.ThrowsAnyAsync<Exception>(() => sdk.GetAllAccessLevelsV2(4242));
             await Assert.ThrowsAnyAsync<Exception>(() => sdk.setAccessGroupsV2(4242, groups));

@@ -36,7 +36,7 @@ namespace Torvinix.SDKHelper
 
                         if (null != accessLevel.doorSchedules)
                         {
-                            al.numDoorSchedules = (byte)accessLevel.doorSchedules.Length;
+                            al.numDoorSchedules = accessLevel.numDoorSchedules;
                             for (var j = (byte)0; j < accessLevel.numDoorSchedules; j++)
                             {
                                 al.doorSchedules[j].doorID = accessLevel.doorSchedules[j].doorID;

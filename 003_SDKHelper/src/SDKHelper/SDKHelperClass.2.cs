@@ -182,7 +182,7 @@ namespace Torvinix.SDKHelper
                             System.Array.Copy(user.accessGroupId, 0, userBlobEx[x].accessGroupId, 0, user.accessGroupId.Length);
 
                             //pin
-                            if (Encoding.UTF8.GetString(user.pin) != "")
+                            if (Encoding.UTF8.GetString(user.pin).TrimEnd('\0') != "")
                             {
                                 var pin_bytes = Marshal.StringToHGlobalAnsi(Encoding.UTF8.GetString(user.pin).Trim());
                                 IntPtr pin_extended = Marshal.AllocHGlobal((int)C.BS2_PIN_HASH_SIZE);
@@ -197,6 +197,9 @@ namespace Torvinix.SDKHelper
                                 else
                                 {
                                     Console.WriteLine("BS2_MakePinCode call failed: {0}", (object)pin_result);
+                                    Marshal.FreeHGlobal(pin_bytes);
+                                    Marshal.FreeHGlobal(pin_extended);
+                                    throw new Exception("BS2_MakePinCode call failed: " + pin_result.ToString());
                                 }
 
                             }
@@ -319,7 +322,7 @@ namespace Torvinix.SDKHelper
                         System.Array.Copy(user.accessGroupId, 0, userBlobEx[x].accessGroupId, 0, user.accessGroupId.Length);
 
                         //pin
-                        if (Encoding.UTF8.GetString(user.pin) != "")
+                        if (Encoding.UTF8.GetString(user.pin).TrimEnd('\0') != "")
                         {
                             var pin_bytes = Marshal.StringToHGlobalAnsi(Encoding.UTF8.GetString(user.pin).Trim());
                             IntPtr pin_extended = Marshal.AllocHGlobal((int)C.BS2_PIN_HASH_SIZE);
@@ -334,6 +337,9 @@ namespace Torvinix.SDKHelper
                             else
                             {
                                 Console.WriteLine("BS2_MakePinCode call failed: {0}", (object)pin_result);
+                                Marshal.FreeHGlobal(pin_bytes);
+                                Marshal.FreeHGlobal(pin_extended);
+                                throw new Exception("BS2_MakePinCode call failed: " + pin_result.ToString());
                             }
 
                         }
@@ -483,6 +489,8 @@ namespace Torvinix.SDKHelper
                                 else
                                 {
                                     _logger.TraceWarning("BS2_MakePinCode call failed: {0}", (object)pin_result);
+                                    Marshal.FreeHGlobal(pin_bytes);
+                                    Marshal.FreeHGlobal(pin_extended);
                                 }
 
                             }
@@ -599,6 +607,8 @@ namespace Torvinix.SDKHelper
                                 else
                                 {
                                     Console.WriteLine("BS2_MakePinCode call failed: {0}", (object)pin_result);
+                                    Marshal.FreeHGlobal(pin_bytes);
+                                    Marshal.FreeHGlobal(pin_extended);
                                 }
 
                             }

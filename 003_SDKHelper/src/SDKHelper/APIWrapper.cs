@@ -153,6 +153,11 @@ namespace Torvinix.SDKHelper
             {
                 _logger.TraceError(e, "Error while initializing Torvinix device manager!");
                 errorDescription = e.Message;
+                if (sdkContext != IntPtr.Zero)
+                {
+                    API.BS2_ReleaseContext(sdkContext);
+                    sdkContext = IntPtr.Zero;
+                }
                 return false;
             }
         }
@@ -325,6 +330,13 @@ namespace Torvinix.SDKHelper
                 errorDescription = e.Message;
                 return (false, e, _deviceDetails);
             }
+            finally
+            {
+                if (devicePtr != IntPtr.Zero)
+                {
+                    API.BS2_ReleaseObject(devicePtr);
+                }
+            }
         }
         /// <summary>
         /// Function to Connect the device by using ID
@@ -414,7 +426,9 @@ namespace Torvinix.SDKHelper
                     throw new Exception("Invalid device port: " + devicePort.ToString());
                 }
 
-                BS2ErrorCode errorCode = (BS2ErrorCode)API.BS2_ConnectDeviceViaIP(sdkContext, Marshal.StringToHGlobalAnsi(deviceIP), devicePort, out _deviceId);
+                IntPtr deviceAddress = Marshal.StringToHGlobalAnsi(deviceIP);
+                BS2ErrorCode errorCode = (BS2ErrorCode)API.BS2_ConnectDeviceViaIP(sdkContext, deviceAddress, devicePort, out _deviceId);
+                Marshal.FreeHGlobal(deviceAddress);
                 if (errorCode != BS2ErrorCode.BS_SDK_SUCCESS && errorCode != BS2ErrorCode.BS_SDK_ERROR_EXIST)
                 {
                     throw new Exception("Device connection request failed with : " + errorCode.ToString());

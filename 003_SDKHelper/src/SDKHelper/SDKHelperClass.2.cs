@@ -59,13 +59,12 @@ namespace Torvinix.SDKHelper
                     }
 
                     var result = (Torvinix.BS2ErrorCode)API.BS2_SetAccessLevel(sdkContext, deviceID, ptr, (uint)accessLevelsToSet.Count);
+                    Marshal.FreeHGlobal(ptr);
 
                     if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         throw new Exception("Set Access Level failed with : " + result.ToString());
                     }
-
-                    Marshal.FreeHGlobal(ptr);
                 }
                 catch (Exception ex)
                 {
@@ -116,13 +115,12 @@ namespace Torvinix.SDKHelper
                     }
 
                     var result = (Torvinix.BS2ErrorCode)API.BS2_SetAccessGroup(sdkContext, deviceID, ptr, (uint)accessGroupsToSet.Count);
+                    Marshal.FreeHGlobal(ptr);
 
                     if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         throw new Exception("Set Access Groups failed with : " + result.ToString());
                     }
-
-                    Marshal.FreeHGlobal(ptr);
                 }
                 catch (Exception ex)
                 {
@@ -689,12 +687,12 @@ namespace Torvinix.SDKHelper
 
                     var remove_result = (Torvinix.BS2ErrorCode)API.BS2_RemoveUser(sdkContext, deviceID,
                         idsToSend, (uint)userIdsCount.Count);
+                    Marshal.FreeHGlobal(idsToSend);
 
                     if (remove_result != BS2ErrorCode.BS_SDK_SUCCESS && remove_result != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
                     {
                         throw new Exception("RemoveCardholdersFromDevice failed with : " + remove_result.ToString());
                     }
-                    Marshal.FreeHGlobal(idsToSend);
                     return Task.CompletedTask;
                 }
                 catch (Exception ex)
@@ -728,13 +726,12 @@ namespace Torvinix.SDKHelper
 
                     _logger.TraceDebug("Trying to remove doors from device.");
                     var result = (Torvinix.BS2ErrorCode)API.BS2_RemoveDoor(sdkContext, deviceID, idsPtr, (uint)doorIdsCount);
+                    Marshal.FreeHGlobal(idsPtr);
 
                     if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         throw new Exception("Remove Door failed with : " + result.ToString());
                     }
-
-                    Marshal.FreeHGlobal(idsPtr);
                 }
                 catch (Exception ex)
                 {
@@ -792,13 +789,12 @@ namespace Torvinix.SDKHelper
 
                     _logger.TraceDebug("Trying to remove access levels from device.");
                     var result = (Torvinix.BS2ErrorCode)API.BS2_RemoveAccessLevel(sdkContext, deviceID, idsPtr, (uint)accessLevelIdsCount);
+                    Marshal.FreeHGlobal(idsPtr);
 
                     if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         throw new Exception("RemoveAccessLevel failed with : " + result.ToString());
                     }
-
-                    Marshal.FreeHGlobal(idsPtr);
                 }
                 catch (Exception ex)
                 {

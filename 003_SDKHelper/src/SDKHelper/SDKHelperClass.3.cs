@@ -35,11 +35,11 @@ namespace Torvinix.SDKHelper
                     }
                     _logger.TraceDebug("Trying to remove access groups from device.");
                     BS2ErrorCode result = (BS2ErrorCode)API.BS2_RemoveAccessGroup(sdkContext, deviceID, unManagedAccessGroupId, (uint)accessGroupCount);
+                    Marshal.FreeHGlobal(unManagedAccessGroupId);
                     if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         throw new Exception("RemoveAccessGroup failed with : " + result);
                     }
-                    Marshal.FreeHGlobal(unManagedAccessGroupId);
                 }
                 catch (Exception ex)
                 {
@@ -98,12 +98,11 @@ namespace Torvinix.SDKHelper
             }
 
             var result = (BS2ErrorCode)API.BS2_SetDoor(sdkContext, deviceID, ptrDoors, (uint)doors.Count);
+            Marshal.FreeHGlobal(ptrDoors);
             if (result != BS2ErrorCode.BS_SDK_SUCCESS)
             {
                 throw new Exception("SetDoorInDevice failed with: " + result);
             }
-
-            Marshal.FreeHGlobal(ptrDoors);
         }
         private IntPtr allocateAndMarshalDoorList(IEnumerable<BS2Door> doorList)
         {
@@ -352,6 +351,7 @@ namespace Torvinix.SDKHelper
                     Marshal.Copy(Encoding.UTF8.GetBytes(userIDs[0].ToString().PadRight(Constants.BS2_USER_ID_SIZE, '\0')), 0, userIdbuf, Constants.BS2_USER_ID_SIZE);
                     BS2UserSmallBlob[] buff = new BS2UserSmallBlob[1];
                     BS2ErrorCode result = (BS2ErrorCode)API.BS2_GetUserSmallInfos(sdkContext, deviceId,userIdbuf,1,buff);
+                    Marshal.FreeHGlobal(userIdbuf);
                     if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         throw new Exception("Remove All Users failed with : " + result);
@@ -387,6 +387,7 @@ namespace Torvinix.SDKHelper
         {
             await Task.Run(() =>
             {
+                IntPtr manArr = IntPtr.Zero;
                 try
                 {
                     BS2ErrorCode result;
@@ -402,7 +403,6 @@ namespace Torvinix.SDKHelper
 
 
                     //Allocation and Assign  super admin creation blob
-                    IntPtr manArr = IntPtr.Zero;
                     var blobArr = Util.AllocateStructureArray<BS2UserBlob>(1);
 
                     var operator_level = Util.AllocateStructure<BS2AuthOperatorLevel>();
@@ -432,6 +432,8 @@ namespace Torvinix.SDKHelper
                         BS2ErrorCode pinresult = (BS2ErrorCode)API.BS2_MakePinCode(sdkContext, inputPtr, outputPtr);
                         if (pinresult != BS2ErrorCode.BS_SDK_SUCCESS && pinresult != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
                         {
+                            Marshal.FreeHGlobal(inputPtr);
+                            Marshal.FreeHGlobal(outputPtr);
                             throw new Exception("Error while MakePinCode call failed(BS2_MakePinCode): " + pinresult);
                         }
                         Marshal.Copy(outputPtr, blobArr[0].pin, 0, Constants.BS2_PIN_HASH_SIZE);
@@ -462,8 +464,6 @@ namespace Torvinix.SDKHelper
                     {
                         throw new Exception("Error while Assign Auth Operator level on user(BS2_SetAuthOperatorLevelEx): " + authLevel);
                     }
-
-                    Marshal.FreeHGlobal(manArr);
                 }
                 catch (Exception ex)
                 {
@@ -473,6 +473,10 @@ namespace Torvinix.SDKHelper
                         Exception = ex
                     });
                     throw ex;
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(manArr);
                 }
                 return;
             });

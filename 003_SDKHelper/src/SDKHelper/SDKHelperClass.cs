@@ -43,8 +43,9 @@ namespace Torvinix.SDKHelper
                         throw new Exception("Error while getting Device Factory Configuration (BS2_GetFactoryConfig) [" + argDeviceID.ToString() + "]: " + rc.ToString());
                     }
                     UInt16 cardModel = 0;
-                    rc = (BS2ErrorCode)API.BS2_GetCardModel(
-                     Marshal.StringToHGlobalAnsi(Encoding.UTF8.GetString(pFactoryCfg.modelName).TrimEnd('\0')), out cardModel);
+                    IntPtr modelName = Marshal.StringToHGlobalAnsi(Encoding.UTF8.GetString(pFactoryCfg.modelName).TrimEnd('\0'));
+                    rc = (BS2ErrorCode)API.BS2_GetCardModel(modelName, out cardModel);
+                    Marshal.FreeHGlobal(modelName);
 
                     if (rc != BS2ErrorCode.BS_SDK_SUCCESS && rc != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
                     {
@@ -229,6 +230,7 @@ namespace Torvinix.SDKHelper
                         }
                         else
                         {
+                            API.BS2_ReleaseObject(pDoorHead);
                             throw new Exception("CreateOrUpdateDoorInDevice failed with : " + rc.ToString());
                         }
                     }

@@ -299,7 +299,7 @@ namespace Torvinix.SDKHelper
                     for (uint uiCnt = 0; uiCnt < deviceCount; uiCnt++)
                     {
                         BS2SimpleDeviceInfo deviceInfo;
-                        uint deviceID = Convert.ToUInt32(Marshal.ReadInt32(devicePtr, (int)uiCnt * 4));
+                        uint deviceID = (uint)Marshal.ReadInt32(devicePtr, (int)uiCnt * 4);
                         errorCode = (BS2ErrorCode)API.BS2_GetDeviceInfo(sdkContext, deviceID, out deviceInfo);
                         if (errorCode != BS2ErrorCode.BS_SDK_SUCCESS)
                         {
@@ -619,12 +619,12 @@ namespace Torvinix.SDKHelper
                         if (!_bExDeviceSupport)
                         {
                             BS2Rs485SlaveDevice slaveInfo = (BS2Rs485SlaveDevice)Marshal.PtrToStructure(bufferPtr, typeof(BS2Rs485SlaveDevice));
-                            slaveDevices.Add(Tuple.Create(slaveInfo.deviceID, API.productNameDictionary[(BS2DeviceTypeEnum)slaveInfo.deviceType], slaveInfo.connected == 1));
+                            slaveDevices.Add(Tuple.Create(slaveInfo.deviceID, API.productNameDictionary.ContainsKey((BS2DeviceTypeEnum)slaveInfo.deviceType) ? API.productNameDictionary[(BS2DeviceTypeEnum)slaveInfo.deviceType] : API.productNameDictionary[BS2DeviceTypeEnum.UNKNOWN] + "(" + slaveInfo.deviceType.ToString() + ")", slaveInfo.connected == 1));
                         }
                         else
                         {
                             BS2Rs485SlaveDeviceEX slaveInfoEx = (BS2Rs485SlaveDeviceEX)Marshal.PtrToStructure(bufferPtr, typeof(BS2Rs485SlaveDeviceEX));
-                            slaveDevices.Add(Tuple.Create(slaveInfoEx.deviceID, API.productNameDictionary[(BS2DeviceTypeEnum)slaveInfoEx.deviceType], slaveInfoEx.connected == 1));
+                            slaveDevices.Add(Tuple.Create(slaveInfoEx.deviceID, API.productNameDictionary.ContainsKey((BS2DeviceTypeEnum)slaveInfoEx.deviceType) ? API.productNameDictionary[(BS2DeviceTypeEnum)slaveInfoEx.deviceType] : API.productNameDictionary[BS2DeviceTypeEnum.UNKNOWN] + "(" + slaveInfoEx.deviceType.ToString() + ")", slaveInfoEx.connected == 1));
                         }
                         //Get next info
                         bufferPtr = (IntPtr)((long)bufferPtr + size_slave);

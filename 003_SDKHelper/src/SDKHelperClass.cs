@@ -360,7 +360,7 @@ namespace Torvinix.SDKHelper
         /// </summary>
         /// <param name="deviceId"></param>
         /// <param name="userIds"></param>
-        /// <returns></returns>
+        /// <returns>The blobs; the caller releases their card, finger and face objects with ReleaseUserBlobObjects.</returns>
         public Tuple<bool, Exception, List<BS2UserBlob>> GetUserDetails(uint deviceId, List<Guid> userIds)
         {
             List<BS2UserBlob> userDetailsList = new List<BS2UserBlob>();
@@ -387,6 +387,7 @@ namespace Torvinix.SDKHelper
                 /* Get user datas */
                 IntPtr tempUserIdsPtr = userIdsPtr;
                 BS2UserBlob[] userBlobs = new BS2UserBlob[numBlobLimit];
+                try
                 {
                     for (uint i = 0; i < userIds.Count;)
                     {
@@ -405,20 +406,6 @@ namespace Torvinix.SDKHelper
                             for (uint j = 0; j < blobCount; j++)
                             {
                                 userDetailsList.Add(userBlobs[j]);
-                                if (userBlobs[j].cardObjs != IntPtr.Zero)
-                                {
-                                    API.BS2_ReleaseObject(userBlobs[j].cardObjs);
-                                }
-
-                                if (userBlobs[j].fingerObjs != IntPtr.Zero)
-                                {
-                                    API.BS2_ReleaseObject(userBlobs[j].fingerObjs);
-                                }
-
-                                if (userBlobs[j].faceObjs != IntPtr.Zero)
-                                {
-                                    API.BS2_ReleaseObject(userBlobs[j].faceObjs);
-                                }
                             }
 
                             i += blobCount;
@@ -427,13 +414,15 @@ namespace Torvinix.SDKHelper
                         else
                         {
                             Console.WriteLine("Got error({0}).", ret);
-                            break;
+                            throw new Exception($"GetUserDetails failed with : {ret.ToString()}");
                         }
                     }
 
-                    API.BS2_ReleaseObject(userIdsPtr);
-
                     return new Tuple<bool, Exception, List<BS2UserBlob>>(true, null, userDetailsList);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(userIdsPtr);
                 }
 
             }
@@ -448,7 +437,7 @@ namespace Torvinix.SDKHelper
         /// </summary>
         /// <param name="deviceId"></param>
         /// <param name="userIds"></param>
-        /// <returns></returns>
+        /// <returns>The blobs; the caller releases their card, finger and face objects with ReleaseUserBlobObjects.</returns>
         public async Task<List<BS2UserBlob>> GetUserDetailsV2(uint deviceId, List<uint> userIds)
         {
             return await Task.Run(() =>
@@ -499,20 +488,6 @@ namespace Torvinix.SDKHelper
                                     for (uint j = 0; j < blobCount; j++)
                                     {
                                         userDetailsList.Add(userBlobs[j]);
-                                        if (userBlobs[j].cardObjs != IntPtr.Zero)
-                                        {
-                                            API.BS2_ReleaseObject(userBlobs[j].cardObjs);
-                                        }
-
-                                        if (userBlobs[j].fingerObjs != IntPtr.Zero)
-                                        {
-                                            API.BS2_ReleaseObject(userBlobs[j].fingerObjs);
-                                        }
-
-                                        if (userBlobs[j].faceObjs != IntPtr.Zero)
-                                        {
-                                            API.BS2_ReleaseObject(userBlobs[j].faceObjs);
-                                        }
                                     }
 
                                     i += blobCount;
@@ -534,12 +509,13 @@ namespace Torvinix.SDKHelper
                     }
                     finally
                     {
-                        API.BS2_ReleaseObject(userIdsPtr);
+                        Marshal.FreeHGlobal(userIdsPtr);
                     }
                 }
                 catch (Exception ex)
                 {
-                    return new List<BS2UserBlob>();
+                    userDetailsList.ForEach(ReleaseUserBlobObjects);
+                    throw ex;
                 }
             });
         }

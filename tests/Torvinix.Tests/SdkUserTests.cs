@@ -70,7 +70,7 @@ namespace Torvinix.Tests
             Assert.Equal(new[] { "101 Ann 2/1/1 g1", "102 Bob 1/0/0 g2" },
                 details.Select(u => $"{Text(u.user.userID)} {Text(u.name)} {u.user.numCards}/{u.user.numFingers}/{u.user.numFaces} g{u.accessGroupId[0]}"));
             Assert.NotEqual(new byte[32], details[0].pin); // hashed
-            Assert.Empty(await sdk.GetUserDetailsV2(dev, new() { 101, 999 })); // 999 is not on the device
+            await Assert.ThrowsAnyAsync<Exception>(() => sdk.GetUserDetailsV2(dev, new() { 101, 999 })); // 999 is not on the device
 
             var (ok, _, usage) = sdk.GetUserFromDevice(dev);
             Assert.True(ok);
@@ -187,6 +187,23 @@ namespace Torvinix.Tests
             Assert.False(sdk.DeleteAllUsersInDevice(4242).Item1);
             Assert.False(sdk.RemoveCardholdersFromDevice(4242, ids, ref mapping, false).Item1);
             Assert.Empty(sdk.GetUserDetails(dev, ids.ToList()).Item3); // no longer on the device
+        }
+
+        [Fact]
+        public async Task UserDetailsKeepTheirCardsAndReportMissingUsers()
+        {
+            using var site = new DeviceSite();
+            var sdk = site.Sdk;
+            uint dev = site.Connected(BS2DeviceTypeEnum.CARD_READER);
+            var id = Guid.NewGuid();
+            await sdk.EnrollUserV2(dev, new[] { User(id.ToString("N").ToUpper(), "Ann", "", 1, Card(0x12, 0x34)), User("102", "Bob", "", 1, Card(0x56)) });
+            var (ok, _, blobs) = sdk.GetUserDetails(dev, new() { id });
+            var v2 = await sdk.GetUserDetailsV2(dev, new() { 102 });
+            Assert.True(ok);
+            Assert.Equal(Card(0x12, 0x34).data, Marshal.PtrToStructure<BS2CSNCard>(blobs[0].cardObjs).data); // still there when the caller reads it
+            Assert.Equal(Card(0x56).data, Marshal.PtrToStructure<BS2CSNCard>(v2[0].cardObjs).data);
+            blobs.Concat(v2).ToList().ForEach(sdk.ReleaseUserBlobObjects);
+            Assert.False(sdk.GetUserDetails(dev, new() { id, Guid.NewGuid() }).Item1); // the second is not on the device
         }
 
         [Fact]

@@ -37,99 +37,107 @@ namespace Torvinix.SDKHelper
                         throw new Exception("CreateOrUpdateAccessGroupInDevice failed with : " + rtValue.ToString());
                     }
 
-                    for (int j = 0; j < argAccessGroupConf.accessLevels.Length; j++)
+                    try
                     {
-                        BS2AccessLevel argAL = Util.AllocateStructure<BS2AccessLevel>();
-
-                        if (numAccessLevels > 0)
+                        for (int j = 0; j < argAccessGroupConf.accessLevels.Length; j++)
                         {
-                            bool isUpdate = false;
-                            IntPtr accessLevelPtr = accessLevelsPtr;
-                            int accessLevelSize = Marshal.SizeOf(typeof(BS2AccessLevel));
-                            for (int i = 0; i < numAccessLevels; i++)
-                            {
-                                BS2AccessLevel accessLevel = (BS2AccessLevel)Marshal.PtrToStructure(accessLevelPtr, typeof(BS2AccessLevel));
-                                maxAccessLevelId = Math.Max(maxAccessLevelId, accessLevel.id);
+                            BS2AccessLevel argAL = Util.AllocateStructure<BS2AccessLevel>();
 
-                                // get levelName from accessLevel
-                                string levelName = "";
-                                for (int k = accessLevel.name.Length - 1; k >= 0; k--)
+                            if (numAccessLevels > 0)
+                            {
+                                bool isUpdate = false;
+                                IntPtr accessLevelPtr = accessLevelsPtr;
+                                int accessLevelSize = Marshal.SizeOf(typeof(BS2AccessLevel));
+                                for (int i = 0; i < numAccessLevels; i++)
                                 {
-                                    if (accessLevel.name[k] != 0)
+                                    BS2AccessLevel accessLevel = (BS2AccessLevel)Marshal.PtrToStructure(accessLevelPtr, typeof(BS2AccessLevel));
+                                    maxAccessLevelId = Math.Max(maxAccessLevelId, accessLevel.id);
+
+                                    // get levelName from accessLevel
+                                    string levelName = "";
+                                    for (int k = accessLevel.name.Length - 1; k >= 0; k--)
                                     {
-                                        levelName = Encoding.UTF8.GetString(accessLevel.name, 0, k + 1);
+                                        if (accessLevel.name[k] != 0)
+                                        {
+                                            levelName = Encoding.UTF8.GetString(accessLevel.name, 0, k + 1);
+                                            break;
+                                        }
+                                    }
+
+                                    //Checking for the levelName
+                                    if (levelName.ToUpper().Trim().Equals(argAccessGroupConf.accessLevels[j].name.ToUpper().Trim()))
+                                    {
+                                        argAccessGroupConf.accessLevels[j].accessLevelId = accessLevel.id;
+                                        isUpdate = true;
                                         break;
                                     }
+
+                                    accessLevelPtr = (IntPtr)((long)accessLevelPtr + accessLevelSize);
                                 }
 
-                                //Checking for the levelName
-                                if (levelName.ToUpper().Trim().Equals(argAccessGroupConf.accessLevels[j].name.ToUpper().Trim()))
+                                //Access level already exists in device, therefore updating it.
+                                if (isUpdate)
                                 {
-                                    argAccessGroupConf.accessLevels[j].accessLevelId = accessLevel.id;
-                                    isUpdate = true;
-                                    break;
+                                    argAL.id = argAccessGroupConf.accessLevels[j].accessLevelId;
                                 }
-
-                                accessLevelPtr = (IntPtr)((long)accessLevelPtr + accessLevelSize);
+                                else //Access level doesn't exist in the device, therefore creating it.
+                                {
+                                    argAL.id = maxAccessLevelId + 1 + (uint)j;
+                                    argAccessGroupConf.accessLevels[j].accessLevelId = argAL.id;
+                                }
                             }
-
-                            //Access level already exists in device, therefore updating it.
-                            if (isUpdate)
+                            else
                             {
-                                argAL.id = argAccessGroupConf.accessLevels[j].accessLevelId;
-                            }
-                            else //Access level doesn't exist in the device, therefore creating it.
-                            {
-                                argAL.id = maxAccessLevelId + 1 + (uint)j;
+                                argAL.id = 1 + (uint)j; //onlyy first time if there are no access levels at all
                                 argAccessGroupConf.accessLevels[j].accessLevelId = argAL.id;
                             }
-                        }
-                        else
-                        {
-                            argAL.id = 1 + (uint)j; //onlyy first time if there are no access levels at all
-                            argAccessGroupConf.accessLevels[j].accessLevelId = argAL.id;
-                        }
 
-                        byte[] name = Encoding.UTF8.GetBytes(argAccessGroupConf.accessLevels[j].name);
-                        Array.Clear(argAL.name, 0, BS2Environment.BS2_ACCESS_LEVEL_NAME_LEN);
-                        Array.Copy(name, argAL.name, name.Length);
-                        argAL.numDoorSchedules = (byte)argAccessGroupConf.accessLevels[j].doorSchedules.Length;
+                            byte[] name = Encoding.UTF8.GetBytes(argAccessGroupConf.accessLevels[j].name);
+                            Array.Clear(argAL.name, 0, BS2Environment.BS2_ACCESS_LEVEL_NAME_LEN);
+                            Array.Copy(name, argAL.name, name.Length);
+                            argAL.numDoorSchedules = (byte)argAccessGroupConf.accessLevels[j].doorSchedules.Length;
 
-                        //Check the passed arguments
-                        if (argDeviceDoorConf != null && argDeviceScheduleConf != null)
-                        {
-                            for (byte k = 0; k < argAL.numDoorSchedules; k++)
+                            //Check the passed arguments
+                            byte numMatched = 0;
+                            if (argDeviceDoorConf != null && argDeviceScheduleConf != null)
                             {
-                                #region Search for Door Id
-
-                                //Converting the 'doorID' and the 'scheduleID' to upper case so that the comparison is not case sensitive
-                                string tmpDoorGuid = argAccessGroupConf.accessLevels[j].doorSchedules[k].doorID.Trim().ToUpper(); //guid
-                                string tmpSchGuid = argAccessGroupConf.accessLevels[j].doorSchedules[k].scheduleID.Trim().ToUpper(); //guid
-
-                                //Search for the door whose name matches the door guid
-                                var desiredDoor = argDeviceDoorConf.Where(x => x.name.Trim().ToUpper().Equals(tmpDoorGuid));
-
-                                //Search for Schedule Id
-
-                                //Search for the schedule whose name matches the schedule guid
-                                var desiredSchedule = argDeviceScheduleConf.Where(x => x.name.Trim().ToUpper().Equals(tmpSchGuid));
-
-                                if (desiredDoor != null && desiredDoor.Count() == 1 && desiredSchedule != null && desiredSchedule.Count() == 1)
+                                for (byte k = 0; k < argAL.numDoorSchedules; k++)
                                 {
-                                    argAL.doorSchedules[k].doorID = desiredDoor.ToArray()[0].doorID;
-                                    argAL.doorSchedules[k].scheduleID = desiredSchedule.ToArray()[0].scheduleId;
+                                    #region Search for Door Id
 
-                                    //Using the door id received and transfer it into the doorSchedules.doorID
-                                    //And the schedule id received in the doorSchedules.scheduleID
+                                    //Converting the 'doorID' and the 'scheduleID' to upper case so that the comparison is not case sensitive
+                                    string tmpDoorGuid = argAccessGroupConf.accessLevels[j].doorSchedules[k].doorID.Trim().ToUpper(); //guid
+                                    string tmpSchGuid = argAccessGroupConf.accessLevels[j].doorSchedules[k].scheduleID.Trim().ToUpper(); //guid
+
+                                    //Search for the door whose name matches the door guid
+                                    var desiredDoor = argDeviceDoorConf.Where(x => x.name.Trim().ToUpper().Equals(tmpDoorGuid));
+
+                                    //Search for Schedule Id
+
+                                    //Search for the schedule whose name matches the schedule guid
+                                    var desiredSchedule = argDeviceScheduleConf.Where(x => x.name.Trim().ToUpper().Equals(tmpSchGuid));
+
+                                    if (desiredDoor != null && desiredDoor.Count() == 1 && desiredSchedule != null && desiredSchedule.Count() == 1)
+                                    {
+                                        argAL.doorSchedules[numMatched].doorID = desiredDoor.ToArray()[0].doorID;
+                                        argAL.doorSchedules[numMatched++].scheduleID = desiredSchedule.ToArray()[0].scheduleId;
+
+                                        //Using the door id received and transfer it into the doorSchedules.doorID
+                                        //And the schedule id received in the doorSchedules.scheduleID
+                                    }
+                                    #endregion
                                 }
-                                #endregion
                             }
-                        }
+                            argAL.numDoorSchedules = numMatched;
 
-                        //Add access level to the list
-                        accessLevelList.Add(argAL);
+                            //Add access level to the list
+                            accessLevelList.Add(argAL);
+                        }
                     }
-                    API.BS2_ReleaseObject(accessLevelsPtr);
+                    finally
+                    {
+                        API.BS2_ReleaseObject(accessLevelsPtr);
+                    }
 
                     //Modify the Access levels received from SDK and send it back to the device
                     if (accessLevelList.Count > 0)
@@ -204,7 +212,7 @@ namespace Torvinix.SDKHelper
                 byte[] name2 = Encoding.UTF8.GetBytes(argAccessGroupConf.name);
                 Array.Clear(ag.name, 0, BS2Environment.BS2_ACCESS_GROUP_NAME_LEN);
                 Array.Copy(name2, ag.name, name2.Length);
-                ag.numOflevelUnion.numAccessLevels = (byte)argAccessGroupConf.accessLevels.Length;
+                ag.numOflevelUnion.numAccessLevels = (byte)(argAccessGroupConf.accessLevels?.Length ?? 0);
 
                 for (int j = 0; j < ag.numOflevelUnion.numAccessLevels; j++)
                 {

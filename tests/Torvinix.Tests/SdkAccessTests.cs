@@ -73,6 +73,9 @@ namespace Torvinix.Tests
             Assert.False(sdk.GetAllAccessGroups(4242).status);
             Assert.False(sdk.RemoveAccessRuleFromDevice(4242, staff).Item1);
             Assert.False(sdk.RemoveAccessRuleFromDevice(dev, null).Item1);
+            var nobody = new DeviceAccessGroupConfiguration { name = "Nobody" }; // no access levels yet
+            Assert.True(sdk.CreateOrUpdateAccessGroupInDevice(dev, ref nobody, doors, schedules).Item1);
+            Assert.Equal(new[] { "Nobody" }, sdk.GetAllAccessGroups(dev).deviceAccessGroupConfigurations.Select(g => g.name));
         }
 
         [Fact]

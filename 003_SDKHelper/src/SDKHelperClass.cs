@@ -605,6 +605,7 @@ namespace Torvinix.SDKHelper
                         {
                             if (Encoding.UTF8.GetString(valueBytes).TrimEnd((char)0) == "ssu")
                             {
+                                API.BS2_ReleaseObject(ptr);
                                 return true;
                             }
                         }

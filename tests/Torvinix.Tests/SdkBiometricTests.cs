@@ -53,6 +53,7 @@ namespace Torvinix.Tests
             Assert.False(sdk.ExtractFaceTemplateForEnrolment(face, new byte[0]).Item1);
             Assert.False(sdk.FaceScanForEnrolment(site.Connected(BS2DeviceTypeEnum.CARD_READER)).Item1);
             Assert.False(sdk.ExtractFaceTemplateForEnrolment(4242, picture).Item1);
+            Assert.False(sdk.ExtractFaceTemplateForEnrolment(site.Connected(BS2DeviceTypeEnum.CARD_READER), picture).Item1); // no face to extract
         }
     }
 }

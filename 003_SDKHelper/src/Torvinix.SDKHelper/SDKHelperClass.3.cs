@@ -195,37 +195,50 @@ namespace Torvinix.SDKHelper
 
                 IntPtr normImage = Marshal.AllocHGlobal(40960);
                 uint normSize = 0;
-                BS2ErrorCode ret = (BS2ErrorCode)API.BS2_GetNormalizedImageFaceEx(sdkContext, deviceId, ptrImage, bufSize, normImage, out normSize);
-                if (BS2ErrorCode.BS_SDK_SUCCESS == ret)
+                try
                 {
-                    byte[] NormalizedImage = new byte[normSize];
-                    Array.Clear(NormalizedImage, 0, (int)normSize);
-                    Marshal.Copy(normImage, NormalizedImage, 0, (int)normSize);
-
-                    //Get the template for the normalized image data
-                    BS2TemplateEx template;
-
-                    BS2ErrorCode ret2 = (BS2ErrorCode)API.BS2_ExtractTemplateFaceEx(sdkContext, deviceId, normImage, normSize, 1, out template);
-                    if (ret2 == BS2ErrorCode.BS_SDK_SUCCESS)
+                    BS2ErrorCode ret = (BS2ErrorCode)API.BS2_GetNormalizedImageFaceEx(sdkContext, deviceId, ptrImage, bufSize, normImage, out normSize);
+                    if (BS2ErrorCode.BS_SDK_SUCCESS == ret)
                     {
-                        //Return the original image with its template, to be used in the Intelligent Enrolment wizard
-                        if (!visualFace)
+                        byte[] NormalizedImage = new byte[normSize];
+                        Array.Clear(NormalizedImage, 0, (int)normSize);
+                        Marshal.Copy(normImage, NormalizedImage, 0, (int)normSize);
+
+                        //Get the template for the normalized image data
+                        BS2TemplateEx template;
+
+                        BS2ErrorCode ret2 = (BS2ErrorCode)API.BS2_ExtractTemplateFaceEx(sdkContext, deviceId, normImage, normSize, 1, out template);
+                        if (ret2 == BS2ErrorCode.BS_SDK_SUCCESS)
                         {
-                            dataFace = Util.AllocateStructureArray<BS2Face>(1);
-                            dataFace[0].imageData = NormalizedImage;
-                            dataFace[0].templateData = template.data;
+                            //Return the original image with its template, to be used in the Intelligent Enrolment wizard
+                            if (!visualFace)
+                            {
+                                dataFace = Util.AllocateStructureArray<BS2Face>(1);
+                                dataFace[0].imageData = NormalizedImage;
+                                dataFace[0].templateData = template.data;
+                            }
+                            else
+                            {
+                                dataFaceEx = Util.AllocateStructureArray<BS2FaceExWarped>(1);
+                                dataFaceEx[0].imageData = NormalizedImage;
+                                dataFaceEx[0].templateEx[0].data = template.data;
+                            }
                         }
                         else
                         {
-                            dataFaceEx = Util.AllocateStructureArray<BS2FaceExWarped>(1);
-                            dataFaceEx[0].imageData = NormalizedImage;
-                            dataFaceEx[0].templateEx[0].data = template.data;
+                            throw new Exception("Error while extracting Face template (BS2_ExtractTemplateFaceEx): " + ret2.ToString());
                         }
                     }
+                    else
+                    {
+                        throw new Exception("Error while normalizing Face image (BS2_GetNormalizedImageFaceEx): " + ret.ToString());
+                    }
                 }
-
-                Marshal.FreeHGlobal(normImage);
-                Marshal.FreeHGlobal(ptrImage);
+                finally
+                {
+                    Marshal.FreeHGlobal(normImage);
+                    Marshal.FreeHGlobal(ptrImage);
+                }
 
                 //Return the original image with its template, to be used in the Intelligent Enrolment wizard
                 return new Tuple<bool, Exception, BS2Face[], BS2FaceExWarped[]>(true, null, dataFace, dataFaceEx);

@@ -79,6 +79,17 @@ namespace Torvinix.Tests
         }
 
         [Fact]
+        public void DhcpNetworkSettingsNeedNoAddresses()
+        {
+            using var site = new DeviceSite();
+            var device = site.Connected(BS2DeviceTypeEnum.FACE_READER);
+            var s = new SuDeviceSettings { deviceNetworkConfig = new DeviceNetworkConfig { usedhcp = true, deviceport = 51300 }, deviceSerialConfig = new DeviceRS485Config { baudrate = 9600 } }; // no IP, subnet, gateway, DNS or server address
+            Assert.True(site.Sdk.SetDeviceNetworkSettings(device, s).Item1);
+            var ip = DeviceSimulator.Device(device).Config<BS2IpConfig>();
+            Assert.Equal((1, 51300, 9600u), (ip.useDHCP, ip.port, DeviceSimulator.Device(device).Config<BS2Rs485Config>().channels[0].baudRate));
+        }
+
+        [Fact]
         public void UnsupportedSettingsFail()
         {
             using var site = new DeviceSite();

@@ -265,19 +265,19 @@ namespace Torvinix.SDKHelper
 				ipconfig.useDHCP = (byte)(argSettingsToUpdate.deviceNetworkConfig.usedhcp == true ? 1 : 0);
 
 				Byte[] ip = argSettingsToUpdate.deviceNetworkConfig.deviceip == null ? null : System.Text.Encoding.UTF8.GetBytes(argSettingsToUpdate.deviceNetworkConfig.deviceip);
-				Array.Clear(ipconfig.ipAddress, 0, 16); Array.Copy(ip, ipconfig.ipAddress, ip.Length);
+				Array.Clear(ipconfig.ipAddress, 0, 16); if (ip != null) Array.Copy(ip, ipconfig.ipAddress, ip.Length);
 				Byte[] subnetMask = argSettingsToUpdate.deviceNetworkConfig.devicesubnetmask == null ? null : System.Text.Encoding.UTF8.GetBytes(argSettingsToUpdate.deviceNetworkConfig.devicesubnetmask);
-				Array.Clear(ipconfig.subnetMask, 0, 16); Array.Copy(subnetMask, ipconfig.subnetMask, subnetMask.Length);
+				Array.Clear(ipconfig.subnetMask, 0, 16); if (subnetMask != null) Array.Copy(subnetMask, ipconfig.subnetMask, subnetMask.Length);
 				Byte[] gateway = argSettingsToUpdate.deviceNetworkConfig.devicegateway == null ? null : System.Text.Encoding.UTF8.GetBytes(argSettingsToUpdate.deviceNetworkConfig.devicegateway);
-				Array.Clear(ipconfig.gateway, 0, 16); Array.Copy(gateway, ipconfig.gateway, gateway.Length);
+				Array.Clear(ipconfig.gateway, 0, 16); if (gateway != null) Array.Copy(gateway, ipconfig.gateway, gateway.Length);
 				ipconfig.port = argSettingsToUpdate.deviceNetworkConfig.deviceport;
 
 				ipconfig.useDNS = (byte)(argSettingsToUpdate.deviceNetworkConfig.usedns == true ? 1 : 0);
 				Byte[] dns = argSettingsToUpdate.deviceNetworkConfig.devicednnserveraddr == null ? null : System.Text.Encoding.UTF8.GetBytes(argSettingsToUpdate.deviceNetworkConfig.devicednnserveraddr);
-				Array.Clear(ipconfigext.dnsAddr, 0, 16); Array.Copy(dns, ipconfigext.dnsAddr, dns.Length);
+				Array.Clear(ipconfigext.dnsAddr, 0, 16); if (dns != null) Array.Copy(dns, ipconfigext.dnsAddr, dns.Length);
 
 				Byte[] serverAddr = argSettingsToUpdate.deviceNetworkConfig.deviceserveraddress == null ? null : System.Text.Encoding.UTF8.GetBytes(argSettingsToUpdate.deviceNetworkConfig.deviceserveraddress);
-				Array.Clear(ipconfig.serverAddr, 0, 16); Array.Copy(serverAddr, ipconfig.serverAddr, serverAddr.Length);
+				Array.Clear(ipconfig.serverAddr, 0, 16); if (serverAddr != null) Array.Copy(serverAddr, ipconfig.serverAddr, serverAddr.Length);
 				ipconfig.serverPort = argSettingsToUpdate.deviceNetworkConfig.deviceserverport;
 
 				wlanconfig.enabled = (byte)(argSettingsToUpdate.deviceNetworkConfig.usewlan == true ? 1 : 0);

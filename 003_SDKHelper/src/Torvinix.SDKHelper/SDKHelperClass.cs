@@ -102,36 +102,41 @@ namespace Torvinix.SDKHelper
 				var resource = Util.AllocateStructure<BS2ResourceElement>();
 				resource.type = 4;
 				int index = 0;
-				for (int j = 0; j < argSettingsToUpdate.fileName.Count; j++)
+				try
 				{
-					if (argSettingsToUpdate.fileName[j].Trim().Length > 0)
+					for (int j = 0; j < argSettingsToUpdate.fileName.Count; j++)
 					{
-						IntPtr userPhotoData = IntPtr.Zero;
-						UInt32 userPhotoLen = 0;
-						resource.numResData++;
-						resource.resData[index].index = (byte)j;
+						if (argSettingsToUpdate.fileName[j].Trim().Length > 0)
+						{
+							IntPtr userPhotoData = IntPtr.Zero;
+							UInt32 userPhotoLen = 0;
+							resource.numResData++;
+							resource.resData[index].index = (byte)j;
 
-						if (Util.LoadBinary(argSettingsToUpdate.fileName[j], out userPhotoData, out userPhotoLen))
-						{
-							resource.resData[index].data = userPhotoData;
-							resource.resData[index].dataLen = userPhotoLen;
+							if (Util.LoadBinary(argSettingsToUpdate.fileName[j], out userPhotoData, out userPhotoLen))
+							{
+								resource.resData[index].data = userPhotoData;
+								resource.resData[index].dataLen = userPhotoLen;
+							}
+							else
+							{
+								throw new Exception("Invalid file!");
+							}
+							index++;
 						}
-						else
-						{
-							throw new Exception("Invalid file!");
-						}
-						index++;
+					}
+
+					var err = (BS2ErrorCode)API.BS2_UpdateResource(sdkContext, deviceId, ref resource, 0, OnDeviceResourceProgress);
+					if (err != BS2ErrorCode.BS_SDK_SUCCESS && err != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+					{
+						throw new Exception("Error while setting Update Resource (BS2_UpdateResource): " + err);
 					}
 				}
-
-				var err = (BS2ErrorCode)API.BS2_UpdateResource(sdkContext, deviceId, ref resource, 0, OnDeviceResourceProgress);
-				if (err != BS2ErrorCode.BS_SDK_SUCCESS && err != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+				finally
 				{
-					throw new Exception("Error while setting Update Resource (BS2_UpdateResource): " + err);
+					for (int i = 0; i < (int)resource.numResData; i++)
+						System.Runtime.InteropServices.Marshal.FreeHGlobal(resource.resData[i].data);
 				}
-
-				for (int i = 0; i < (int)resource.numResData; i++)
-					System.Runtime.InteropServices.Marshal.FreeHGlobal(resource.resData[i].data);
 				OnDeviceResourceProgress = null;
 
 				return new Tuple<bool, Exception>(true, null);

@@ -476,57 +476,68 @@ namespace Torvinix.SDKHelper
 
                 int operatorLevelsize = Marshal.SizeOf(typeof(BS2AuthOperatorLevel));
                 operatorLevelPointer = Marshal.AllocHGlobal(operatorLevelsize);
-                IntPtr operatelevelOffset = operatorLevelPointer;
-
-                user[0].user.flag = 3;
-
-                byte[] userIDByte = Encoding.UTF8.GetBytes("su");
-                Array.Clear(user[0].user.userID, 0, 32);
-                Array.Copy(userIDByte, user[0].user.userID, userIDByte.Length);
-                byte[] nameByte = Encoding.UTF8.GetBytes("Super User");
-                Array.Clear(user[0].name, 0, 192);
-                Array.Copy(nameByte, user[0].name, nameByte.Length);
-
-                byte[] pinByte = Encoding.UTF8.GetBytes(suPIN);
-                Array.Clear(user[0].pin, 0, 32);
-                Array.Copy(pinByte, user[0].pin, pinByte.Length);
-
-                if (pinSupported == true)
+                try
                 {
-                    IntPtr pinPointer = Marshal.StringToHGlobalAnsi(suPIN);
-                    IntPtr ptrPIN = Marshal.AllocHGlobal(32);
-                    BS2ErrorCode pinRet = (BS2ErrorCode)API.BS2_MakePinCode(sdkContext, pinPointer, ptrPIN);
-                    if (pinRet != BS2ErrorCode.BS_SDK_SUCCESS && pinRet != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+                    IntPtr operatelevelOffset = operatorLevelPointer;
+
+                    user[0].user.flag = 3;
+
+                    byte[] userIDByte = Encoding.UTF8.GetBytes("su");
+                    Array.Clear(user[0].user.userID, 0, 32);
+                    Array.Copy(userIDByte, user[0].user.userID, userIDByte.Length);
+                    byte[] nameByte = Encoding.UTF8.GetBytes("Super User");
+                    Array.Clear(user[0].name, 0, 192);
+                    Array.Copy(nameByte, user[0].name, nameByte.Length);
+
+                    byte[] pinByte = Encoding.UTF8.GetBytes(suPIN);
+                    Array.Clear(user[0].pin, 0, 32);
+                    Array.Copy(pinByte, user[0].pin, pinByte.Length);
+
+                    if (pinSupported == true)
                     {
-                        throw new Exception("Error while MakePinCode call failed(BS2_MakePinCode): " + pinRet.ToString());
+                        IntPtr pinPointer = Marshal.StringToHGlobalAnsi(suPIN);
+                        IntPtr ptrPIN = Marshal.AllocHGlobal(32);
+                        try
+                        {
+                            BS2ErrorCode pinRet = (BS2ErrorCode)API.BS2_MakePinCode(sdkContext, pinPointer, ptrPIN);
+                            if (pinRet != BS2ErrorCode.BS_SDK_SUCCESS && pinRet != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+                            {
+                                throw new Exception("Error while MakePinCode call failed(BS2_MakePinCode): " + pinRet.ToString());
+                            }
+                            Marshal.Copy(ptrPIN, user[0].pin, 0, 32);
+                        }
+                        finally
+                        {
+                            Marshal.FreeHGlobal(pinPointer);
+                            Marshal.FreeHGlobal(ptrPIN);
+                        }
                     }
-                    Marshal.Copy(ptrPIN, user[0].pin, 0, 32);
-                    Marshal.FreeHGlobal(pinPointer);
-                    Marshal.FreeHGlobal(ptrPIN);
+
+                    BS2ErrorCode userRetErrorCode = (BS2ErrorCode)API.BS2_EnrollUser(sdkContext, deviceId, user, 1, 1);
+
+                    if (userRetErrorCode != BS2ErrorCode.BS_SDK_SUCCESS && userRetErrorCode != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+                    {
+                        throw new Exception("Error while Creating user into device (BS2_EnrollUser): " + userRetErrorCode.ToString());
+                    }
+
+                    byte[] userIDByte1 = Encoding.UTF8.GetBytes("su");
+                    Array.Clear(operateLevel.userID, 0, 32);
+                    Array.Copy(userIDByte1, operateLevel.userID, userIDByte1.Length);
+                    operateLevel.level = 1;
+
+                    Marshal.StructureToPtr(operateLevel, operatelevelOffset, false);
+                    operatelevelOffset = (IntPtr)((long)operatelevelOffset + operatorLevelsize);
+
+                    BS2ErrorCode operLevelErrorCode = (BS2ErrorCode)API.BS2_SetAuthOperatorLevelEx(sdkContext, deviceId, operatorLevelPointer, 1);
+                    if (operLevelErrorCode != BS2ErrorCode.BS_SDK_SUCCESS && operLevelErrorCode != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+                    {
+                        throw new Exception("Error while Assign Auth Operator level on user(BS2_SetAuthOperatorLevelEx): " + operLevelErrorCode.ToString());
+                    }
                 }
-
-                BS2ErrorCode userRetErrorCode = (BS2ErrorCode)API.BS2_EnrollUser(sdkContext, deviceId, user, 1, 1);
-
-                if (userRetErrorCode != BS2ErrorCode.BS_SDK_SUCCESS && userRetErrorCode != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+                finally
                 {
-                    throw new Exception("Error while Creating user into device (BS2_EnrollUser): " + userRetErrorCode.ToString());
+                    Marshal.FreeHGlobal(operatorLevelPointer);
                 }
-
-                byte[] userIDByte1 = Encoding.UTF8.GetBytes("su");
-                Array.Clear(operateLevel.userID, 0, 32);
-                Array.Copy(userIDByte1, operateLevel.userID, userIDByte1.Length);
-                operateLevel.level = 1;
-
-                Marshal.StructureToPtr(operateLevel, operatelevelOffset, false);
-                operatelevelOffset = (IntPtr)((long)operatelevelOffset + operatorLevelsize);
-
-                BS2ErrorCode operLevelErrorCode = (BS2ErrorCode)API.BS2_SetAuthOperatorLevelEx(sdkContext, deviceId, operatorLevelPointer, 1);
-                if (operLevelErrorCode != BS2ErrorCode.BS_SDK_SUCCESS && operLevelErrorCode != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
-                {
-                    throw new Exception("Error while Assign Auth Operator level on user(BS2_SetAuthOperatorLevelEx): " + operLevelErrorCode.ToString());
-                }
-
-                Marshal.FreeHGlobal(operatorLevelPointer);
 
                 return new Tuple<bool, Exception>(true, null);
             }

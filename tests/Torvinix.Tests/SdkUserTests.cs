@@ -98,7 +98,7 @@ namespace Torvinix.Tests
 
             await Assert.ThrowsAnyAsync<Exception>(() => sdk.EnrollUserV2(4242, new[] { User("1", "X", "", 1) }));
             await Assert.ThrowsAnyAsync<Exception>(() => sdk.PartialUpdateUsersV2(dev, new[] { User("555", "Nobody", "", 1) }, false));
-            Assert.Empty(await sdk.GetAllUserInfoV2(4242));
+            await Assert.ThrowsAnyAsync<Exception>(() => sdk.GetAllUserInfoV2(4242));
             Assert.Throws<Exception>(() => sdk.GetUserIdsV2(4242));
             Assert.False(sdk.GetUserFromDevice(4242).Item1);
             Assert.False(new SDKHelperClass().GetUserFromDevice(dev).Item1); // SDK not initialized

@@ -343,6 +343,7 @@ namespace Torvinix.SDKHelper
                         }
                         else
                         {
+                            API.BS2_ReleaseObject(userIDs);
                             throw new Exception(ret.ToString());
                         }
                     }
@@ -461,18 +462,22 @@ namespace Torvinix.SDKHelper
 
                     uint userMask = 4919;
                     BS2ErrorCode ret = (BS2ErrorCode)BS2_GetUserDatas(sdkContext, deviceID, userIdPointer, t.Item2, blobs, userMask);
+                    BS2_ReleaseObject(userIdPointer);
                     if (ret != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         throw new Exception(ret.ToString());
                     }
-                    BS2_ReleaseObject(userIdPointer);
 
+                    foreach (var admin in blobs.Where(x => Encoding.UTF8.GetString(x.user.userID).TrimEnd('\0') is "su" or "ssu"))
+                    {
+                        ReleaseUserBlobObjects(admin);
+                    }
                     return blobs.Where(x => Encoding.UTF8.GetString(x.user.userID).TrimEnd('\0') != "su" && Encoding.UTF8.GetString(x.user.userID).TrimEnd('\0') != "ssu").ToList();
                 }
                 catch (Exception ex)
                 {
                     _logger.TraceError(new TraceEntry() { Message = "Error while fetching User Info from device [ID: " + deviceID.ToString() + "]", Exception = ex });
-                    return new List<BS2UserBlob>();
+                    throw new Exception("User Info Fetch Exception");
                 }
             });
         }

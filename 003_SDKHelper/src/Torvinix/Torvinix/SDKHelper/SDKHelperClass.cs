@@ -79,13 +79,12 @@ namespace Torvinix.SDKHelper
 
                     BS2ErrorCode status = (BS2ErrorCode)API.BS2_AddWiegandDevices(sdkContext, deviceId, ids,
                         (uint)addingDeviceIds.Count);
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(ids);
                     if (status != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         throw new Exception("Error while adding Wiegand Device (BS2_AddWiegandDevices): " +
                                             status.ToString());
                     }
-
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(ids);
                 }
 
                 return new Tuple<bool, Exception>(true, null);
@@ -160,13 +159,12 @@ namespace Torvinix.SDKHelper
 
                     BS2ErrorCode status = (BS2ErrorCode)API.BS2_RemoveWiegandDevices(sdkContext, deviceId, ids,
                         (uint)removingDeviceIds.Count);
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(ids);
                     if (status != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         throw new Exception("Error while Removing Wiegand Device (BS2_RemoveWiegandDevices): " +
                                             status.ToString());
                     }
-
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(ids);
                 }
 
                 return new Tuple<bool, Exception>(true, null);
@@ -407,9 +405,10 @@ namespace Torvinix.SDKHelper
                 }
 
                 ushort cardModel = (ushort)0;
-                status = ((BS2ErrorCode)API.BS2_GetCardModel(
-                    System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(Encoding.UTF8
-                        .GetString(factoryConfig.modelName).TrimEnd('\0')), out cardModel));
+                IntPtr modelName = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(Encoding.UTF8
+                    .GetString(factoryConfig.modelName).TrimEnd('\0'));
+                status = ((BS2ErrorCode)API.BS2_GetCardModel(modelName, out cardModel));
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(modelName);
                 if (status != BS2ErrorCode.BS_SDK_SUCCESS &&
                     status != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
                 {

@@ -36,13 +36,16 @@ namespace Torvinix.SDKHelper
                     _logger.TraceError("Error while getting Device Fingerprint Configuration (BS2_GetFingerprintConfig) [" + argDeviceID.ToString() + "]: "
                                       + err.ToString());
                 }
-                fpConfig.templateFormat = (byte)0;
-
-                err = (BS2ErrorCode)API.BS2_SetFingerprintConfig(sdkContext, argDeviceID, ref fpConfig);
-                if (err != BS2ErrorCode.BS_SDK_SUCCESS && err != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+                else
                 {
-                    _logger.TraceError("Error while setting Device Fingerprint Configuration (BS2_GetFingerprintConfig) [" + argDeviceID.ToString() + "]: "
-                                      + err.ToString());
+                    fpConfig.templateFormat = (byte)0;
+
+                    err = (BS2ErrorCode)API.BS2_SetFingerprintConfig(sdkContext, argDeviceID, ref fpConfig);
+                    if (err != BS2ErrorCode.BS_SDK_SUCCESS && err != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+                    {
+                        _logger.TraceError("Error while setting Device Fingerprint Configuration (BS2_GetFingerprintConfig) [" + argDeviceID.ToString() + "]: "
+                                          + err.ToString());
+                    }
                 }
 
                 BS2SystemConfig sysConfig;
@@ -219,8 +222,12 @@ namespace Torvinix.SDKHelper
                         return;
                     }
 
-                    API.BS2_ReleaseDoor(sdkContext, deviceID, unlockOption, ptrDoorIDList, (uint)doorIDList.Count);
+                    BS2ErrorCode err = (BS2ErrorCode)API.BS2_ReleaseDoor(sdkContext, deviceID, unlockOption, ptrDoorIDList, (uint)doorIDList.Count);
                     Marshal.FreeHGlobal(ptrDoorIDList);
+                    if (err != BS2ErrorCode.BS_SDK_SUCCESS)
+                    {
+                        throw new Exception("BS2_ReleaseDoor: " + err.ToString());
+                    }
                 }
             }
             catch (Exception ex)
@@ -276,8 +283,12 @@ namespace Torvinix.SDKHelper
                         return;
                     }
 
-                    API.BS2_LockDoor(sdkContext, deviceID, unlockOption, ptrDoorIDList, (uint)doorIDList.Count);
+                    BS2ErrorCode err = (BS2ErrorCode)API.BS2_LockDoor(sdkContext, deviceID, unlockOption, ptrDoorIDList, (uint)doorIDList.Count);
                     Marshal.FreeHGlobal(ptrDoorIDList);
+                    if (err != BS2ErrorCode.BS_SDK_SUCCESS)
+                    {
+                        throw new Exception("BS2_LockDoor: " + err.ToString());
+                    }
                 }
             }
             catch (Exception ex)
@@ -334,8 +345,12 @@ namespace Torvinix.SDKHelper
                         return;
                     }
 
-                    API.BS2_UnlockDoor(sdkContext, deviceID, unlockOption, ptrDoorIDList, (uint)doorIDList.Count);
+                    BS2ErrorCode err = (BS2ErrorCode)API.BS2_UnlockDoor(sdkContext, deviceID, unlockOption, ptrDoorIDList, (uint)doorIDList.Count);
                     Marshal.FreeHGlobal(ptrDoorIDList);
+                    if (err != BS2ErrorCode.BS_SDK_SUCCESS)
+                    {
+                        throw new Exception("BS2_UnlockDoor: " + err.ToString());
+                    }
                 }
             }
             catch (Exception ex)

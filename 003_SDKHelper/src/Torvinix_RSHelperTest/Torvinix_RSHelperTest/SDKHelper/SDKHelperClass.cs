@@ -223,7 +223,7 @@ namespace Torvinix.SDKHelper
 
                 rv = (BS2ErrorCode)Torvinix.API.BS2_GetAuthConfigExt(sdkContext, deviceId, out configAuthExt);
 
-                if (rv != (BS2ErrorCode.BS_SDK_SUCCESS) && (bS2SimpleDeviceInfoEx.supported == 1) && rv != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+                if (rv != (BS2ErrorCode.BS_SDK_SUCCESS) && ((bS2SimpleDeviceInfoEx.supported & 1) == 1) && rv != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
                 {
                     throw new Exception("Error while getting Device Configuration (BS2_GetAuthConfigExt): " + rv.ToString());
                 }
@@ -300,7 +300,7 @@ namespace Torvinix.SDKHelper
                 Torvinix.BS2FaceConfigExt faceConfigExt;
                 rv = (BS2ErrorCode)Torvinix.API.BS2_GetFaceConfigExt(sdkContext, deviceId, out faceConfigExt);
 
-                if (rv != (BS2ErrorCode.BS_SDK_SUCCESS) && (bS2SimpleDeviceInfoEx.supported == 1) && rv != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+                if (rv != (BS2ErrorCode.BS_SDK_SUCCESS) && ((bS2SimpleDeviceInfoEx.supported & 1) == 1) && rv != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
                 {
                     throw new Exception("Error while getting Device Configuration (BS2_GetFaceConfigExt): " + rv.ToString());
                 }

@@ -72,6 +72,8 @@ namespace Torvinix.Tests
             // A Staff door on another Torvinix device of the plug-in gives this device no access level.
             rig.Site.Engine.Add(new CustomEntity("Other unit", SyncStatusMonitor.TorvinixDeviceCustomEntityTypeGuid) { IsOwnedByPlugin = true, XmlExtra = "541100099" });
             rig.Site.AddDoor("Other unit's door", rig.Site.Engine.Add(new Device("Other unit", "TorvinixDevice_541100099")), 0).AddAccessRule(rig.Site.Staff.Guid);
+            // The other unit is not on the network: its task ends in the super-user setup, and the sync goes on without it.
+            rig.Manager.StartSyncing(541100099);
             await rig.StartAsync();
             var id = rig.Site.DeviceId;
 
@@ -103,6 +105,19 @@ namespace Torvinix.Tests
             Assert.Equal(0, info.SyncingUserCount + info.FailedUserCount + info.FailedDoorCount);
             Assert.Null(info.LastError);
             Assert.Equal(1u, rig.Manager.SyncCount);
+
+            Assert.Equal(SyncManager.SyncTaskStatus.Shutdown, rig.Manager.GetSyncTaskInfo(541100099).Status);
+            Assert.NotNull(rig.Manager.GetSyncTaskInfo(541100099).LastError);
+            // Once it is connected, starting it again sets it up again.
+            DeviceSimulator.AddDevice(541100099, BS2DeviceTypeEnum.VISUAL_FACE_READER, "127.0.0.15");
+            Assert.True(rig.Sdk.ConnectDevice("127.0.0.15", out _));
+            rig.Manager.StartSyncing(541100099);
+            for (var i = 0; i < 100 && rig.Manager.GetSyncTaskInfo(541100099).Status != SyncManager.SyncTaskStatus.Idle; i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.Equal(SyncManager.SyncTaskStatus.Idle, rig.Manager.GetSyncTaskInfo(541100099).Status);
+            DeviceSimulator.RemoveDevice(541100099);
         }
 
         [Fact]

@@ -339,7 +339,7 @@ namespace TorvinixDeviceSyncer
             {
                 try
                 {
-                    // Wait for all the sync tasks to be idle
+                    // Wait for all the sync tasks to be idle (a task that has ended waits for nothing)
                     _logger.TraceInformation("Waiting for all the SyncTasks to be standby...");
                     while (true)
                     {
@@ -350,7 +350,7 @@ namespace TorvinixDeviceSyncer
                         }
                         if (_tasks.Count != 0)
                         {
-                            if (!_tasks.Values.ToList().Any(t => t.Status != SyncTaskStatus.Idle))
+                            if (!_tasks.Values.ToList().Any(t => t.Status != SyncTaskStatus.Idle && t.Status != SyncTaskStatus.Shutdown))
                             {
                                 break;
                             }
@@ -465,7 +465,7 @@ namespace TorvinixDeviceSyncer
 
         private void startSyncing(UInt32 deviceId)
         {
-            if (_tasks.ContainsKey(deviceId))
+            if (_tasks.TryGetValue(deviceId, out var running) && running.Status != SyncTaskStatus.Shutdown)
             {
                 _logger.TraceDebug($"Sync task already running for device {deviceId}. Ignoring StartSync call.");
                 return;
@@ -475,7 +475,7 @@ namespace TorvinixDeviceSyncer
             _semaphores[deviceId] = semaphore;
             var task = new SyncDeviceTask(
                 deviceId, semaphore, _engine, _sdkHelper, _gscRepository, _torvinixDeviceRepository, _biometricsRepository, _serviceFactory);
-            _tasks.Add(deviceId, task);
+            _tasks[deviceId] = task;
             task.Start();
         }
 

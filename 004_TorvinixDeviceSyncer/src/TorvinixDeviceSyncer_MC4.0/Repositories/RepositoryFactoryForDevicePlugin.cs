@@ -214,6 +214,7 @@ namespace TorvinixDeviceSyncer.Repositories
             catch (Exception e)
             {
                 _logger.TraceError(e, "Error ensuring super users.");
+                throw;
             }
         }
     }

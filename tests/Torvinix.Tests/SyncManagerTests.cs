@@ -89,6 +89,9 @@ namespace Torvinix.Tests
             var groups = await rig.GroupsAsync();
             Assert.Equal(new[] { "Cleaners", "Staff" }, groups.Select(g => g.Name).OrderBy(n => n));
             Assert.All(groups, g => Assert.Single(g.AccessLevels));
+            // The groups read from the device can be gone through more than once.
+            var read = await rig.Device.GetAccessGroups(id, levels);
+            Assert.Equal(read.Select(g => g.Name), read.Select(g => g.Name));
 
             var users = await rig.UsersAsync();
             Assert.Equal(new[] { "Alice", "Bob", "Carol", "Dave" }, users.Select(u => u.Name));

@@ -108,7 +108,7 @@ namespace TorvinixDeviceSyncer.Repositories
                     };
 
                     return deviceAccessGroup;
-                });
+                }).ToList();
                 return result;
             }
             catch (Exception e)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -103,8 +104,8 @@ namespace TorvinixDeviceSyncer
         private readonly Thread _managerThread;
         private readonly Thread _gscMonitorThread;
 
-        private readonly Dictionary<UInt32, SyncDeviceTask> _tasks = new Dictionary<uint, SyncDeviceTask>();
-        private readonly Dictionary<UInt32, SemaphoreSlim> _semaphores = new Dictionary<uint, SemaphoreSlim>();
+        private readonly ConcurrentDictionary<UInt32, SyncDeviceTask> _tasks = new ConcurrentDictionary<uint, SyncDeviceTask>();
+        private readonly ConcurrentDictionary<UInt32, SemaphoreSlim> _semaphores = new ConcurrentDictionary<uint, SemaphoreSlim>();
         private class SyncRequest
         {
             public SyncOp Operation { get; set; }
@@ -429,7 +430,7 @@ namespace TorvinixDeviceSyncer
                     _logger.TraceInformation($"Sending sync requests to active {_tasks.Count} devices... syncCount={_syncCount}");
                     foreach (var deviceId in _tasks.Keys)
                     {
-                        if (_semaphores[deviceId].CurrentCount == 0)
+                        if (_semaphores.TryGetValue(deviceId, out var semaphore) && semaphore.CurrentCount == 0)
                         {
                             _requestChannel.Writer.TryWrite(new SyncRequest() { Operation = SyncOp.SyncNow, DeviceId = deviceId });
                         }
@@ -481,37 +482,33 @@ namespace TorvinixDeviceSyncer
 
         private void stopSyncing(uint deviceId)
         {
-            if (!_tasks.ContainsKey(deviceId))
+            if (!_tasks.TryRemove(deviceId, out var task))
             {
                 _logger.TraceDebug($"Sync task not running for device {deviceId}. Ignoring StopSync call.");
                 return;
             }
 
-            _semaphores.Remove(deviceId);
-            var task = _tasks[deviceId];
-            _tasks.Remove(deviceId);
+            _semaphores.TryRemove(deviceId, out _);
             task.Stop();
         }
 
         private void syncNow(UInt32 deviceId)
         {
-            if (!_tasks.ContainsKey(deviceId))
+            if (!_tasks.TryGetValue(deviceId, out var task) || !_semaphores.TryGetValue(deviceId, out var semaphore))
             {
                 _logger.TraceDebug($"Sync task not running for device {deviceId}. Ignoring SyncNow call.");
                 return;
             }
 
-            var task = _tasks[deviceId];
-
-            if (_semaphores[deviceId].CurrentCount == 0 && task.Initialized)
+            if (semaphore.CurrentCount == 0 && task.Initialized)
             {
-                _semaphores[deviceId].Release();
+                semaphore.Release();
             }
         }
 
         public SyncTaskInfo GetSyncTaskInfo(UInt32 deviceId)
         {
-            if (!_tasks.ContainsKey(deviceId))
+            if (!_tasks.TryGetValue(deviceId, out var task))
             {
 
                 return new SyncTaskInfo()
@@ -520,8 +517,6 @@ namespace TorvinixDeviceSyncer
                     Status = SyncTaskStatus.None,
                 };
             }
-
-            var task = _tasks[deviceId];
 
             var info = new SyncTaskInfo()
             {

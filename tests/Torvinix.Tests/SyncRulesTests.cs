@@ -71,6 +71,25 @@ namespace Torvinix.Tests
         }
 
         [Fact]
+        public async Task BiometricsCommittedBeforeTheirChangedUserStayWithIt()
+        {
+            var device = new SyncDevice(1);
+            using (await device.Transaction.LockAsync(SyncDevice.TransactionMode.Init))
+            {
+                device.OnUserPulled(User(1, "Alice", null));
+            }
+            var biometrics = new DeviceBiometrics(1) { UserFaces = new UserFaces(DateTime.UtcNow) };
+            using (await device.Transaction.LockAsync(SyncDevice.TransactionMode.Commit))
+            {
+                device.CommitBiometrics(biometrics);
+                device.CommitUser(User(1, "Alice Smith", null));
+            }
+
+            Assert.Equal("Alice Smith", device.UsersToSync[1].Name);
+            Assert.Same(biometrics, device.UsersToSync[1].Biometrics);
+        }
+
+        [Fact]
         public void ClassifierGroupsUsersByWhatTheDeviceMustDo()
         {
             var changedBiometrics = new DeviceUser(3) { Status = SyncStatus.Updated };

@@ -442,6 +442,11 @@ namespace TorvinixDeviceSyncer.Services
                 _logger.TraceDebug("New User => " + deviceUser.ToString());
 
                 deviceUser.Status = SyncStatus.Updated;
+                if (_usersToSync.TryGetValue(deviceUser.Id, out DeviceUser? scheduledUser))
+                {
+                    // biometrics committed before the user were scheduled with a clone of the existing user: keep them
+                    deviceUser.Biometrics = scheduledUser.Biometrics;
+                }
                 _usersToSync[deviceUser.Id] = deviceUser;
             }
 

@@ -62,14 +62,8 @@ namespace Torvinix.Example
                     && status.SyncTasks.All(t => t.Status == SyncManager.SyncTaskStatus.None || t.LastSuccessTimestamp > DateTime.MinValue)); i++)
                 {
                     Thread.Sleep(1000);
-                    try
-                    {
-                        status = engine.RequestManager.SendRequest<SyncStatusMonitor.SyncStatusInfoRequest, SyncStatusMonitor.SyncStatusInfo>(new SyncStatusMonitor.SyncStatusInfoRequest());
-                    }
-                    catch (ArgumentNullException)
-                    {
-                        // No status written by the plug-in yet.
-                    }
+                    // A device is listed once the plug-in has written its status.
+                    status = engine.RequestManager.SendRequest<SyncStatusMonitor.SyncStatusInfoRequest, SyncStatusMonitor.SyncStatusInfo>(new SyncStatusMonitor.SyncStatusInfoRequest());
                 }
                 Console.WriteLine($"==> Sync status: {status?.SyncStatus}, last sync {status?.LastTriggerTimestamp:HH:mm:ss} UTC, error: {status?.LastError?.Message ?? "none"}");
                 foreach (var t in status?.SyncTasks ?? new())

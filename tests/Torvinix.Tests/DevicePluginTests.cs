@@ -50,14 +50,8 @@ namespace Torvinix.Tests
                 for (int i = 0; i < 60 && task.LastSuccessTimestamp == default; i++)
                 {
                     await Task.Delay(1000);
-                    try
-                    {
-                        task = site.Engine.RequestManager.SendRequest<SyncStatusMonitor.SyncStatusInfoRequest, SyncStatusMonitor.SyncStatusInfo>(new SyncStatusMonitor.SyncStatusInfoRequest()).SyncTasks.Single();
-                    }
-                    catch (ArgumentNullException)
-                    {
-                        // no status written yet
-                    }
+                    // No task is listed until the status monitor has written the device's state.
+                    task = site.Engine.RequestManager.SendRequest<SyncStatusMonitor.SyncStatusInfoRequest, SyncStatusMonitor.SyncStatusInfo>(new SyncStatusMonitor.SyncStatusInfoRequest()).SyncTasks.SingleOrDefault();
                 }
                 Assert.Equal((2, 2, 4), (task.SyncedDoorCount, task.SyncedScheduleCount, task.SyncedUserCount));
                 var iface = unit.Channels["Site"].Interfaces["TVX-1"];

@@ -18,6 +18,8 @@ namespace Torvinix.Tests
             await rig.StartAsync();
             var monitor = new SyncStatusMonitor(rig.Site.Engine, rig.Manager);
             rig.Site.Engine.RequestManager.AddRequestHandler<SyncStatusInfoRequest, SyncStatusInfo>(monitor.OnSyncTasksInfoRequestReceived);
+            // Asked before the monitor has written any device's state.
+            Assert.Empty(rig.Site.Engine.RequestManager.SendRequest<SyncStatusInfoRequest, SyncStatusInfo>(new SyncStatusInfoRequest()).SyncTasks);
             monitor.Start();
             try
             {

@@ -165,6 +165,7 @@ namespace TorvinixDeviceSyncer
             _logger.TraceInformation("SyncTasksInfoRequest received.");
 
             var syncTasks = getTorvinixDeviceCustomEntities().
+                Where(x => x.StateExtra != null).
                 Select(x => JsonConvert.DeserializeObject<SyncManager.SyncTaskInfo>(x.StateExtra)).ToList();
 
             var responseObj = new SyncStatusInfo

@@ -81,6 +81,11 @@ namespace Torvinix.Tests
 
             Assert.Same(site.Carol, await repository.GetCardholderAsync(userId));
             Assert.Null(await repository.GetCardholderAsync(userId + 100));
+
+            // A door it has not loaded: its id from the custom field, a number as Security Center keeps it.
+            var doorField = site.CustomFieldService.CustomFields.Single(f => f.EntityType == Genetec.Sdk.EntityType.Door);
+            site.CustomFieldService.SetValue(doorField, site.BackDoor.Guid, 12);
+            Assert.Equal(12u, repository.GetTorvinixDoorId(site.BackDoor.Guid));
         }
 
         [Fact]

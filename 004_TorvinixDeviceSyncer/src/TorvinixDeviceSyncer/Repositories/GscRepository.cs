@@ -139,7 +139,7 @@ namespace TorvinixDeviceSyncer.Repositories
 
             if (_customFields.TryGetValue(EntityType.Door, out var customField))
             {
-                var value = (uint)_customFieldService.GetValue(customField, genetecDoorGuid);
+                var value = (uint)_customFieldService.GetValue<int>(customField, genetecDoorGuid);
                 if (value > 0)
                 {
                     return value;

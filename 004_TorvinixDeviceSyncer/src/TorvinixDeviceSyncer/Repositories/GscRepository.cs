@@ -744,12 +744,13 @@ namespace TorvinixDeviceSyncer.Repositories
                 var customFields = await _engine.LoadCustomFieldForRequiredEntities(_customFieldService);
                 foreach (var customField in customFields)
                 {
-                    _customFields.Add(customField.EntityType, customField);
+                    _customFields[customField.EntityType] = customField;
                 }
             }
             catch (Exception ex)
             {
                 _logger.TraceError(ex, "Error while loading Custom Fields");
+                throw;
             }
         }
 

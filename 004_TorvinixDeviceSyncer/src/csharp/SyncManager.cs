@@ -722,7 +722,7 @@ namespace TorvinixDeviceSyncer
             {
                 if (_cts.IsCancellationRequested)
                 {
-                    throw new InvalidOperationException("Task is not running");
+                    throw new OperationCanceledException(_cts.Token);
                 }
             }
 

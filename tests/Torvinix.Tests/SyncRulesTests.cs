@@ -159,6 +159,9 @@ namespace Torvinix.Tests
             var repository = new RepositoryFactoryForDevicePlugin().CreateTorvinixDeviceRepository(site.Sdk);
 
             await Assert.ThrowsAsync<FormatException>(() => new DeviceDownloader(new SyncDevice(id), repository, null).DownloadAsync());
+            // A device that can't be reached: its first read fails the download.
+            var offline = site.Add(BS2DeviceTypeEnum.VISUAL_FACE_READER).id;
+            await Assert.ThrowsAsync<Exception>(() => new DeviceDownloader(new SyncDevice(offline), repository, null).DownloadAsync());
         }
 
         [Fact]

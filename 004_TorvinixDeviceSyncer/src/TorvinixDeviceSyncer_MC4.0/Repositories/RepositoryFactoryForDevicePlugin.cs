@@ -55,7 +55,7 @@ namespace TorvinixDeviceSyncer.Repositories
             catch (Exception e)
             {
                 _logger.TraceError(e, "Error getting doors from device.");
-                return Enumerable.Empty<DeviceDoor>();
+                throw;
             }
 
         }
@@ -70,7 +70,7 @@ namespace TorvinixDeviceSyncer.Repositories
             catch (Exception e)
             {
                 _logger.TraceError(e, "Error getting schedules from device.");
-                return Enumerable.Empty<DeviceSchedule>();
+                throw;
             }
         }
 
@@ -84,7 +84,7 @@ namespace TorvinixDeviceSyncer.Repositories
             catch (Exception e)
             {
                 _logger.TraceError(e, "Error getting schedules from device.");
-                return Enumerable.Empty<DeviceAccessLevel>();
+                throw;
             }
         }
 
@@ -114,7 +114,7 @@ namespace TorvinixDeviceSyncer.Repositories
             catch (Exception e)
             {
                 _logger.TraceError(e, "Error getting schedules from device.");
-                return Enumerable.Empty<DeviceAccessGroup>();
+                throw;
             }
         }
 
@@ -128,7 +128,7 @@ namespace TorvinixDeviceSyncer.Repositories
             catch (Exception e)
             {
                 _logger.TraceError(e, "Error getting users from device.");
-                return Enumerable.Empty<DeviceUser>();
+                throw;
             }
         }
 

@@ -83,7 +83,7 @@ namespace TorvinixDeviceSyncer.Repositories
             }
             catch (Exception e)
             {
-                _logger.TraceError(e, "Error getting schedules from device.");
+                _logger.TraceError(e, "Error getting access levels from device.");
                 throw;
             }
         }
@@ -113,7 +113,7 @@ namespace TorvinixDeviceSyncer.Repositories
             }
             catch (Exception e)
             {
-                _logger.TraceError(e, "Error getting schedules from device.");
+                _logger.TraceError(e, "Error getting access groups from device.");
                 throw;
             }
         }

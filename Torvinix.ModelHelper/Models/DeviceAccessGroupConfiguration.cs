@@ -70,25 +70,25 @@ namespace Torvinix.ModelHelper.Models
 
         public override string ToString()
         {
-            StringBuilder _accessLevelString = new StringBuilder();
-            _accessLevelString.Append(name);
+            StringBuilder _accessGroupString = new StringBuilder();
+            _accessGroupString.Append(name);
 
             if (accessLevels != null)
             {
                 foreach (var _level in accessLevels)
                 {
-                    _accessLevelString.Append(_level.ToString());
+                    _accessGroupString.Append(_level.ToString());
                 }
             }
             if (floorLevels != null)
             {
                 foreach (var _floor in floorLevels)
                 {
-                    _accessLevelString.Append(_floor.ToString());
+                    _accessGroupString.Append(_floor.ToString());
                 }
             }
 
-            return _accessLevelString.ToString();
+            return _accessGroupString.ToString();
         }
     }
 }

@@ -102,7 +102,7 @@ namespace Torvinix.RIOAPIHelper
         {
             ServicePointManager.DefaultConnectionLimit = 3000;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            unitCertificateValidationCallback = (RemoteCertificateValidationCallback)delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+            unitCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
             {
                 return true;
             };

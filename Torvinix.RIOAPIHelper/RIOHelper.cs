@@ -1660,17 +1660,17 @@ namespace Torvinix.RIOAPIHelper
         /// <summary>
         /// This method is used to get the latest authentication cookie from the authentication cookie collection (Value ==> ".Authentication")
         /// </summary>
-        /// <param name="argVal">Authentication response cookie collection</param>
+        /// <param name="argCookies">Authentication response cookie collection</param>
         /// <returns>bool</returns>
-        private bool ParseAuthenticationCookie(CookieCollection argVal)
+        private bool ParseAuthenticationCookie(CookieCollection argCookies)
         {
             try
             {
-                foreach (Cookie response in argVal)
+                foreach (Cookie cookie in argCookies)
                 {
-                    if (response.Name.Equals(".AUTHENTICATION"))
+                    if (cookie.Name.Equals(".AUTHENTICATION"))
                     {
-                        this.authenticationCookie = response;
+                        this.authenticationCookie = cookie;
                         if (!authenticationCookie.Expired)
                         {
                             return true;

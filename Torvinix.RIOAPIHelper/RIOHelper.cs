@@ -852,8 +852,8 @@ namespace Torvinix.RIOAPIHelper
 
                 try
                 {
-                    string b = argIsConnected ? "True" : "False";
-                    string reqString = "<Request><BusUpdate><SetConnected><Interface>" + argInterfaceName + "</Interface><IsConnected>" + b + "</IsConnected><SpecificDevices><None/></SpecificDevices></SetConnected></BusUpdate></Request>";
+                    string isConnectedText = argIsConnected ? "True" : "False";
+                    string reqString = "<Request><BusUpdate><SetConnected><Interface>" + argInterfaceName + "</Interface><IsConnected>" + isConnectedText + "</IsConnected><SpecificDevices><None/></SpecificDevices></SetConnected></BusUpdate></Request>";
                     _logger.TraceDebug(new TraceEntry() { Message = "Request payload for updating the connection status of interface.", DetailedMessage = "Url: \n" + webUrl + "\n\n\nRequest: \n" + reqString });
 
                     HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(webUrl);

@@ -1294,8 +1294,7 @@ namespace Torvinix.RIOAPIHelper
                 {
                     this.pollingTaskCollection.TryAdd(argChannelName, new TaskFactory().StartNew(new Func<object, Task>(async (argVal) =>
                     {
-                        string t = argChannelName.ToString();
-                        await this.InternalPollingTask(t);
+                        await this.InternalPollingTask(argChannelName);
                     }), argChannelName).Unwrap());
                 }
             }

@@ -1335,10 +1335,7 @@ namespace Torvinix.RIOAPIHelper
                     LongPollingResponse sessionResp = await this.StartPollingSessionAsync(argChannelName);
                     if (sessionResp != null)
                     {
-                        string uri = sessionResp.longPollingUri;
-                        string hangupUri = sessionResp.hangupUri;
-
-                        LongPollingResponse pollingresp = await this.LongPollingAsync(uri);
+                        LongPollingResponse pollingresp = await this.LongPollingAsync(sessionResp.longPollingUri);
                         if (pollingresp != null)
                         {
                             this.HandlePollingResponseCallBack(pollingresp);

@@ -1720,7 +1720,7 @@ namespace Torvinix.RIOAPIHelper
                 {
                     cloudlinkConnectionCallback = this.cloudLinkConnectionEvent;
                 }
-                if (cloudlinkConnectionCallback != null && cloudlinkConnectionCallback != null)
+                if (cloudlinkConnectionCallback != null)
                 {
                     cloudlinkConnectionCallback.Invoke(this, new CloudLinkConnectionEventArgs()
                     {

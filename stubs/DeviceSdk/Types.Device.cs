@@ -1,5 +1,5 @@
 // Stand-in for the Torvinix device SDK (a device, not the product): device information and
-// configuration structures, with the fields and array lengths the callers in 003 use.
+// configuration structures, with the fields and array lengths the callers in Torvinix.SDKHelper use.
 using System;
 using System.Runtime.InteropServices;
 

@@ -1,5 +1,5 @@
 // Stand-in for the Torvinix device SDK (a device, not the product): its enumerations and constants,
-// with the members and values the callers in 003 use. Values are this stand-in's own.
+// with the members and values the callers in Torvinix.SDKHelper use. Values are this stand-in's own.
 using System;
 
 namespace Torvinix

@@ -119,7 +119,7 @@ namespace Torvinix.Tests
         public async Task WithoutTheDatabaseTheConnectionErrorIsLoggedAndTheSyncGoesOn()
         {
             using var rig = new SyncRig(541200002, "127.0.0.22");
-#pragma warning disable CS0618 // the real System.Data.SqlClient, as 004 uses it
+#pragma warning disable CS0618 // the real System.Data.SqlClient, as TorvinixDeviceSyncer uses it
             var provider = new BiometricsDataActionProvider(() => new SqlConnection("Data Source=127.0.0.1,1;Connect Timeout=2;Pooling=false"));
 #pragma warning restore CS0618
             rig.Site.Engine.ReportManager.AddCustomReportHandler(CustomReportId.Value, (filterData, table) => provider.FillBiometricData(BiometricsDataRequest.Deserialize(filterData), BiometricsDataTable.AddColumns(table)));

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // Change detection of the 001 device configuration models (CompareData).
+    // Change detection of the device configuration models (CompareData).
     public class ConfigurationCompareTests
     {
         private static DeviceScheduleConfiguration Weekly(string name, ushort start, ushort end)

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // The Security Center data the sync rests on (job 5), on the Genetec stand-in.
+    // The Security Center data the sync rests on, on the Genetec stand-in.
     public class GscRepositoryTests
     {
         internal static async Task<GscRepository> Loaded(SyncSite site)

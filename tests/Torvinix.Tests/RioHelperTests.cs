@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // The Cloud Link client (002 RIOHelper) against the Cloud Link stand-in started in-process on a free loopback port.
+    // The Cloud Link client (RIOHelper) against the Cloud Link stand-in started in-process on a free loopback port.
     public class RioHelperTests : IAsyncLifetime
     {
         private const string Password = "p@ss w&rd";

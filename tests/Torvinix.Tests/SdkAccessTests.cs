@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // 003 SDKHelperClass: access levels and access groups on a simulated device (issue 4, job 3).
+    // SDKHelperClass: access levels and access groups on a simulated device.
     [Collection("Devices")]
     public class SdkAccessTests
     {

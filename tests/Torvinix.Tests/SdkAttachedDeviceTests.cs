@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // 003 SDKHelperClass: RS-485 slaves and Wiegand devices attached to a simulated device (issue 4, job 8).
+    // SDKHelperClass: RS-485 slaves and Wiegand devices attached to a simulated device.
     [Collection("Devices")]
     public class SdkAttachedDeviceTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // 003 SDKHelperClass: fingerprint and face capture for enrolment on simulated devices (issue 4, job 5).
+    // SDKHelperClass: fingerprint and face capture for enrolment on simulated devices.
     [Collection("Devices")]
     public class SdkBiometricTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // 003 SDKHelperClass: SDK start, discovery, connection (job 1) on the device SDK stand-in.
+    // SDKHelperClass: SDK start, discovery, connection on the device SDK stand-in.
     [Collection("Devices")]
     public class SdkConnectionTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // 003 SDKHelperClass: door control, the event log and monitoring on a simulated device (issue 4, jobs 6 and 7).
+    // SDKHelperClass: door control, the event log and monitoring on a simulated device.
     [Collection("Devices")]
     public class SdkControlTests
     {

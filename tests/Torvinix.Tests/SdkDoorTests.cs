@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // 003 SDKHelperClass: doors on a simulated device (issue 4, job 1).
+    // SDKHelperClass: doors on a simulated device.
     [Collection("Devices")]
     public class SdkDoorTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // 003 SDKHelperClass: restart, resources, firmware and factory reset (job 5) on the device SDK stand-in.
+    // SDKHelperClass: restart, resources, firmware and factory reset on the device SDK stand-in.
     [Collection("Devices")]
     public class SdkMaintenanceTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // 003 SDKHelperClass: weekly and daily schedules on a simulated device (issue 4, job 2).
+    // SDKHelperClass: weekly and daily schedules on a simulated device.
     [Collection("Devices")]
     public class SdkScheduleTests
     {

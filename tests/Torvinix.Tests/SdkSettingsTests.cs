@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // 003 SDKHelperClass: device information, settings, card and Wiegand formats (jobs 2-4) on the device SDK stand-in.
+    // SDKHelperClass: device information, settings, card and Wiegand formats on the device SDK stand-in.
     [Collection("Devices")]
     public class SdkSettingsTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Torvinix.Tests
 {
-    // 003 SDKHelperClass: users, credentials and operators on a simulated device (issue 4, job 4).
+    // SDKHelperClass: users, credentials and operators on a simulated device.
     [Collection("Devices")]
     public class SdkUserTests
     {

@@ -7,7 +7,7 @@ using static TorvinixDeviceSyncer.SyncStatusMonitor;
 
 namespace Torvinix.Tests
 {
-    // Job 4: the sync status written into the device's custom entity and answered on request.
+    // The sync status written into the device's custom entity and answered on request.
     [Collection("Devices")]
     public class SyncStatusMonitorTests
     {

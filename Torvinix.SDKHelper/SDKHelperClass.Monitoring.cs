@@ -21,7 +21,7 @@ namespace Torvinix.SDKHelper
         /// <param name="argCardConfig"></param>
         /// <param name="argClientCode"></param>
         public void ConfigureDeviceForMonitoring(uint argDeviceID, CardConfig argCardConfig,
-                                                    IntegrationClients argClientCode = (IntegrationClients)0)
+                                                    IntegrationClients argClientCode = IntegrationClients.NEXTAGE)
         {
             try
             {
@@ -38,7 +38,7 @@ namespace Torvinix.SDKHelper
                 }
                 else
                 {
-                    fpConfig.templateFormat = (byte)0;
+                    fpConfig.templateFormat = (byte)BS2FingerprintTemplateFormatEnum.FORMAT_DEFAULT;
 
                     err = (BS2ErrorCode)API.BS2_SetFingerprintConfig(sdkContext, argDeviceID, ref fpConfig);
                     if (err != BS2ErrorCode.BS_SDK_SUCCESS && err != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
@@ -464,7 +464,7 @@ namespace Torvinix.SDKHelper
                 do
                 {
                     logsPtr = IntPtr.Zero;
-                    if (API.BS2_GetLog(sdkContext, deviceID, eventIndex, fetchTotal, out logsPtr, out numberOfLogs) != (uint)1)
+                    if (API.BS2_GetLog(sdkContext, deviceID, eventIndex, fetchTotal, out logsPtr, out numberOfLogs) != (int)BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         throw new Exception("Can't get logs from event offset [" + offsetEventIndex.ToString() + "] for device [ID: " + deviceID.ToString() + "]");
                     }
@@ -513,18 +513,18 @@ namespace Torvinix.SDKHelper
                 foreach (var operatorID in operatorIDs)
                 {
                     Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(operatorID);
-                    Array.Clear(authOperatorLevel.userID, 0, 32);
+                    Array.Clear(authOperatorLevel.userID, 0, BS2Environment.BS2_USER_ID_SIZE);
                     Array.Copy(bytes, authOperatorLevel.userID, bytes.Length);
 
-                    if (operatorLevel == 1) //ALL_USER
+                    if (operatorLevel == (int)BS2UserOperatorType.ALL_USER)
                     {
                         authOperatorLevel.level = (byte)BS2UserOperatorType.ALL_USER;
                     }
-                    else if (operatorLevel == 2) //USER_MANAGER
+                    else if (operatorLevel == (int)BS2UserOperatorType.USER_MANAGER)
                     {
                         authOperatorLevel.level = (byte)BS2UserOperatorType.USER_MANAGER;
                     }
-                    else if (operatorLevel == 3) //CONFIGURATION
+                    else if (operatorLevel == (int)BS2UserOperatorType.CONFIGURATION)
                     {
                         authOperatorLevel.level = (byte)BS2UserOperatorType.CONFIGURATION;
                     }
@@ -575,18 +575,18 @@ namespace Torvinix.SDKHelper
                 foreach (var operatorID in operatorIDs)
                 {
                     Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(operatorID.ToString());
-                    Array.Clear(authOperatorLevel.userID, 0, 32);
+                    Array.Clear(authOperatorLevel.userID, 0, BS2Environment.BS2_USER_ID_SIZE);
                     Array.Copy(bytes, authOperatorLevel.userID, bytes.Length);
 
-                    if (operatorLevel == 1) //ALL_USER
+                    if (operatorLevel == (int)BS2UserOperatorType.ALL_USER)
                     {
                         authOperatorLevel.level = (byte)BS2UserOperatorType.ALL_USER;
                     }
-                    else if (operatorLevel == 2) //USER_MANAGER
+                    else if (operatorLevel == (int)BS2UserOperatorType.USER_MANAGER)
                     {
                         authOperatorLevel.level = (byte)BS2UserOperatorType.USER_MANAGER;
                     }
-                    else if (operatorLevel == 3) //CONFIGURATION
+                    else if (operatorLevel == (int)BS2UserOperatorType.CONFIGURATION)
                     {
                         authOperatorLevel.level = (byte)BS2UserOperatorType.CONFIGURATION;
                     }
@@ -624,7 +624,7 @@ namespace Torvinix.SDKHelper
                 List<string> operatorIDs = new List<string>();
                 operatorIDs.Add(userID);
 
-                Int32 size = 32; // BS2_USER_ID_SIZE
+                Int32 size = BS2Environment.BS2_USER_ID_SIZE;
 
                 Byte[] userIdByte = new Byte[size];
 
@@ -671,7 +671,7 @@ namespace Torvinix.SDKHelper
                 List<uint> operatorIDs = new List<uint>();
                 operatorIDs.Add(userID);
 
-                Int32 size = 32; // BS2_USER_ID_SIZE
+                Int32 size = BS2Environment.BS2_USER_ID_SIZE;
 
                 Byte[] userIdByte = new Byte[size];
 

@@ -180,8 +180,8 @@ namespace Torvinix.SDKHelper
         /// </summary>
         /// <param name="doorIDList"></param>
         /// <param name="deviceID"></param>
-        /// <param name="flag"></param>
-        public void ReleaseDoor(List<UInt32> doorIDList, UInt32 deviceID, int flag)
+        /// <param name="lockUnlockOption"></param>
+        public void ReleaseDoor(List<UInt32> doorIDList, UInt32 deviceID, int lockUnlockOption)
         {
             try
             {
@@ -196,19 +196,19 @@ namespace Torvinix.SDKHelper
                     }
 
                     Byte unlockOption = 0b00000000;
-                    if (flag == (int)LockUnlockOption.SINGLE_RELEASE)
+                    if (lockUnlockOption == (int)LockUnlockOption.SINGLE_RELEASE)
                     {
                         unlockOption = 0b00000000;
                     }
-                    else if (flag == (int)LockUnlockOption.SINGLE_UNLOCK)
+                    else if (lockUnlockOption == (int)LockUnlockOption.SINGLE_UNLOCK)
                     {
                         unlockOption = 0b00000001;
                     }
-                    else if (flag == (int)LockUnlockOption.SINGLE_LOCK)
+                    else if (lockUnlockOption == (int)LockUnlockOption.SINGLE_LOCK)
                     {
                         unlockOption = 0b00000010;
                     }
-                    else if (flag == (int)LockUnlockOption.LONG_RELEASE)
+                    else if (lockUnlockOption == (int)LockUnlockOption.LONG_RELEASE)
                     {
                         unlockOption = 0b00000100;
                     }
@@ -232,7 +232,7 @@ namespace Torvinix.SDKHelper
             }
             catch (Exception ex)
             {
-                _logger.TraceError(ex, "Error while releasing doors from device [ID: " + deviceID.ToString() + "] [Door Flag: " + flag.ToString() + "]: " + ex.Message);
+                _logger.TraceError(ex, "Error while releasing doors from device [ID: " + deviceID.ToString() + "] [Door Flag: " + lockUnlockOption.ToString() + "]: " + ex.Message);
             }
         }
 
@@ -241,8 +241,8 @@ namespace Torvinix.SDKHelper
         /// </summary>
         /// <param name="doorIDList"></param>
         /// <param name="deviceID"></param>
-        /// <param name="flag"></param>
-        public void LockDoor(List<UInt32> doorIDList, UInt32 deviceID, int flag)
+        /// <param name="lockUnlockOption"></param>
+        public void LockDoor(List<UInt32> doorIDList, UInt32 deviceID, int lockUnlockOption)
         {
             try
             {
@@ -257,19 +257,19 @@ namespace Torvinix.SDKHelper
                     }
 
                     Byte unlockOption = 0b00000000;
-                    if (flag == (int)LockUnlockOption.SINGLE_RELEASE)
+                    if (lockUnlockOption == (int)LockUnlockOption.SINGLE_RELEASE)
                     {
                         unlockOption = 0b00000000;
                     }
-                    else if (flag == (int)LockUnlockOption.SINGLE_UNLOCK)
+                    else if (lockUnlockOption == (int)LockUnlockOption.SINGLE_UNLOCK)
                     {
                         unlockOption = 0b00000001;
                     }
-                    else if (flag == (int)LockUnlockOption.SINGLE_LOCK)
+                    else if (lockUnlockOption == (int)LockUnlockOption.SINGLE_LOCK)
                     {
                         unlockOption = 0b00000010;
                     }
-                    else if (flag == (int)LockUnlockOption.LONG_RELEASE)
+                    else if (lockUnlockOption == (int)LockUnlockOption.LONG_RELEASE)
                     {
                         unlockOption = 0b00000100;
                     }
@@ -293,7 +293,7 @@ namespace Torvinix.SDKHelper
             }
             catch (Exception ex)
             {
-                _logger.TraceError(ex, "Error while locking doors from device [ID: " + deviceID.ToString() + "] [Door Flag: " + flag.ToString() + "]: " + ex.Message);
+                _logger.TraceError(ex, "Error while locking doors from device [ID: " + deviceID.ToString() + "] [Door Flag: " + lockUnlockOption.ToString() + "]: " + ex.Message);
             }
         }
 
@@ -302,10 +302,10 @@ namespace Torvinix.SDKHelper
         /// </summary>
         /// <param name="doorIDList"></param>
         /// <param name="deviceID"></param>
-        /// <param name="flag"></param>
-        public void UnlockDoor(List<uint> doorIDList, uint deviceID, int flag)
+        /// <param name="lockUnlockOption"></param>
+        public void UnlockDoor(List<uint> doorIDList, uint deviceID, int lockUnlockOption)
         {
-            _logger.TraceDebug("Unlocking doors from device [ID: " + deviceID.ToString() + "] [Door Flag: " + flag.ToString() + "] Door IDs " + string.Join(", ", doorIDList));
+            _logger.TraceDebug("Unlocking doors from device [ID: " + deviceID.ToString() + "] [Door Flag: " + lockUnlockOption.ToString() + "] Door IDs " + string.Join(", ", doorIDList));
             try
             {
                 if (doorIDList.Count > 0)
@@ -319,19 +319,19 @@ namespace Torvinix.SDKHelper
                     }
 
                     Byte unlockOption = 0b00000000;
-                    if (flag == (int)LockUnlockOption.SINGLE_RELEASE)
+                    if (lockUnlockOption == (int)LockUnlockOption.SINGLE_RELEASE)
                     {
                         unlockOption = 0b00000000;
                     }
-                    else if (flag == (int)LockUnlockOption.SINGLE_UNLOCK)
+                    else if (lockUnlockOption == (int)LockUnlockOption.SINGLE_UNLOCK)
                     {
                         unlockOption = 0b00000001;
                     }
-                    else if (flag == (int)LockUnlockOption.SINGLE_LOCK)
+                    else if (lockUnlockOption == (int)LockUnlockOption.SINGLE_LOCK)
                     {
                         unlockOption = 0b00000010;
                     }
-                    else if (flag == (int)LockUnlockOption.LONG_RELEASE)
+                    else if (lockUnlockOption == (int)LockUnlockOption.LONG_RELEASE)
                     {
                         unlockOption = 0b00000100;
                     }
@@ -355,7 +355,7 @@ namespace Torvinix.SDKHelper
             }
             catch (Exception ex)
             {
-                _logger.TraceError(ex, "Error while unlocking doors from device [ID: " + deviceID.ToString() + "] [Door Flag: " + flag.ToString() + "]: " + ex.Message);
+                _logger.TraceError(ex, "Error while unlocking doors from device [ID: " + deviceID.ToString() + "] [Door Flag: " + lockUnlockOption.ToString() + "]: " + ex.Message);
             }
         }
 
@@ -618,7 +618,7 @@ namespace Torvinix.SDKHelper
         // BS2_RemoveAuthOperatorLevelEx
         public void DelAuthOperatorLevelEx(uint deviceID, string userID)
         {
-            IntPtr userOperatorLevelPtr = IntPtr.Zero;
+            IntPtr operatorIDsPtr = IntPtr.Zero;
             try
             {
                 List<string> operatorIDs = new List<string>();
@@ -628,9 +628,9 @@ namespace Torvinix.SDKHelper
 
                 Byte[] userIdByte = new Byte[size];
 
-                userOperatorLevelPtr = Marshal.AllocHGlobal(size * operatorIDs.Count);
+                operatorIDsPtr = Marshal.AllocHGlobal(size * operatorIDs.Count);
 
-                IntPtr arrayPtr = userOperatorLevelPtr;
+                IntPtr arrayPtr = operatorIDsPtr;
                 foreach (var operatorID in operatorIDs)
                 {
                     Array.Clear(userIdByte, 0, userIdByte.Length);
@@ -642,7 +642,7 @@ namespace Torvinix.SDKHelper
                     arrayPtr += size;
                 }
 
-                BS2ErrorCode result = (BS2ErrorCode)API.BS2_RemoveAuthOperatorLevelEx(sdkContext, deviceID, userOperatorLevelPtr, (UInt32)operatorIDs.Count);
+                BS2ErrorCode result = (BS2ErrorCode)API.BS2_RemoveAuthOperatorLevelEx(sdkContext, deviceID, operatorIDsPtr, (UInt32)operatorIDs.Count);
                 if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                 {
                     throw new Exception(result.ToString());
@@ -654,7 +654,7 @@ namespace Torvinix.SDKHelper
             }
             finally
             {
-                Marshal.FreeHGlobal(userOperatorLevelPtr);
+                Marshal.FreeHGlobal(operatorIDsPtr);
             }
         }
 
@@ -665,7 +665,7 @@ namespace Torvinix.SDKHelper
         /// <param name="userID"></param>
         public void DelAuthOperatorLevelExV2(uint deviceID, uint userID)
         {
-            IntPtr userOperatorLevelPtr = IntPtr.Zero;
+            IntPtr operatorIDsPtr = IntPtr.Zero;
             try
             {
                 List<uint> operatorIDs = new List<uint>();
@@ -675,9 +675,9 @@ namespace Torvinix.SDKHelper
 
                 Byte[] userIdByte = new Byte[size];
 
-                userOperatorLevelPtr = Marshal.AllocHGlobal(size * operatorIDs.Count);
+                operatorIDsPtr = Marshal.AllocHGlobal(size * operatorIDs.Count);
 
-                IntPtr arrayPtr = userOperatorLevelPtr;
+                IntPtr arrayPtr = operatorIDsPtr;
                 foreach (var operatorID in operatorIDs)
                 {
                     Array.Clear(userIdByte, 0, userIdByte.Length);
@@ -689,7 +689,7 @@ namespace Torvinix.SDKHelper
                     arrayPtr += size;
                 }
 
-                BS2ErrorCode result = (BS2ErrorCode)API.BS2_RemoveAuthOperatorLevelEx(sdkContext, deviceID, userOperatorLevelPtr, (UInt32)operatorIDs.Count);
+                BS2ErrorCode result = (BS2ErrorCode)API.BS2_RemoveAuthOperatorLevelEx(sdkContext, deviceID, operatorIDsPtr, (UInt32)operatorIDs.Count);
                 if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                 {
                     throw new Exception(result.ToString());
@@ -701,7 +701,7 @@ namespace Torvinix.SDKHelper
             }
             finally
             {
-                Marshal.FreeHGlobal(userOperatorLevelPtr);
+                Marshal.FreeHGlobal(operatorIDsPtr);
             }
         }
 

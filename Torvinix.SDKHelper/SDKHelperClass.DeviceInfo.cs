@@ -404,7 +404,7 @@ namespace Torvinix.SDKHelper
                                         status.ToString());
                 }
 
-                ushort cardModel = (ushort)0;
+                ushort cardModel = 0;
                 IntPtr modelName = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(Encoding.UTF8
                     .GetString(factoryConfig.modelName).TrimEnd('\0'));
                 status = ((BS2ErrorCode)API.BS2_GetCardModel(modelName, out cardModel));

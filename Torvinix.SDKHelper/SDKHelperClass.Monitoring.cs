@@ -382,7 +382,7 @@ namespace Torvinix.SDKHelper
         {
             try
             {
-                BS2ErrorCode e = (BS2ErrorCode)API.BS2_StartMonitoringLogEx((IntPtr)sdkContext, deviceId, cbOnLogReceivedEx);
+                BS2ErrorCode e = (BS2ErrorCode)API.BS2_StartMonitoringLogEx(sdkContext, deviceId, cbOnLogReceivedEx);
                 if (e != BS2ErrorCode.BS_SDK_SUCCESS)
                 {
                     throw new Exception(e.ToString());

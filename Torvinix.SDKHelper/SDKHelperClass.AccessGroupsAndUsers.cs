@@ -407,7 +407,7 @@ namespace Torvinix.SDKHelper
                         }
 
                         BS2ErrorCode ret = (BS2ErrorCode)API.BS2_GetUserDatas(sdkContext, deviceId, tempUserIdsPtr,
-                            blobCount, userBlobs, 0xFFFF);
+                            blobCount, userBlobs, (uint)BS2UserMaskEnum.ALL);
 
                         if (ret == BS2ErrorCode.BS_SDK_SUCCESS)
                         {
@@ -489,7 +489,7 @@ namespace Torvinix.SDKHelper
 
                                 BS2ErrorCode ret = (BS2ErrorCode)API.BS2_GetUserDatas(sdkContext, deviceId,
                                     tempUserIdsPtr,
-                                    blobCount, userBlobs, 0xFFFF);
+                                    blobCount, userBlobs, (uint)BS2UserMaskEnum.ALL);
 
                                 if (ret == BS2ErrorCode.BS_SDK_SUCCESS)
                                 {

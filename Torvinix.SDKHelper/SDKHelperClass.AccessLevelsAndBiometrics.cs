@@ -403,9 +403,9 @@ namespace Torvinix.SDKHelper
                     + "\n\nCardholder Batch (" + argListOfUsers.Length.ToString() + "): \n" + string.Join(System.Environment.NewLine, argListOfUsers.Select(x => x.ToString()))
                 });
 
-                byte[] entries = new byte[32 * argListOfUsers.Length];
-                IntPtr userId = Marshal.AllocHGlobal(32 * argListOfUsers.Length);
-                Array.Clear(entries, 0, 32 * argListOfUsers.Length);
+                byte[] entries = new byte[BS2Environment.BS2_USER_ID_SIZE * argListOfUsers.Length];
+                IntPtr userId = Marshal.AllocHGlobal(BS2Environment.BS2_USER_ID_SIZE * argListOfUsers.Length);
+                Array.Clear(entries, 0, BS2Environment.BS2_USER_ID_SIZE * argListOfUsers.Length);
 
                 for (int i = 0; i < argListOfUsers.Length; i++)
                 {
@@ -421,10 +421,10 @@ namespace Torvinix.SDKHelper
                         entry = Encoding.UTF8.GetBytes(intIdBecauseIdMappingIsEnabled.ToString());
                     }
 
-                    Array.Copy(entry, 0, entries, i * 32, entry.Length);
+                    Array.Copy(entry, 0, entries, i * BS2Environment.BS2_USER_ID_SIZE, entry.Length);
                 }
 
-                Marshal.Copy(entries, 0, userId, 32 * argListOfUsers.Length);
+                Marshal.Copy(entries, 0, userId, BS2Environment.BS2_USER_ID_SIZE * argListOfUsers.Length);
 
                 var retCode = (BS2ErrorCode)API.BS2_RemoveUser(sdkContext, deviceId, userId, (uint)argListOfUsers.Length);
 

@@ -207,7 +207,7 @@ namespace Torvinix.SDKHelper
             }
         }
 
-        public Tuple<bool, Exception> SetPredefinedWiegandFormat(uint deviceId, IntegrationClients argClientCode = 0)
+        public Tuple<bool, Exception> SetPredefinedWiegandFormat(uint deviceId, IntegrationClients argClientCode = IntegrationClients.NEXTAGE)
         {
             try
             {
@@ -483,20 +483,20 @@ namespace Torvinix.SDKHelper
                     user[0].user.flag = 3;
 
                     byte[] userIDByte = Encoding.UTF8.GetBytes("su");
-                    Array.Clear(user[0].user.userID, 0, 32);
+                    Array.Clear(user[0].user.userID, 0, BS2Environment.BS2_USER_ID_SIZE);
                     Array.Copy(userIDByte, user[0].user.userID, userIDByte.Length);
                     byte[] nameByte = Encoding.UTF8.GetBytes("Super User");
-                    Array.Clear(user[0].name, 0, 192);
+                    Array.Clear(user[0].name, 0, BS2Environment.BS2_USER_NAME_LEN);
                     Array.Copy(nameByte, user[0].name, nameByte.Length);
 
                     byte[] pinByte = Encoding.UTF8.GetBytes(suPIN);
-                    Array.Clear(user[0].pin, 0, 32);
+                    Array.Clear(user[0].pin, 0, BS2Environment.BS2_PIN_HASH_SIZE);
                     Array.Copy(pinByte, user[0].pin, pinByte.Length);
 
                     if (pinSupported == true)
                     {
                         IntPtr pinPointer = Marshal.StringToHGlobalAnsi(suPIN);
-                        IntPtr ptrPIN = Marshal.AllocHGlobal(32);
+                        IntPtr ptrPIN = Marshal.AllocHGlobal(BS2Environment.BS2_PIN_HASH_SIZE);
                         try
                         {
                             BS2ErrorCode pinRet = (BS2ErrorCode)API.BS2_MakePinCode(sdkContext, pinPointer, ptrPIN);
@@ -504,7 +504,7 @@ namespace Torvinix.SDKHelper
                             {
                                 throw new Exception("Error while MakePinCode call failed(BS2_MakePinCode): " + pinRet.ToString());
                             }
-                            Marshal.Copy(ptrPIN, user[0].pin, 0, 32);
+                            Marshal.Copy(ptrPIN, user[0].pin, 0, BS2Environment.BS2_PIN_HASH_SIZE);
                         }
                         finally
                         {
@@ -521,9 +521,9 @@ namespace Torvinix.SDKHelper
                     }
 
                     byte[] userIDByte1 = Encoding.UTF8.GetBytes("su");
-                    Array.Clear(operateLevel.userID, 0, 32);
+                    Array.Clear(operateLevel.userID, 0, BS2Environment.BS2_USER_ID_SIZE);
                     Array.Copy(userIDByte1, operateLevel.userID, userIDByte1.Length);
-                    operateLevel.level = 1;
+                    operateLevel.level = (byte)BS2UserOperatorType.ALL_USER;
 
                     Marshal.StructureToPtr(operateLevel, operatelevelOffset, false);
                     operatelevelOffset = (IntPtr)((long)operatelevelOffset + operatorLevelsize);

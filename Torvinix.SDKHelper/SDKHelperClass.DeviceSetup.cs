@@ -108,15 +108,15 @@ namespace Torvinix.SDKHelper
 					{
 						if (argSettingsToUpdate.fileName[j].Trim().Length > 0)
 						{
-							IntPtr userPhotoData = IntPtr.Zero;
-							UInt32 userPhotoLen = 0;
+							IntPtr resourceData = IntPtr.Zero;
+							UInt32 resourceDataLen = 0;
 							resource.numResData++;
 							resource.resData[index].index = (byte)j;
 
-							if (Util.LoadBinary(argSettingsToUpdate.fileName[j], out userPhotoData, out userPhotoLen))
+							if (Util.LoadBinary(argSettingsToUpdate.fileName[j], out resourceData, out resourceDataLen))
 							{
-								resource.resData[index].data = userPhotoData;
-								resource.resData[index].dataLen = userPhotoLen;
+								resource.resData[index].data = resourceData;
+								resource.resData[index].dataLen = resourceDataLen;
 							}
 							else
 							{
@@ -356,37 +356,37 @@ namespace Torvinix.SDKHelper
 
 				if (argSettingsToUpdate.extendedMode == 0)
 				{
-					BS2ErrorCode err2 = (BS2ErrorCode)API.BS2_GetAuthConfig(sdkContext, deviceId, out authConfig);
-					if (err2 != BS2ErrorCode.BS_SDK_SUCCESS && err2 != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+					BS2ErrorCode authErr = (BS2ErrorCode)API.BS2_GetAuthConfig(sdkContext, deviceId, out authConfig);
+					if (authErr != BS2ErrorCode.BS_SDK_SUCCESS && authErr != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
 					{
-						throw new Exception("Error while getting Device Configuration (BS2_GetAuthConfig): " + err2);
+						throw new Exception("Error while getting Device Configuration (BS2_GetAuthConfig): " + authErr);
 					}
 				}
 				else
 				{
-					BS2ErrorCode err2 = (BS2ErrorCode)API.BS2_GetAuthConfigExt(sdkContext, deviceId, out authConfigExt);
-					if (err2 != BS2ErrorCode.BS_SDK_SUCCESS && err2 != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+					BS2ErrorCode authErr = (BS2ErrorCode)API.BS2_GetAuthConfigExt(sdkContext, deviceId, out authConfigExt);
+					if (authErr != BS2ErrorCode.BS_SDK_SUCCESS && authErr != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
 					{
-						throw new Exception("Error while getting Device Configuration (BS2_GetAuthConfigExt): " + err2);
+						throw new Exception("Error while getting Device Configuration (BS2_GetAuthConfigExt): " + authErr);
 					}
 				}
 
-				BS2ErrorCode err1 = (BS2ErrorCode)API.BS2_GetFingerprintConfig(sdkContext, deviceId, out fingerprintConfig);
-				if (err1 != BS2ErrorCode.BS_SDK_SUCCESS && err1 != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+				BS2ErrorCode fingerprintErr = (BS2ErrorCode)API.BS2_GetFingerprintConfig(sdkContext, deviceId, out fingerprintConfig);
+				if (fingerprintErr != BS2ErrorCode.BS_SDK_SUCCESS && fingerprintErr != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
 				{
-					throw new Exception("Error while getting Device Configuration (BS2_GetFingerprintConfig): " + err1);
+					throw new Exception("Error while getting Device Configuration (BS2_GetFingerprintConfig): " + fingerprintErr);
 				}
 
-				BS2ErrorCode err12 = (BS2ErrorCode)API.BS2_GetFaceConfig(sdkContext, deviceId, out faceConfig);
-				if (err12 != BS2ErrorCode.BS_SDK_SUCCESS && err12 != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+				BS2ErrorCode faceErr = (BS2ErrorCode)API.BS2_GetFaceConfig(sdkContext, deviceId, out faceConfig);
+				if (faceErr != BS2ErrorCode.BS_SDK_SUCCESS && faceErr != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
 				{
-					throw new Exception("Error while getting Device Configuration (BS2_GetFaceConfig): " + err12);
+					throw new Exception("Error while getting Device Configuration (BS2_GetFaceConfig): " + faceErr);
 				}
 
-				BS2ErrorCode err13 = (BS2ErrorCode)API.BS2_GetFaceConfigExt(sdkContext, deviceId, out faceConfigExt);
-				if (err13 != BS2ErrorCode.BS_SDK_SUCCESS && err13 != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+				BS2ErrorCode faceExtErr = (BS2ErrorCode)API.BS2_GetFaceConfigExt(sdkContext, deviceId, out faceConfigExt);
+				if (faceExtErr != BS2ErrorCode.BS_SDK_SUCCESS && faceExtErr != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
 				{
-					throw new Exception("Error while getting Device Configuration (BS2_GetFaceConfigExt): " + err13);
+					throw new Exception("Error while getting Device Configuration (BS2_GetFaceConfigExt): " + faceExtErr);
 				}
 
 				//Authentication Mode
@@ -490,40 +490,40 @@ namespace Torvinix.SDKHelper
 				//Authentication Mode
 				if (argSettingsToUpdate.extendedMode == 0)
 				{
-					BS2ErrorCode err2 = (BS2ErrorCode)API.BS2_SetAuthConfig(sdkContext, deviceId, ref authConfig);
-					if (err2 != BS2ErrorCode.BS_SDK_SUCCESS && err2 != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+					BS2ErrorCode authErr = (BS2ErrorCode)API.BS2_SetAuthConfig(sdkContext, deviceId, ref authConfig);
+					if (authErr != BS2ErrorCode.BS_SDK_SUCCESS && authErr != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
 					{
-						throw new Exception("Error while setting Device Authentication Configuration (BS2_SetAuthConfig): " + err2);
+						throw new Exception("Error while setting Device Authentication Configuration (BS2_SetAuthConfig): " + authErr);
 					}
 				}
 				else
 				{
-					BS2ErrorCode err2 = (BS2ErrorCode)API.BS2_SetAuthConfigExt(sdkContext, deviceId, ref authConfigExt);
-					if (err2 != BS2ErrorCode.BS_SDK_SUCCESS && err2 != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+					BS2ErrorCode authErr = (BS2ErrorCode)API.BS2_SetAuthConfigExt(sdkContext, deviceId, ref authConfigExt);
+					if (authErr != BS2ErrorCode.BS_SDK_SUCCESS && authErr != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
 					{
-						throw new Exception("Error while setting Device Authentication Configuration (BS2_SetAuthConfigExt): " + err2);
+						throw new Exception("Error while setting Device Authentication Configuration (BS2_SetAuthConfigExt): " + authErr);
 					}
 				}
 
 				//Fingerprint Authentication
-				err1 = (BS2ErrorCode)API.BS2_SetFingerprintConfig(sdkContext, deviceId, ref fingerprintConfig);
-				if (err1 != BS2ErrorCode.BS_SDK_SUCCESS && err1 != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+				fingerprintErr = (BS2ErrorCode)API.BS2_SetFingerprintConfig(sdkContext, deviceId, ref fingerprintConfig);
+				if (fingerprintErr != BS2ErrorCode.BS_SDK_SUCCESS && fingerprintErr != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
 				{
-					throw new Exception("Error while setting Device Authentication Configuration (BS2_SetFingerprintConfig): " + err1);
+					throw new Exception("Error while setting Device Authentication Configuration (BS2_SetFingerprintConfig): " + fingerprintErr);
 				}
 
 				//Face Authentication
-				err12 = (BS2ErrorCode)API.BS2_SetFaceConfig(sdkContext, deviceId, ref faceConfig);
-				if (err12 != BS2ErrorCode.BS_SDK_SUCCESS && err12 != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+				faceErr = (BS2ErrorCode)API.BS2_SetFaceConfig(sdkContext, deviceId, ref faceConfig);
+				if (faceErr != BS2ErrorCode.BS_SDK_SUCCESS && faceErr != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
 				{
-					throw new Exception("Error while setting Device Authentication Configuration (BS2_SetFaceConfig): " + err12);
+					throw new Exception("Error while setting Device Authentication Configuration (BS2_SetFaceConfig): " + faceErr);
 				}
 
 				//Temperature Screening and Mask Detection 
-				err13 = (BS2ErrorCode)API.BS2_SetFaceConfigExt(sdkContext, deviceId, ref faceConfigExt);
-				if (err13 != BS2ErrorCode.BS_SDK_SUCCESS && err13 != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+				faceExtErr = (BS2ErrorCode)API.BS2_SetFaceConfigExt(sdkContext, deviceId, ref faceConfigExt);
+				if (faceExtErr != BS2ErrorCode.BS_SDK_SUCCESS && faceExtErr != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
 				{
-					throw new Exception("Error while setting Device Authentication Configuration (BS2_SetFaceConfigExt): " + err13);
+					throw new Exception("Error while setting Device Authentication Configuration (BS2_SetFaceConfigExt): " + faceExtErr);
 				}
 
 				return new Tuple<bool, Exception>(true, null);

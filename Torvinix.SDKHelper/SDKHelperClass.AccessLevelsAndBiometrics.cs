@@ -207,8 +207,8 @@ namespace Torvinix.SDKHelper
                         //Get the template for the normalized image data
                         BS2TemplateEx template;
 
-                        BS2ErrorCode ret2 = (BS2ErrorCode)API.BS2_ExtractTemplateFaceEx(sdkContext, deviceId, normImage, normSize, 1, out template);
-                        if (ret2 == BS2ErrorCode.BS_SDK_SUCCESS)
+                        BS2ErrorCode extractRet = (BS2ErrorCode)API.BS2_ExtractTemplateFaceEx(sdkContext, deviceId, normImage, normSize, 1, out template);
+                        if (extractRet == BS2ErrorCode.BS_SDK_SUCCESS)
                         {
                             //Return the original image with its template, to be used in the Intelligent Enrolment wizard
                             if (!visualFace)
@@ -226,7 +226,7 @@ namespace Torvinix.SDKHelper
                         }
                         else
                         {
-                            throw new Exception("Error while extracting Face template (BS2_ExtractTemplateFaceEx): " + ret2.ToString());
+                            throw new Exception("Error while extracting Face template (BS2_ExtractTemplateFaceEx): " + extractRet.ToString());
                         }
                     }
                     else
@@ -284,20 +284,20 @@ namespace Torvinix.SDKHelper
                 {
                     //Read a face
                     data = Util.AllocateStructureArray<BS2Face>(1);
-                    BS2ErrorCode err2 = (BS2ErrorCode)API.BS2_ScanFace(sdkContext, deviceId, data, 4, onReadyToScan);
-                    if (BS2ErrorCode.BS_SDK_SUCCESS != err2)
+                    BS2ErrorCode scanErr = (BS2ErrorCode)API.BS2_ScanFace(sdkContext, deviceId, data, 4, onReadyToScan);
+                    if (BS2ErrorCode.BS_SDK_SUCCESS != scanErr)
                     {
-                        throw new Exception("Error while scanning Face on Device (BS2_ScanFace): " + err2.ToString());
+                        throw new Exception("Error while scanning Face on Device (BS2_ScanFace): " + scanErr.ToString());
                     }
                 }
                 else
                 {
                     //Read a visual face
                     dataEx = Util.AllocateStructureArray<BS2FaceExWarped>(1);
-                    BS2ErrorCode err2 = (BS2ErrorCode)API.BS2_ScanFaceEx(sdkContext, deviceId, dataEx, 4, onReadyToScan);
-                    if (BS2ErrorCode.BS_SDK_SUCCESS != err2)
+                    BS2ErrorCode scanErr = (BS2ErrorCode)API.BS2_ScanFaceEx(sdkContext, deviceId, dataEx, 4, onReadyToScan);
+                    if (BS2ErrorCode.BS_SDK_SUCCESS != scanErr)
                     {
-                        throw new Exception("Error while scanning Visual Face on Device (BS2_ScanFaceEx): " + err2.ToString());
+                        throw new Exception("Error while scanning Visual Face on Device (BS2_ScanFaceEx): " + scanErr.ToString());
                     }
                 }
 
@@ -346,19 +346,19 @@ namespace Torvinix.SDKHelper
                 for (uint i = 0; i < 2u; i = i + 1)
                 {
                     uint detectedQuality;
-                    BS2ErrorCode err2 = (BS2ErrorCode)API.BS2_ScanFingerprintEx(sdkContext, deviceId, ref fingerprint, i, 40u, (byte)fpTemplateFormat, out detectedQuality, onReadyToScan);
-                    if (BS2ErrorCode.BS_SDK_SUCCESS != err2)
+                    BS2ErrorCode scanErr = (BS2ErrorCode)API.BS2_ScanFingerprintEx(sdkContext, deviceId, ref fingerprint, i, 40u, (byte)fpTemplateFormat, out detectedQuality, onReadyToScan);
+                    if (BS2ErrorCode.BS_SDK_SUCCESS != scanErr)
                     {
-                        if (BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED == err2)
+                        if (BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED == scanErr)
                         {
-                            err2 = (BS2ErrorCode)API.BS2_ScanFingerprint(sdkContext, deviceId, ref fingerprint, i, 40u, (byte)fpTemplateFormat, onReadyToScan);
-                            if (BS2ErrorCode.BS_SDK_SUCCESS != err2)
+                            scanErr = (BS2ErrorCode)API.BS2_ScanFingerprint(sdkContext, deviceId, ref fingerprint, i, 40u, (byte)fpTemplateFormat, onReadyToScan);
+                            if (BS2ErrorCode.BS_SDK_SUCCESS != scanErr)
                             {
-                                throw new Exception("Error while getting Scanning Fingerprint On Device (BS2_ScanFingerprint): " + err2.ToString());
+                                throw new Exception("Error while getting Scanning Fingerprint On Device (BS2_ScanFingerprint): " + scanErr.ToString());
                             }
                         }
                         else
-                            throw new Exception("Error while getting Scanning Fingerprint On Device (BS2_ScanFingerprintEx): " + err2.ToString());
+                            throw new Exception("Error while getting Scanning Fingerprint On Device (BS2_ScanFingerprintEx): " + scanErr.ToString());
                     }
                 }
                 

@@ -41,7 +41,7 @@ namespace Torvinix.SDKHelper
                     {
                         for (int j = 0; j < argAccessGroupConf.accessLevels.Length; j++)
                         {
-                            BS2AccessLevel argAL = Util.AllocateStructure<BS2AccessLevel>();
+                            BS2AccessLevel accessLevelToSet = Util.AllocateStructure<BS2AccessLevel>();
 
                             if (numAccessLevels > 0)
                             {
@@ -78,30 +78,30 @@ namespace Torvinix.SDKHelper
                                 //Access level already exists in device, therefore updating it.
                                 if (isUpdate)
                                 {
-                                    argAL.id = argAccessGroupConf.accessLevels[j].accessLevelId;
+                                    accessLevelToSet.id = argAccessGroupConf.accessLevels[j].accessLevelId;
                                 }
                                 else //Access level doesn't exist in the device, therefore creating it.
                                 {
-                                    argAL.id = maxAccessLevelId + 1 + (uint)j;
-                                    argAccessGroupConf.accessLevels[j].accessLevelId = argAL.id;
+                                    accessLevelToSet.id = maxAccessLevelId + 1 + (uint)j;
+                                    argAccessGroupConf.accessLevels[j].accessLevelId = accessLevelToSet.id;
                                 }
                             }
                             else
                             {
-                                argAL.id = 1 + (uint)j; //onlyy first time if there are no access levels at all
-                                argAccessGroupConf.accessLevels[j].accessLevelId = argAL.id;
+                                accessLevelToSet.id = 1 + (uint)j; //onlyy first time if there are no access levels at all
+                                argAccessGroupConf.accessLevels[j].accessLevelId = accessLevelToSet.id;
                             }
 
                             byte[] name = Encoding.UTF8.GetBytes(argAccessGroupConf.accessLevels[j].name);
-                            Array.Clear(argAL.name, 0, BS2Environment.BS2_ACCESS_LEVEL_NAME_LEN);
-                            Array.Copy(name, argAL.name, name.Length);
-                            argAL.numDoorSchedules = (byte)argAccessGroupConf.accessLevels[j].doorSchedules.Length;
+                            Array.Clear(accessLevelToSet.name, 0, BS2Environment.BS2_ACCESS_LEVEL_NAME_LEN);
+                            Array.Copy(name, accessLevelToSet.name, name.Length);
+                            accessLevelToSet.numDoorSchedules = (byte)argAccessGroupConf.accessLevels[j].doorSchedules.Length;
 
                             //Check the passed arguments
                             byte numMatched = 0;
                             if (argDeviceDoorConf != null && argDeviceScheduleConf != null)
                             {
-                                for (byte k = 0; k < argAL.numDoorSchedules; k++)
+                                for (byte k = 0; k < accessLevelToSet.numDoorSchedules; k++)
                                 {
                                     #region Search for Door Id
 
@@ -119,8 +119,8 @@ namespace Torvinix.SDKHelper
 
                                     if (desiredDoor != null && desiredDoor.Count() == 1 && desiredSchedule != null && desiredSchedule.Count() == 1)
                                     {
-                                        argAL.doorSchedules[numMatched].doorID = desiredDoor.ToArray()[0].doorID;
-                                        argAL.doorSchedules[numMatched++].scheduleID = desiredSchedule.ToArray()[0].scheduleId;
+                                        accessLevelToSet.doorSchedules[numMatched].doorID = desiredDoor.ToArray()[0].doorID;
+                                        accessLevelToSet.doorSchedules[numMatched++].scheduleID = desiredSchedule.ToArray()[0].scheduleId;
 
                                         //Using the door id received and transfer it into the doorSchedules.doorID
                                         //And the schedule id received in the doorSchedules.scheduleID
@@ -128,10 +128,10 @@ namespace Torvinix.SDKHelper
                                     #endregion
                                 }
                             }
-                            argAL.numDoorSchedules = numMatched;
+                            accessLevelToSet.numDoorSchedules = numMatched;
 
                             //Add access level to the list
-                            accessLevelList.Add(argAL);
+                            accessLevelList.Add(accessLevelToSet);
                         }
                     }
                     finally
@@ -209,9 +209,9 @@ namespace Torvinix.SDKHelper
 
                 BS2AccessGroup ag = Util.AllocateStructure<BS2AccessGroup>();
                 ag.id = argAccessGroupConf.accessGroupId;
-                byte[] name2 = Encoding.UTF8.GetBytes(argAccessGroupConf.name);
+                byte[] groupNameBytes = Encoding.UTF8.GetBytes(argAccessGroupConf.name);
                 Array.Clear(ag.name, 0, BS2Environment.BS2_ACCESS_GROUP_NAME_LEN);
-                Array.Copy(name2, ag.name, name2.Length);
+                Array.Copy(groupNameBytes, ag.name, groupNameBytes.Length);
                 ag.numOflevelUnion.numAccessLevels = (byte)(argAccessGroupConf.accessLevels?.Length ?? 0);
 
                 for (int j = 0; j < ag.numOflevelUnion.numAccessLevels; j++)

@@ -116,9 +116,9 @@ namespace Torvinix.SDKHelper
                 {
                     for (int i = 0; i < deviceCount; i++)
                     {
-                        uint walkDeviceId =
+                        uint wiegandDeviceId =
                             Convert.ToUInt32(System.Runtime.InteropServices.Marshal.ReadInt32(devicePtr, i * 4));
-                        addedWiegandDevices.Add(new AvailableWiegandDevices { Index = i, WiegandDeviceID = walkDeviceId });
+                        addedWiegandDevices.Add(new AvailableWiegandDevices { Index = i, WiegandDeviceID = wiegandDeviceId });
                     }
 
                     API.BS2_ReleaseObject(devicePtr);

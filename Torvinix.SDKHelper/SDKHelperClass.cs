@@ -592,7 +592,7 @@ namespace Torvinix.SDKHelper
                     throw new Exception("Error while getting Device Configuration (BS2_GetDeviceInfoEx): " + err.ToString());
                 }
 
-                if (basicInfo.type == 14)
+                if (basicInfo.type == (ushort)BS2DeviceTypeEnum.CORESTATION_40)
                 {
                     _bExDeviceSupport = true;
                     errorCode = (BS2ErrorCode)API.BS2_GetSlaveExDevice(sdkContext, argMasterDeviceId, 255u, out deviceCfgPtr, out returnedObjCount, out devicecount);
@@ -686,7 +686,7 @@ namespace Torvinix.SDKHelper
                     throw new Exception("Error while getting Device Configuration (BS2_GetDeviceInfoEx): " + err.ToString());
                 }
 
-                if (basicInfo.type == 14)
+                if (basicInfo.type == (ushort)BS2DeviceTypeEnum.CORESTATION_40)
                 {
                     _bExDeviceSupport = true;
                     errorCode = (BS2ErrorCode)API.BS2_GetSlaveExDevice(sdkContext, argMasterDeviceId, 255u, out deviceCfgPtr, out returnedObjCount, out devicecount);
@@ -803,7 +803,7 @@ namespace Torvinix.SDKHelper
                     throw new Exception("Error while getting Device Configuration (BS2_GetDeviceInfoEx): " + err.ToString());
                 }
 
-                if (basicInfo.type == 14)
+                if (basicInfo.type == (ushort)BS2DeviceTypeEnum.CORESTATION_40)
                 {
                     _bExDeviceSupport = true;
                     errorCode = (BS2ErrorCode)API.BS2_GetSlaveExDevice(sdkContext, argMasterDeviceId, 255u, out deviceCfgPtr, out returnedObjCount, out devicecount);

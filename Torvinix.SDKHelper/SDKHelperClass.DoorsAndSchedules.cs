@@ -251,7 +251,7 @@ namespace Torvinix.SDKHelper
 
                     byte[] name = Encoding.UTF8.GetBytes(argDoorConf.name);   
 
-                    Array.Clear(tempDoor.name, 0, 144);  
+                    Array.Clear(tempDoor.name, 0, BS2Environment.BS2_DOOR_NAME_LEN);  
 
                     Array.Copy(name, tempDoor.name, name.Length);                   
                     tempDoor.entryDeviceID = argDoorConf.entryDeviceID;
@@ -382,7 +382,7 @@ namespace Torvinix.SDKHelper
                 var newSchedule = Util.AllocateStructure<CSP_BS2Schedule>();
                 newSchedule.id = newScheduleId;
                 var name = Encoding.UTF8.GetBytes(argScheduleConf.name);
-                Array.Clear(newSchedule.name, 0, 144);
+                Array.Clear(newSchedule.name, 0, BS2Environment.BS2_SCHEDULE_NAME_LEN);
                 Array.Copy(name, newSchedule.name, name.Length);
                 newSchedule.numHolidaySchedules = (byte)(0);
                 if (argScheduleConf.scheduleUnion == null)

@@ -339,7 +339,7 @@ namespace Torvinix.SDKHelper
                             usageData.userInformation = listOfUserInfo;
 
                             startIndex += numQuery;
-                            curUserIDs = (IntPtr)((UInt64)curUserIDs + numQuery * 32);
+                            curUserIDs = (IntPtr)((UInt64)curUserIDs + numQuery * BS2Environment.BS2_USER_ID_SIZE);
                         }
                         else
                         {
@@ -560,7 +560,7 @@ namespace Torvinix.SDKHelper
                         var tempptr = Util.AllocateStructure<CSP_BS2Schedule>();
                         tempptr.id = schedulePossible.id;
                         var tempnameptr = schedulePossible.name;
-                        Array.Clear(tempptr.name, 0, 144);
+                        Array.Clear(tempptr.name, 0, BS2Environment.BS2_SCHEDULE_NAME_LEN);
                         Array.Copy(tempnameptr, tempptr.name, tempnameptr.Length);
                         tempptr.numHolidaySchedules = 0;
                         if (Convert.ToBoolean(schedulePossible.isDaily))

@@ -159,7 +159,7 @@ namespace Torvinix.SDKHelper
 
         private IntPtr allocateAndMarshalUserIds(IEnumerable<uint> userIds)
         {
-            var structSize = 32;
+            var structSize = Constants.BS2_USER_ID_SIZE;
             var unManagedUserList = Marshal.AllocHGlobal(structSize * userIds.Count());
             var curUserListObj = unManagedUserList;
             userIds.ToList().ForEach(door =>

@@ -31,7 +31,7 @@ namespace Torvinix.SDKHelper
                         al.id = accessLevel.id;
                         //set name
                         var name_bytes = accessLevel.name;
-                        System.Array.Clear(al.name, 0, 144);
+                        System.Array.Clear(al.name, 0, BS2Environment.BS2_ACCESS_LEVEL_NAME_LEN);
                         System.Array.Copy(name_bytes, al.name, name_bytes.Length);
 
                         if (null != accessLevel.doorSchedules)
@@ -93,7 +93,7 @@ namespace Torvinix.SDKHelper
                         ag.id = accessGroup.id;
                         //set name
                         var name_bytes = accessGroup.name;
-                        System.Array.Clear(ag.name, 0, 144);
+                        System.Array.Clear(ag.name, 0, BS2Environment.BS2_ACCESS_GROUP_NAME_LEN);
                         System.Array.Copy(name_bytes, ag.name, name_bytes.Length);
                         ag.numOflevelUnion.numAccessLevels = (byte)accessGroup.numOflevelUnion.numAccessLevels;
                         for(var i=0;i< accessGroup.numOflevelUnion.numAccessLevels; i++)
@@ -149,7 +149,7 @@ namespace Torvinix.SDKHelper
                             System.Array.Copy(id_bytes, bS2User.userID, id_bytes.Length);
 
                             var name_bytes = user.name;
-                            System.Array.Clear(userBlobEx[x].name, 0, 192);
+                            System.Array.Clear(userBlobEx[x].name, 0, BS2Environment.BS2_USER_NAME_LEN);
                             System.Array.Copy(name_bytes, 0, userBlobEx[x].name, 0, name_bytes.Length);
 
 
@@ -297,7 +297,7 @@ namespace Torvinix.SDKHelper
                         System.Array.Copy(id_bytes, bS2User.userID, id_bytes.Length);
 
                         var name_bytes = user.name;
-                        System.Array.Clear(userBlobEx[x].name, 0, 192);
+                        System.Array.Clear(userBlobEx[x].name, 0, BS2Environment.BS2_USER_NAME_LEN);
                         System.Array.Copy(name_bytes, 0, userBlobEx[x].name, 0, name_bytes.Length);
 
 
@@ -437,7 +437,7 @@ namespace Torvinix.SDKHelper
                             System.Array.Copy(id_bytes, bS2User.userID, id_bytes.Length);
 
                             var name_bytes = user.name;
-                            System.Array.Clear(usersToSend[x].name, 0, 192);
+                            System.Array.Clear(usersToSend[x].name, 0, BS2Environment.BS2_USER_NAME_LEN);
                             System.Array.Copy(name_bytes, 0, usersToSend[x].name, 0, name_bytes.Length);
 
 
@@ -560,7 +560,7 @@ namespace Torvinix.SDKHelper
                             System.Array.Copy(id_bytes, bS2User.userID, id_bytes.Length);
 
                             var name_bytes = user.name;
-                            System.Array.Clear(userBlobEx[x].name, 0, 192);
+                            System.Array.Clear(userBlobEx[x].name, 0, BS2Environment.BS2_USER_NAME_LEN);
                             System.Array.Copy(name_bytes, 0, userBlobEx[x].name, 0, name_bytes.Length);
 
 

@@ -384,7 +384,7 @@ namespace Torvinix.SDKHelper
                 var name = Encoding.UTF8.GetBytes(argScheduleConf.name);
                 Array.Clear(newSchedule.name, 0, BS2Environment.BS2_SCHEDULE_NAME_LEN);
                 Array.Copy(name, newSchedule.name, name.Length);
-                newSchedule.numHolidaySchedules = (byte)(0);
+                newSchedule.numHolidaySchedules = 0;
                 if (argScheduleConf.scheduleUnion == null)
                 {
                     throw new Exception("Invalid schedule!");

@@ -187,7 +187,7 @@ namespace Torvinix.SDKHelper
                 else
                 {
 
-                    return Tuple.Create(false, (Exception)new Exception("CONNECTED_TO_OTHERS"), (productNameDictionary.ContainsKey((BS2DeviceTypeEnum)deviceInfo.type) ? productNameDictionary[(BS2DeviceTypeEnum)deviceInfo.type] : productNameDictionary[BS2DeviceTypeEnum.UNKNOWN] + "(" + deviceInfo.type.ToString() + ")"),
+                    return Tuple.Create(false, new Exception("CONNECTED_TO_OTHERS"), (productNameDictionary.ContainsKey((BS2DeviceTypeEnum)deviceInfo.type) ? productNameDictionary[(BS2DeviceTypeEnum)deviceInfo.type] : productNameDictionary[BS2DeviceTypeEnum.UNKNOWN] + "(" + deviceInfo.type.ToString() + ")"),
                     new IPAddress(BitConverter.GetBytes(deviceInfo.ipv4Address)).ToString(), deviceInfo.port.ToString());
                 }
 

@@ -95,7 +95,7 @@ namespace Torvinix.SDKHelper
                         var name_bytes = accessGroup.name;
                         System.Array.Clear(ag.name, 0, BS2Environment.BS2_ACCESS_GROUP_NAME_LEN);
                         System.Array.Copy(name_bytes, ag.name, name_bytes.Length);
-                        ag.numOflevelUnion.numAccessLevels = (byte)accessGroup.numOflevelUnion.numAccessLevels;
+                        ag.numOflevelUnion.numAccessLevels = accessGroup.numOflevelUnion.numAccessLevels;
                         for(var i=0;i< accessGroup.numOflevelUnion.numAccessLevels; i++)
                         {
                             ag.levelUnion.accessLevels[i] = accessGroup.levelUnion.accessLevels[i];
@@ -183,18 +183,18 @@ namespace Torvinix.SDKHelper
                             if (Encoding.UTF8.GetString(user.pin).TrimEnd('\0') != "")
                             {
                                 var pin_bytes = Marshal.StringToHGlobalAnsi(Encoding.UTF8.GetString(user.pin).Trim());
-                                IntPtr pin_extended = Marshal.AllocHGlobal((int)C.BS2_PIN_HASH_SIZE);
+                                IntPtr pin_extended = Marshal.AllocHGlobal(C.BS2_PIN_HASH_SIZE);
                                 var pin_result = (Torvinix.BS2ErrorCode)API.BS2_MakePinCode(sdkContext, pin_bytes, pin_extended);
 
                                 if (Torvinix.BS2ErrorCode.BS_SDK_SUCCESS == pin_result)
                                 {
-                                    Marshal.Copy(pin_extended, userBlobEx[x].pin, 0, (int)C.BS2_PIN_HASH_SIZE);
+                                    Marshal.Copy(pin_extended, userBlobEx[x].pin, 0, C.BS2_PIN_HASH_SIZE);
                                     Marshal.FreeHGlobal(pin_bytes);
                                     Marshal.FreeHGlobal(pin_extended);
                                 }
                                 else
                                 {
-                                    Console.WriteLine("BS2_MakePinCode call failed: {0}", (object)pin_result);
+                                    Console.WriteLine("BS2_MakePinCode call failed: {0}", pin_result);
                                     Marshal.FreeHGlobal(pin_bytes);
                                     Marshal.FreeHGlobal(pin_extended);
                                     throw new Exception("BS2_MakePinCode call failed: " + pin_result.ToString());
@@ -323,18 +323,18 @@ namespace Torvinix.SDKHelper
                         if (Encoding.UTF8.GetString(user.pin).TrimEnd('\0') != "")
                         {
                             var pin_bytes = Marshal.StringToHGlobalAnsi(Encoding.UTF8.GetString(user.pin).Trim());
-                            IntPtr pin_extended = Marshal.AllocHGlobal((int)C.BS2_PIN_HASH_SIZE);
+                            IntPtr pin_extended = Marshal.AllocHGlobal(C.BS2_PIN_HASH_SIZE);
                             var pin_result = (Torvinix.BS2ErrorCode)API.BS2_MakePinCode(sdkContext, pin_bytes, pin_extended);
 
                             if (Torvinix.BS2ErrorCode.BS_SDK_SUCCESS == pin_result)
                             {
-                                Marshal.Copy(pin_extended, userBlobEx[x].pin, 0, (int)C.BS2_PIN_HASH_SIZE);
+                                Marshal.Copy(pin_extended, userBlobEx[x].pin, 0, C.BS2_PIN_HASH_SIZE);
                                 Marshal.FreeHGlobal(pin_bytes);
                                 Marshal.FreeHGlobal(pin_extended);
                             }
                             else
                             {
-                                Console.WriteLine("BS2_MakePinCode call failed: {0}", (object)pin_result);
+                                Console.WriteLine("BS2_MakePinCode call failed: {0}", pin_result);
                                 Marshal.FreeHGlobal(pin_bytes);
                                 Marshal.FreeHGlobal(pin_extended);
                                 throw new Exception("BS2_MakePinCode call failed: " + pin_result.ToString());
@@ -473,12 +473,12 @@ namespace Torvinix.SDKHelper
                             if (Encoding.UTF8.GetString(user.pin) != "")
                             {
                                 var pin_bytes = Marshal.StringToHGlobalAnsi(Encoding.UTF8.GetString(user.pin).Trim());
-                                IntPtr pin_extended = Marshal.AllocHGlobal((int)C.BS2_PIN_HASH_SIZE);
+                                IntPtr pin_extended = Marshal.AllocHGlobal(C.BS2_PIN_HASH_SIZE);
                                 var pin_result = (Torvinix.BS2ErrorCode)API.BS2_MakePinCode(sdkContext, pin_bytes, pin_extended);
 
                                 if (Torvinix.BS2ErrorCode.BS_SDK_SUCCESS == pin_result)
                                 {
-                                    Marshal.Copy(pin_extended, usersToSend[x].pin, 0, (int)C.BS2_PIN_HASH_SIZE);
+                                    Marshal.Copy(pin_extended, usersToSend[x].pin, 0, C.BS2_PIN_HASH_SIZE);
                                     Marshal.FreeHGlobal(pin_bytes);
                                     Marshal.FreeHGlobal(pin_extended);
                                     updateFlag |= BS2UserMaskEnum.PIN;
@@ -486,7 +486,7 @@ namespace Torvinix.SDKHelper
                                 }
                                 else
                                 {
-                                    _logger.TraceWarning("BS2_MakePinCode call failed: {0}", (object)pin_result);
+                                    _logger.TraceWarning("BS2_MakePinCode call failed: {0}", pin_result);
                                     Marshal.FreeHGlobal(pin_bytes);
                                     Marshal.FreeHGlobal(pin_extended);
                                 }
@@ -592,19 +592,19 @@ namespace Torvinix.SDKHelper
                             else if (Encoding.UTF8.GetString(user.pin) != "")
                             {
                                 var pin_bytes = Marshal.StringToHGlobalAnsi(Encoding.UTF8.GetString(user.pin).Trim());
-                                IntPtr pin_extended = Marshal.AllocHGlobal((int)C.BS2_PIN_HASH_SIZE);
+                                IntPtr pin_extended = Marshal.AllocHGlobal(C.BS2_PIN_HASH_SIZE);
                                 var pin_result = (Torvinix.BS2ErrorCode)API.BS2_MakePinCode(sdkContext, pin_bytes, pin_extended);
 
                                 if (Torvinix.BS2ErrorCode.BS_SDK_SUCCESS == pin_result)
                                 {
-                                    Marshal.Copy(pin_extended, userBlobEx[x].pin, 0, (int)C.BS2_PIN_HASH_SIZE);
+                                    Marshal.Copy(pin_extended, userBlobEx[x].pin, 0, C.BS2_PIN_HASH_SIZE);
                                     Marshal.FreeHGlobal(pin_bytes);
                                     Marshal.FreeHGlobal(pin_extended);
                                     updateFlag |= BS2UserMaskEnum.PIN;
                                 }
                                 else
                                 {
-                                    Console.WriteLine("BS2_MakePinCode call failed: {0}", (object)pin_result);
+                                    Console.WriteLine("BS2_MakePinCode call failed: {0}", pin_result);
                                     Marshal.FreeHGlobal(pin_bytes);
                                     Marshal.FreeHGlobal(pin_extended);
                                 }
@@ -673,17 +673,17 @@ namespace Torvinix.SDKHelper
                     var userIdsCount = userIds.ToList();
                     _logger.TraceDebug($"Deleting Users - {userIdsCount.Count}");
                     byte[] deleteIds = new byte[C.BS2_USER_ID_SIZE * userIdsCount.Count];
-                    IntPtr idsToSend = Marshal.AllocHGlobal((int)C.BS2_USER_ID_SIZE * userIdsCount.Count);
+                    IntPtr idsToSend = Marshal.AllocHGlobal(C.BS2_USER_ID_SIZE * userIdsCount.Count);
 
-                    Array.Clear(deleteIds, 0, (int)C.BS2_USER_ID_SIZE * userIdsCount.Count);
+                    Array.Clear(deleteIds, 0, C.BS2_USER_ID_SIZE * userIdsCount.Count);
 
                     for (var x = 0; x < userIdsCount.Count; x++)
                     {
                         byte[] id_bytes = null;
                         id_bytes = Encoding.UTF8.GetBytes((userIdsCount.ElementAt(x)).ToString());
-                        Array.Copy(id_bytes, 0, deleteIds, (x * (int)C.BS2_USER_ID_SIZE), id_bytes.Length);
+                        Array.Copy(id_bytes, 0, deleteIds, (x * C.BS2_USER_ID_SIZE), id_bytes.Length);
                     }
-                    Marshal.Copy(deleteIds, 0, idsToSend, (int)C.BS2_USER_ID_SIZE * userIdsCount.Count);
+                    Marshal.Copy(deleteIds, 0, idsToSend, C.BS2_USER_ID_SIZE * userIdsCount.Count);
 
                     var remove_result = (Torvinix.BS2ErrorCode)API.BS2_RemoveUser(sdkContext, deviceID,
                         idsToSend, (uint)userIdsCount.Count);
@@ -721,7 +721,7 @@ namespace Torvinix.SDKHelper
                     foreach (var id in doorIds)
                     {
                         Marshal.WriteInt32(curIDsPtr, (Int32)id);
-                        curIDsPtr = (IntPtr)(curIDsPtr + sizeof(uint));
+                        curIDsPtr = curIDsPtr + sizeof(uint);
                     }
 
                     _logger.TraceDebug("Trying to remove doors from device.");
@@ -784,7 +784,7 @@ namespace Torvinix.SDKHelper
                     foreach (var id in accessLevelIds)
                     {
                         Marshal.WriteInt32(curIDsPtr, (Int32)id);
-                        curIDsPtr = (IntPtr)(curIDsPtr + sizeof(uint));
+                        curIDsPtr = curIDsPtr + sizeof(uint);
                     }
 
                     _logger.TraceDebug("Trying to remove access levels from device.");

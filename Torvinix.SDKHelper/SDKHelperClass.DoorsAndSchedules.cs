@@ -397,7 +397,7 @@ namespace Torvinix.SDKHelper
                         {
                             throw new Exception("Invalid daily schedule!");
                         }
-                        newSchedule.isDaily = (byte)(1);
+                        newSchedule.isDaily = (byte)BS2EnumAndConstant.TRUE;
                         newSchedule.scheduleUnion.daily.startDate = argScheduleConf.scheduleUnion.dailySchedule.startDate;
                         newSchedule.scheduleUnion.daily.numDays = (byte)argScheduleConf.scheduleUnion.dailySchedule.numDays;
                         for (byte dayOfWeek = 0; dayOfWeek < newSchedule.scheduleUnion.daily.numDays; dayOfWeek++)
@@ -416,7 +416,7 @@ namespace Torvinix.SDKHelper
                         {
                             throw new Exception("Invalid weekly schedule!");
                         }
-                        newSchedule.isDaily = (byte)(0);
+                        newSchedule.isDaily = (byte)BS2EnumAndConstant.FALSE;
                         for (byte dayOfWeek = 0; dayOfWeek < 7; dayOfWeek++)     
                         {
                             newSchedule.scheduleUnion.weekly.schedule[dayOfWeek].numPeriods = (byte)argScheduleConf.scheduleUnion.weeklySchedule.schedules[dayOfWeek].numPeriods;

@@ -284,7 +284,7 @@ namespace Torvinix.SDKHelper
                             numQuery = 1024;
 
                         // Get user (including user basic, smart card info)
-                        ret = (BS2ErrorCode)API.BS2_GetUserDatas(sdkContext, deviceID, curUserIDs, numQuery, blobs, (uint)0xFFFF);
+                        ret = (BS2ErrorCode)API.BS2_GetUserDatas(sdkContext, deviceID, curUserIDs, numQuery, blobs, (uint)BS2UserMaskEnum.ALL);
 
                         if (ret == BS2ErrorCode.BS_SDK_SUCCESS)
                         {

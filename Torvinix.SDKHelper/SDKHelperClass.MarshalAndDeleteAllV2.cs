@@ -454,7 +454,7 @@ namespace Torvinix.SDKHelper
                     Array.Clear(operator_level.userID, 0, Constants.BS2_USER_ID_SIZE);
                     Array.Copy(bytes, operator_level.userID, bytes.Length);
 
-                    operator_level.level = 1;
+                    operator_level.level = (byte)BS2UserOperatorType.ALL_USER;
                     Marshal.StructureToPtr(operator_level, curListObj, false);
                     curListObj = IntPtr.Add(curListObj, structSize);
 
@@ -531,7 +531,7 @@ namespace Torvinix.SDKHelper
                         requestCount = userCount;
                     }
 
-                    int result = API.BS2_GetUserDatas(sdkContext, deviceId, tempUserIds, requestCount, userArray, 0xffff);
+                    int result = API.BS2_GetUserDatas(sdkContext, deviceId, tempUserIds, requestCount, userArray, (uint)BS2UserMaskEnum.ALL);
 
                     if ((BS2ErrorCode)result == BS2ErrorCode.BS_SDK_SUCCESS)
                     {

@@ -156,8 +156,7 @@ namespace Torvinix.SDKHelper
                         throw new Exception("Error while setting Device Intercom Configuration (BS2_SetVoipConfigExt): " + ret.ToString());
                     }
                 }
-                Exception ex = null;
-                return new Tuple<bool, Exception>(true, ex);
+                return new Tuple<bool, Exception>(true, null);
             }
             catch (Exception ex)
             {
@@ -235,8 +234,7 @@ namespace Torvinix.SDKHelper
                     throw new Exception("Error while getting Device Configuration (BS2_SetEventConfig): " + ret.ToString());
                 }
 
-                Exception ex = null;
-                return new Tuple<bool, Exception>(true, ex);
+                return new Tuple<bool, Exception>(true, null);
             }
             catch (Exception ex)
             {
@@ -555,29 +553,27 @@ namespace Torvinix.SDKHelper
                     List<CSP_BS2Schedule> list = new List<CSP_BS2Schedule>();
                     foreach (var schedule in schedules)
                     {
-                        var schedulePossible = schedule;
-
                         var tempptr = Util.AllocateStructure<CSP_BS2Schedule>();
-                        tempptr.id = schedulePossible.id;
-                        var tempnameptr = schedulePossible.name;
+                        tempptr.id = schedule.id;
+                        var tempnameptr = schedule.name;
                         Array.Clear(tempptr.name, 0, BS2Environment.BS2_SCHEDULE_NAME_LEN);
                         Array.Copy(tempnameptr, tempptr.name, tempnameptr.Length);
                         tempptr.numHolidaySchedules = 0;
-                        if (Convert.ToBoolean(schedulePossible.isDaily))
+                        if (Convert.ToBoolean(schedule.isDaily))
                         {
                             tempptr.isDaily = (byte)BS2EnumAndConstant.TRUE;
-                            tempptr.scheduleUnion.daily.startDate = schedulePossible.scheduleUnion.daily.startDate;
-                            tempptr.scheduleUnion.daily.numDays = schedulePossible.scheduleUnion.daily.numDays;
-                            if (schedulePossible.scheduleUnion.daily.schedule != null)
+                            tempptr.scheduleUnion.daily.startDate = schedule.scheduleUnion.daily.startDate;
+                            tempptr.scheduleUnion.daily.numDays = schedule.scheduleUnion.daily.numDays;
+                            if (schedule.scheduleUnion.daily.schedule != null)
                             {
                                 for (byte day = 0; day < tempptr.scheduleUnion.daily.numDays; day++)
                                 {
-                                    tempptr.scheduleUnion.daily.schedule[day].numPeriods = schedulePossible.scheduleUnion.daily.schedule[day].numPeriods;
+                                    tempptr.scheduleUnion.daily.schedule[day].numPeriods = schedule.scheduleUnion.daily.schedule[day].numPeriods;
 
                                     for (byte j = 0; j < tempptr.scheduleUnion.daily.schedule[day].numPeriods; j++)
                                     {
-                                        tempptr.scheduleUnion.daily.schedule[day].periods[j].startTime = schedulePossible.scheduleUnion.daily.schedule[day].periods[j].startTime;
-                                        tempptr.scheduleUnion.daily.schedule[day].periods[j].endTime = schedulePossible.scheduleUnion.daily.schedule[day].periods[j].endTime;
+                                        tempptr.scheduleUnion.daily.schedule[day].periods[j].startTime = schedule.scheduleUnion.daily.schedule[day].periods[j].startTime;
+                                        tempptr.scheduleUnion.daily.schedule[day].periods[j].endTime = schedule.scheduleUnion.daily.schedule[day].periods[j].endTime;
                                     }
                                 }
                             }
@@ -587,19 +583,18 @@ namespace Torvinix.SDKHelper
                             tempptr.isDaily = (byte)BS2EnumAndConstant.FALSE;
                             for (byte x = 0; x < 7; x++)
                             {
-                                if (schedulePossible.scheduleUnion.weekly.schedule != null)
+                                if (schedule.scheduleUnion.weekly.schedule != null)
                                 {
-                                    tempptr.scheduleUnion.weekly.schedule[x].numPeriods = schedulePossible.scheduleUnion.weekly.schedule[x].numPeriods;
+                                    tempptr.scheduleUnion.weekly.schedule[x].numPeriods = schedule.scheduleUnion.weekly.schedule[x].numPeriods;
                                     for (byte y = 0; y < tempptr.scheduleUnion.weekly.schedule[x].numPeriods; y++)
                                     {
-                                        tempptr.scheduleUnion.weekly.schedule[x].periods[y].startTime = schedulePossible.scheduleUnion.weekly.schedule[x].periods[y].startTime;
-                                        tempptr.scheduleUnion.weekly.schedule[x].periods[y].endTime = schedulePossible.scheduleUnion.weekly.schedule[x].periods[y].endTime;
+                                        tempptr.scheduleUnion.weekly.schedule[x].periods[y].startTime = schedule.scheduleUnion.weekly.schedule[x].periods[y].startTime;
+                                        tempptr.scheduleUnion.weekly.schedule[x].periods[y].endTime = schedule.scheduleUnion.weekly.schedule[x].periods[y].endTime;
                                     }
                                 }
                             }
                         }
-                        CSP_BS2Schedule temps = tempptr;
-                        list.Add(temps);
+                        list.Add(tempptr);
                     }
 
                     BS2ErrorCode ret = (BS2ErrorCode)API.CSP_BS2_SetAccessSchedule(sdkContext, deviceID, list.ToArray(), (uint)list.Count);

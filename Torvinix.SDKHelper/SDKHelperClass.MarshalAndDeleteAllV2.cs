@@ -57,9 +57,8 @@ namespace Torvinix.SDKHelper
         private void SetDoorInDevice(uint deviceID,IEnumerable<BS2Door> doorList)
         {
             List<BS2Door> doors = new List<BS2Door>();
-            foreach (BS2Door _curDoor in doorList)
+            foreach (BS2Door curDoor in doorList)
             {
-                BS2Door curDoor = _curDoor;
                 var newDoor = Util.AllocateStructure<BS2Door>();
 
                 newDoor.doorID = curDoor.doorID;

@@ -85,9 +85,8 @@ namespace Torvinix.SDKHelper
                 {
                     var accessGroupsToSet = new System.Collections.Generic.List<BS2AccessGroup>();
                     
-                    foreach (var groups in accessGroups)
+                    foreach (var accessGroup in accessGroups)
                     {
-                        var accessGroup = groups;
                         var ag = Util.AllocateStructure<BS2AccessGroup>();
                         //Set Unique Id
                         ag.id = accessGroup.id;

@@ -346,20 +346,20 @@ namespace Torvinix.SDKHelper
                 bool scheduleExist = false;
                 for (UInt32 i = 0; i < nSchedule; i++)
                 {
-                    CSP_BS2Schedule monthlySchedule = pScheduleHead[i];
+                    CSP_BS2Schedule schedule = pScheduleHead[i];
                     string fetchedName = "";
-                    for (int z = monthlySchedule.name.Length - 1; z >= 0; z--)
+                    for (int z = schedule.name.Length - 1; z >= 0; z--)
                     {
-                        if (monthlySchedule.name[z] != 0)
+                        if (schedule.name[z] != 0)
                         {
-                            fetchedName = Encoding.UTF8.GetString(monthlySchedule.name, 0, z + 1);
+                            fetchedName = Encoding.UTF8.GetString(schedule.name, 0, z + 1);
                             break;
                         }
                     }
                     if (fetchedName.ToUpper().Trim().Equals(argScheduleConf.name.ToUpper().Trim()))
                     {
                         scheduleExist = true;
-                        newScheduleId = monthlySchedule.id;
+                        newScheduleId = schedule.id;
                         break;
                     }
                 }

@@ -453,13 +453,13 @@ namespace Torvinix.SDKHelper
             {
                 try
                 {
-                    Tuple<nint, uint> t = GetUserIdsV2(deviceID);
-                    nint userIdPointer = t.Item1;
+                    Tuple<nint, uint> userIdList = GetUserIdsV2(deviceID);
+                    nint userIdPointer = userIdList.Item1;
 
-                    BS2UserBlob[] blobs = new BS2UserBlob[t.Item2];
+                    BS2UserBlob[] blobs = new BS2UserBlob[userIdList.Item2];
 
                     uint userMask = 4919;
-                    BS2ErrorCode ret = (BS2ErrorCode)BS2_GetUserDatas(sdkContext, deviceID, userIdPointer, t.Item2, blobs, userMask);
+                    BS2ErrorCode ret = (BS2ErrorCode)BS2_GetUserDatas(sdkContext, deviceID, userIdPointer, userIdList.Item2, blobs, userMask);
                     BS2_ReleaseObject(userIdPointer);
                     if (ret != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
@@ -553,48 +553,48 @@ namespace Torvinix.SDKHelper
                     List<CSP_BS2Schedule> list = new List<CSP_BS2Schedule>();
                     foreach (var schedule in schedules)
                     {
-                        var tempptr = Util.AllocateStructure<CSP_BS2Schedule>();
-                        tempptr.id = schedule.id;
-                        var tempnameptr = schedule.name;
-                        Array.Clear(tempptr.name, 0, BS2Environment.BS2_SCHEDULE_NAME_LEN);
-                        Array.Copy(tempnameptr, tempptr.name, tempnameptr.Length);
-                        tempptr.numHolidaySchedules = 0;
+                        var newSchedule = Util.AllocateStructure<CSP_BS2Schedule>();
+                        newSchedule.id = schedule.id;
+                        var name = schedule.name;
+                        Array.Clear(newSchedule.name, 0, BS2Environment.BS2_SCHEDULE_NAME_LEN);
+                        Array.Copy(name, newSchedule.name, name.Length);
+                        newSchedule.numHolidaySchedules = 0;
                         if (Convert.ToBoolean(schedule.isDaily))
                         {
-                            tempptr.isDaily = (byte)BS2EnumAndConstant.TRUE;
-                            tempptr.scheduleUnion.daily.startDate = schedule.scheduleUnion.daily.startDate;
-                            tempptr.scheduleUnion.daily.numDays = schedule.scheduleUnion.daily.numDays;
+                            newSchedule.isDaily = (byte)BS2EnumAndConstant.TRUE;
+                            newSchedule.scheduleUnion.daily.startDate = schedule.scheduleUnion.daily.startDate;
+                            newSchedule.scheduleUnion.daily.numDays = schedule.scheduleUnion.daily.numDays;
                             if (schedule.scheduleUnion.daily.schedule != null)
                             {
-                                for (byte day = 0; day < tempptr.scheduleUnion.daily.numDays; day++)
+                                for (byte day = 0; day < newSchedule.scheduleUnion.daily.numDays; day++)
                                 {
-                                    tempptr.scheduleUnion.daily.schedule[day].numPeriods = schedule.scheduleUnion.daily.schedule[day].numPeriods;
+                                    newSchedule.scheduleUnion.daily.schedule[day].numPeriods = schedule.scheduleUnion.daily.schedule[day].numPeriods;
 
-                                    for (byte j = 0; j < tempptr.scheduleUnion.daily.schedule[day].numPeriods; j++)
+                                    for (byte j = 0; j < newSchedule.scheduleUnion.daily.schedule[day].numPeriods; j++)
                                     {
-                                        tempptr.scheduleUnion.daily.schedule[day].periods[j].startTime = schedule.scheduleUnion.daily.schedule[day].periods[j].startTime;
-                                        tempptr.scheduleUnion.daily.schedule[day].periods[j].endTime = schedule.scheduleUnion.daily.schedule[day].periods[j].endTime;
+                                        newSchedule.scheduleUnion.daily.schedule[day].periods[j].startTime = schedule.scheduleUnion.daily.schedule[day].periods[j].startTime;
+                                        newSchedule.scheduleUnion.daily.schedule[day].periods[j].endTime = schedule.scheduleUnion.daily.schedule[day].periods[j].endTime;
                                     }
                                 }
                             }
                         }
                         else
                         {
-                            tempptr.isDaily = (byte)BS2EnumAndConstant.FALSE;
+                            newSchedule.isDaily = (byte)BS2EnumAndConstant.FALSE;
                             for (byte x = 0; x < 7; x++)
                             {
                                 if (schedule.scheduleUnion.weekly.schedule != null)
                                 {
-                                    tempptr.scheduleUnion.weekly.schedule[x].numPeriods = schedule.scheduleUnion.weekly.schedule[x].numPeriods;
-                                    for (byte y = 0; y < tempptr.scheduleUnion.weekly.schedule[x].numPeriods; y++)
+                                    newSchedule.scheduleUnion.weekly.schedule[x].numPeriods = schedule.scheduleUnion.weekly.schedule[x].numPeriods;
+                                    for (byte y = 0; y < newSchedule.scheduleUnion.weekly.schedule[x].numPeriods; y++)
                                     {
-                                        tempptr.scheduleUnion.weekly.schedule[x].periods[y].startTime = schedule.scheduleUnion.weekly.schedule[x].periods[y].startTime;
-                                        tempptr.scheduleUnion.weekly.schedule[x].periods[y].endTime = schedule.scheduleUnion.weekly.schedule[x].periods[y].endTime;
+                                        newSchedule.scheduleUnion.weekly.schedule[x].periods[y].startTime = schedule.scheduleUnion.weekly.schedule[x].periods[y].startTime;
+                                        newSchedule.scheduleUnion.weekly.schedule[x].periods[y].endTime = schedule.scheduleUnion.weekly.schedule[x].periods[y].endTime;
                                     }
                                 }
                             }
                         }
-                        list.Add(tempptr);
+                        list.Add(newSchedule);
                     }
 
                     BS2ErrorCode ret = (BS2ErrorCode)API.CSP_BS2_SetAccessSchedule(sdkContext, deviceID, list.ToArray(), (uint)list.Count);

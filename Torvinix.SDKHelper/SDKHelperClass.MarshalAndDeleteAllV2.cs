@@ -120,9 +120,9 @@ namespace Torvinix.SDKHelper
         {
             var unManagedIds = Marshal.AllocHGlobal(4 * idList.Count);
             var curListObj = unManagedIds;
-            idList.ForEach(door =>
+            idList.ForEach(id =>
             {
-                Marshal.StructureToPtr(door, curListObj, false);
+                Marshal.StructureToPtr(id, curListObj, false);
                 curListObj = IntPtr.Add(curListObj, 4); //id is uint32
             });
 
@@ -134,9 +134,9 @@ namespace Torvinix.SDKHelper
             var structSize = Marshal.SizeOf(typeof(BS2AccessGroup));
             var unManagedAccessGroupList = Marshal.AllocHGlobal(structSize * accessGroups.Count());
             var curAccessGroupListObj = unManagedAccessGroupList;
-            accessGroups.ToList().ForEach(door =>
+            accessGroups.ToList().ForEach(accessGroup =>
             {
-                Marshal.StructureToPtr(door, curAccessGroupListObj, false);
+                Marshal.StructureToPtr(accessGroup, curAccessGroupListObj, false);
                 curAccessGroupListObj = IntPtr.Add(curAccessGroupListObj, structSize);
             });
           
@@ -148,9 +148,9 @@ namespace Torvinix.SDKHelper
             var structSize = Marshal.SizeOf(typeof(BS2AccessLevel));
             var unManagedAccessLevelList = Marshal.AllocHGlobal(structSize * accessLevels.Count());
             var curAccessLevelListObj = unManagedAccessLevelList;
-            accessLevels.ToList().ForEach(door =>
+            accessLevels.ToList().ForEach(accessLevel =>
             {
-                Marshal.StructureToPtr(door, curAccessLevelListObj, false);
+                Marshal.StructureToPtr(accessLevel, curAccessLevelListObj, false);
                 curAccessLevelListObj = IntPtr.Add(curAccessLevelListObj, structSize);
             });
             return unManagedAccessLevelList;
@@ -161,9 +161,9 @@ namespace Torvinix.SDKHelper
             var structSize = Constants.BS2_USER_ID_SIZE;
             var unManagedUserList = Marshal.AllocHGlobal(structSize * userIds.Count());
             var curUserListObj = unManagedUserList;
-            userIds.ToList().ForEach(door =>
+            userIds.ToList().ForEach(userId =>
             {
-                Marshal.StructureToPtr(door, curUserListObj, false);
+                Marshal.StructureToPtr(userId, curUserListObj, false);
                 curUserListObj = IntPtr.Add(curUserListObj, structSize);
             });
             return unManagedUserList;
@@ -390,15 +390,15 @@ namespace Torvinix.SDKHelper
                 try
                 {
                     BS2ErrorCode result;
-                    BS2SimpleDeviceInfo devInfoEx;
+                    BS2SimpleDeviceInfo devInfo;
                     BS2SimpleDeviceInfoEx deviceInfoEx;
-                    result = (BS2ErrorCode)API.BS2_GetDeviceInfoEx(sdkContext, deviceId, out devInfoEx, out deviceInfoEx);
+                    result = (BS2ErrorCode)API.BS2_GetDeviceInfoEx(sdkContext, deviceId, out devInfo, out deviceInfoEx);
                     if (result != BS2ErrorCode.BS_SDK_SUCCESS)
                     {
                         throw new Exception(string.Format("Error while getting Device Configuration (BS2_GetDeviceInfoEx): {0}", result));
                     }
                     // Check PIN support
-                    bool pinSupported = Convert.ToBoolean(devInfoEx.pinSupported);
+                    bool pinSupported = Convert.ToBoolean(devInfo.pinSupported);
 
 
                     //Allocation and Assign  super admin creation blob

@@ -669,23 +669,23 @@ namespace Torvinix.SDKHelper
             {
                 try
                 {
-                    var userIdsCount = userIds.ToList();
-                    _logger.TraceDebug($"Deleting Users - {userIdsCount.Count}");
-                    byte[] deleteIds = new byte[C.BS2_USER_ID_SIZE * userIdsCount.Count];
-                    IntPtr idsToSend = Marshal.AllocHGlobal(C.BS2_USER_ID_SIZE * userIdsCount.Count);
+                    var userIdList = userIds.ToList();
+                    _logger.TraceDebug($"Deleting Users - {userIdList.Count}");
+                    byte[] deleteIds = new byte[C.BS2_USER_ID_SIZE * userIdList.Count];
+                    IntPtr idsToSend = Marshal.AllocHGlobal(C.BS2_USER_ID_SIZE * userIdList.Count);
 
-                    Array.Clear(deleteIds, 0, C.BS2_USER_ID_SIZE * userIdsCount.Count);
+                    Array.Clear(deleteIds, 0, C.BS2_USER_ID_SIZE * userIdList.Count);
 
-                    for (var x = 0; x < userIdsCount.Count; x++)
+                    for (var x = 0; x < userIdList.Count; x++)
                     {
                         byte[] id_bytes = null;
-                        id_bytes = Encoding.UTF8.GetBytes((userIdsCount.ElementAt(x)).ToString());
+                        id_bytes = Encoding.UTF8.GetBytes((userIdList.ElementAt(x)).ToString());
                         Array.Copy(id_bytes, 0, deleteIds, (x * C.BS2_USER_ID_SIZE), id_bytes.Length);
                     }
-                    Marshal.Copy(deleteIds, 0, idsToSend, C.BS2_USER_ID_SIZE * userIdsCount.Count);
+                    Marshal.Copy(deleteIds, 0, idsToSend, C.BS2_USER_ID_SIZE * userIdList.Count);
 
                     var remove_result = (Torvinix.BS2ErrorCode)API.BS2_RemoveUser(sdkContext, deviceID,
-                        idsToSend, (uint)userIdsCount.Count);
+                        idsToSend, (uint)userIdList.Count);
                     Marshal.FreeHGlobal(idsToSend);
 
                     if (remove_result != BS2ErrorCode.BS_SDK_SUCCESS && remove_result != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)

@@ -175,7 +175,7 @@ namespace Torvinix.SDKHelper
             {
                 BS2SimpleDeviceInfo deviceInfo = new BS2SimpleDeviceInfo();
                 BS2ErrorCode ret = (BS2ErrorCode)API.BS2_GetDeviceInfo(sdkContext, deviceId, out deviceInfo);
-                if (ret.ToString() != "BS_SDK_SUCCESS")
+                if (ret != BS2ErrorCode.BS_SDK_SUCCESS)
                     throw new Exception("GetDeviceDetails failed with : " + ret.ToString());
                 string connectedDeviceIP = new IPAddress(BitConverter.GetBytes(deviceInfo.connectedIP)).ToString();
                 if (Convert.ToString(connectedDeviceIP).Length <= 0 || (connectedDeviceIP.Length > 0 && (connectedDeviceIP.Equals("255.255.255.255") || connectedDeviceIP.Equals("0.0.0.0"))))

@@ -386,7 +386,7 @@ namespace Torvinix.SDKHelper
         {
             await Task.Run(() =>
             {
-                IntPtr manArr = IntPtr.Zero;
+                IntPtr operatorLevelPointer = IntPtr.Zero;
                 try
                 {
                     BS2ErrorCode result;
@@ -406,8 +406,8 @@ namespace Torvinix.SDKHelper
 
                     var operator_level = Util.AllocateStructure<BS2AuthOperatorLevel>();
                     var structSize = Marshal.SizeOf(typeof(BS2AuthOperatorLevel));
-                    manArr = Marshal.AllocHGlobal(structSize);
-                    var curListObj = manArr;
+                    operatorLevelPointer = Marshal.AllocHGlobal(structSize);
+                    var curListObj = operatorLevelPointer;
 
                     blobArr[0].user.flag = 3;
 
@@ -458,10 +458,10 @@ namespace Torvinix.SDKHelper
                     curListObj = IntPtr.Add(curListObj, structSize);
 
                     //This API can be used to create a new administrator or change the access level of an existing administrator
-                    BS2ErrorCode authLevel = (BS2ErrorCode)API.BS2_SetAuthOperatorLevelEx(sdkContext, deviceId, manArr, 1);
-                    if (authLevel != BS2ErrorCode.BS_SDK_SUCCESS && authLevel != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
+                    BS2ErrorCode authLevelResult = (BS2ErrorCode)API.BS2_SetAuthOperatorLevelEx(sdkContext, deviceId, operatorLevelPointer, 1);
+                    if (authLevelResult != BS2ErrorCode.BS_SDK_SUCCESS && authLevelResult != BS2ErrorCode.BS_SDK_ERROR_NOT_SUPPORTED)
                     {
-                        throw new Exception("Error while Assign Auth Operator level on user(BS2_SetAuthOperatorLevelEx): " + authLevel);
+                        throw new Exception("Error while Assign Auth Operator level on user(BS2_SetAuthOperatorLevelEx): " + authLevelResult);
                     }
                 }
                 catch (Exception ex)
@@ -475,7 +475,7 @@ namespace Torvinix.SDKHelper
                 }
                 finally
                 {
-                    Marshal.FreeHGlobal(manArr);
+                    Marshal.FreeHGlobal(operatorLevelPointer);
                 }
                 return;
             });

@@ -175,7 +175,7 @@ namespace Torvinix.SDKHelper
             await Task.WhenAll(
                 DeleteAllDoorsV2(deviceId),
                 DeleteAllSchedulesV2(deviceId),
-                DeleteAllAccesevelsV2(deviceId),
+                DeleteAllAccessLevelsV2(deviceId),
                 DeleteAllAccessGroupsV2(deviceId),
                 DeleteAllUsersV2(deviceId)
             );
@@ -232,7 +232,7 @@ namespace Torvinix.SDKHelper
             });
 
         }
-        public async Task DeleteAllAccesevelsV2(uint deviceId)
+        public async Task DeleteAllAccessLevelsV2(uint deviceId)
         {
             await Task.Run(() =>
             {

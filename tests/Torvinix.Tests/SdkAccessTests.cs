@@ -115,7 +115,7 @@ namespace Torvinix.Tests
             Assert.Equal(new uint[] { 21 }, Read<BS2AccessGroup>((await sdk.GetAllAccessGroupsV2(dev)).ToValueTuple()).Select(g => g.id));
             Assert.Equal(new uint[] { 12 }, Read<BS2AccessLevel>((await sdk.GetAllAccessLevelsV2(dev)).ToValueTuple()).Select(l => l.id));
             await sdk.DeleteAllAccessGroupsV2(dev);
-            await sdk.DeleteAllAccesevelsV2(dev);
+            await sdk.DeleteAllAccessLevelsV2(dev);
             Assert.Equal(0u, (await sdk.GetAllAccessGroupsV2(dev)).Item2);
             Assert.Equal(0u, (await sdk.GetAllAccessLevelsV2(dev)).Item2);
             var partly = Util.AllocateStructure<BS2AccessLevel>(); // 128 door schedule slots, one in use

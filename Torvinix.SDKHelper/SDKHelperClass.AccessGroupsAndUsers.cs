@@ -659,7 +659,7 @@ namespace Torvinix.SDKHelper
 
                         DeviceDoorConfiguration doorConfig = new DeviceDoorConfiguration();
                         doorConfig.doorID = doorData.doorID;
-                        doorConfig.name = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(doorData.name));
+                        doorConfig.name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(doorData.name));
                         doorConfig.entryDeviceID = doorData.entryDeviceID;
                         doorConfig.exitDeviceID = doorData.exitDeviceID;
 
@@ -766,7 +766,7 @@ namespace Torvinix.SDKHelper
                     {
                         DeviceScheduleConfiguration schConfig = new DeviceScheduleConfiguration();
                         schConfig.scheduleId = schedules[i].id;
-                        schConfig.name = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(schedules[i].name));
+                        schConfig.name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(schedules[i].name));
                         schConfig.isDaily = schedules[i].isDaily == 1;
 
                         if (schedules[i].isDaily == 1)

@@ -61,7 +61,7 @@ namespace Torvinix.SDKHelper
                         var accessLevel = (BS2AccessLevel)Marshal.PtrToStructure(ptrObj, typeof(BS2AccessLevel));
                         DeviceAccessLevelConfiguration deviceAccessLevelConfiguration = new DeviceAccessLevelConfiguration();
                         deviceAccessLevelConfiguration.accessLevelId = accessLevel.id;
-                        deviceAccessLevelConfiguration.name = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(accessLevel.name));
+                        deviceAccessLevelConfiguration.name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(accessLevel.name));
                         deviceAccessLevelConfiguration.doorSchedules = new DeviceAccessLevelDoorSchedule[accessLevel.numDoorSchedules];
                         for (int j = 0; j < accessLevel.numDoorSchedules; j++)
                         {
@@ -132,7 +132,7 @@ namespace Torvinix.SDKHelper
                         var accessGroup = (BS2AccessGroup)Marshal.PtrToStructure(ptrObj, typeof(BS2AccessGroup));
                         DeviceAccessGroupConfiguration deviceAccessGroupConfiguration = new DeviceAccessGroupConfiguration();
                         deviceAccessGroupConfiguration.accessGroupId = accessGroup.id;
-                        deviceAccessGroupConfiguration.name = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(accessGroup.name));
+                        deviceAccessGroupConfiguration.name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(accessGroup.name));
                         deviceAccessGroupConfiguration.accessLevels = new DeviceAccessLevelConfiguration[accessGroup.numOflevelUnion.numAccessLevels];
                         for (int j = 0; j < accessGroup.numOflevelUnion.numAccessLevels; j++)
                         {

@@ -423,7 +423,7 @@ namespace Torvinix.SDKHelper
                 deviceSettings.devicetype = deviceInfoForModel.type.ToString();
                 deviceSettings.cardmodel = cardModel.ToString();
                 deviceSettings.devicemodel =
-                    Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(config.factoryConfig.modelName));
+                    Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(config.factoryConfig.modelName));
 
                 return new Tuple<bool, SuDeviceSettings, Exception>(true, deviceSettings, null);
             }

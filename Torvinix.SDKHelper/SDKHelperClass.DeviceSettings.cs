@@ -55,10 +55,10 @@ namespace Torvinix.SDKHelper
                 sBKVersion.Append(" [" + Encoding.UTF8.GetString(configs.factoryConfig.kernelRev) + "]");
 
 
-                suDeviceSettings.devicemodel = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(configs.factoryConfig.modelName));
-                suDeviceSettings.firmwareversion = Util.RemoveUnicodeCharactersFromString(sBFVersion.ToString());
-                suDeviceSettings.hardwareversion = Util.RemoveUnicodeCharactersFromString(sBHVersion.ToString());
-                suDeviceSettings.kernelversion = Util.RemoveUnicodeCharactersFromString(sBKVersion.ToString());
+                suDeviceSettings.devicemodel = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(configs.factoryConfig.modelName));
+                suDeviceSettings.firmwareversion = Util.RemoveControlCharactersFromString(sBFVersion.ToString());
+                suDeviceSettings.hardwareversion = Util.RemoveControlCharactersFromString(sBHVersion.ToString());
+                suDeviceSettings.kernelversion = Util.RemoveControlCharactersFromString(sBKVersion.ToString());
                 suDeviceSettings.isdevicelocked = configs.systemConfig.deviceLocked == 1;
                 suDeviceSettings.devicetimezone = configs.systemConfig.timezone;
                 suDeviceSettings.synctimewithserver = configs.systemConfig.syncTime == 1;
@@ -105,7 +105,7 @@ namespace Torvinix.SDKHelper
                     throw new Exception("Error while getting Device Network Configuration (BS2_GetWlanConfig): " + rv.ToString());
                 }
 
-                if (Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(ipconfig.ipAddress)).Equals("0.0.0.0"))
+                if (Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(ipconfig.ipAddress)).Equals("0.0.0.0"))
                 {
                     throw new Exception("Device is initializing network. Please try after some time.");
                 }
@@ -114,13 +114,13 @@ namespace Torvinix.SDKHelper
                 {
                     deviceconnectionmode = ipconfig.connectionMode,
                     usedhcp = ipconfig.useDHCP == 1,
-                    deviceip = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(ipconfig.ipAddress)),
-                    devicesubnetmask = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(ipconfig.subnetMask)),
-                    devicegateway = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(ipconfig.gateway)),
+                    deviceip = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(ipconfig.ipAddress)),
+                    devicesubnetmask = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(ipconfig.subnetMask)),
+                    devicegateway = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(ipconfig.gateway)),
                     deviceport = ipconfig.port,
                     usedns = ipconfig.useDNS == 1 ? true : false,
-                    devicednnserveraddr = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(extIPconfig.dnsAddr)),
-                    deviceserveraddress = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(ipconfig.serverAddr)),
+                    devicednnserveraddr = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(extIPconfig.dnsAddr)),
+                    deviceserveraddress = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(ipconfig.serverAddr)),
                     deviceserverport = ipconfig.serverPort,
                     devicesslserverport = ipconfig.sslServerPort,
                     devicemtusize = ipconfig.mtuSize,
@@ -129,8 +129,8 @@ namespace Torvinix.SDKHelper
                     operationmode = wlanconfig.operationMode,
                     authType = wlanconfig.authType,
                     encryptionType = wlanconfig.encryptionType,
-                    essid = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(wlanconfig.essid)),
-                    authkey = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(wlanconfig.authKey))
+                    essid = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(wlanconfig.essid)),
+                    authkey = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(wlanconfig.authKey))
                 };
 
 

@@ -44,7 +44,7 @@ namespace Torvinix.SDKHelper
         /// <summary>
         /// Text of a fixed device buffer: NUL padding and control characters removed, the rest (UTF-8 names) kept
         /// </summary>
-        public static string RemoveUnicodeCharactersFromString(string text)
+        public static string RemoveControlCharactersFromString(string text)
         {
             return text == null ? string.Empty : new string(text.Where(c => !char.IsControl(c)).ToArray());
         }

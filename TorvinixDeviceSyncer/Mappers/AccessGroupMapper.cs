@@ -20,7 +20,7 @@ namespace TorvinixDeviceSyncer.Mappers
                 curDoorObj = curDoorObj + structSize;
                 return new DeviceAccessGroup(resultDoors.id)
                 {
-                    Name = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(resultDoors.name)),
+                    Name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(resultDoors.name)),
                     AccessLevels = resultDoors.levelUnion.accessLevels.Take(resultDoors.numOflevelUnion.numAccessLevels).ToArray()
                 };                
             }).ToList();

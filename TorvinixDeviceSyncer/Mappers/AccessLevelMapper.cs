@@ -25,7 +25,7 @@ namespace TorvinixDeviceSyncer.Mappers
                     
                     var resultDeviceAccessLevel = new DeviceAccessLevel(resultDeviceAccessLevels.id);
 
-                    resultDeviceAccessLevel.Name = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(resultDeviceAccessLevels.name));
+                    resultDeviceAccessLevel.Name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(resultDeviceAccessLevels.name));
 
                     resultDeviceAccessLevel.DoorSchedules = new DoorSchedule[resultDeviceAccessLevels.numDoorSchedules];
 

@@ -25,7 +25,7 @@ namespace TorvinixDeviceSyncer.Mappers
                     
                     var resultDeviceDoors = new DeviceDoor(doorResult.doorID);                    
 
-                    resultDeviceDoors.Name = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(doorResult.name));
+                    resultDeviceDoors.Name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(doorResult.name));
                     resultDeviceDoors.EntryDeviceID = doorResult.entryDeviceID;
                     resultDeviceDoors.ExitDeviceID = doorResult.exitDeviceID;
 

@@ -21,7 +21,7 @@ namespace TorvinixDeviceSyncer.Mappers
             {
                 var deviceSchedule = new DeviceSchedule(schedule.id)
                 {
-                    Name = Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(schedule.name)),
+                    Name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(schedule.name)),
                     IsDaily = schedule.isDaily == 1
                 };
 

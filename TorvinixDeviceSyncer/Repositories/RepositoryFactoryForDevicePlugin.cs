@@ -103,7 +103,7 @@ namespace TorvinixDeviceSyncer.Repositories
 
                     var deviceAccessGroup = new DeviceAccessGroup(devAccessGroup.id)
                     {
-                        Name = Util.RemoveUnicodeCharactersFromString(System.Text.Encoding.UTF8.GetString(devAccessGroup.name)),
+                        Name = Util.RemoveControlCharactersFromString(System.Text.Encoding.UTF8.GetString(devAccessGroup.name)),
                         AccessLevels = devAccessGroup.levelUnion.accessLevels.Where(x => x != 0).ToArray(),
                     };
 

@@ -72,7 +72,7 @@ namespace Torvinix.Tests
             var read = Enumerable.Range(0, (int)n).Select(i => Marshal.PtrToStructure<BS2Door>(ptr + i * Marshal.SizeOf<BS2Door>())).ToList();
             API.BS2_ReleaseObject(ptr);
             Assert.Equal(new[] { (4u, "Lobby", 12u), (6u, "Garage", 18u), (8u, "Roof", 24u) },
-                read.Select(d => (d.doorID, Util.RemoveUnicodeCharactersFromString(Encoding.UTF8.GetString(d.name)), d.autoLockTimeout)));
+                read.Select(d => (d.doorID, Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(d.name)), d.autoLockTimeout)));
 
             await sdk.DeleteDoorsV2(dev, new uint[] { 4, 8 });
             Assert.Equal(new[] { 6u }, sdk.GetAllDoors(dev).deviceDoorConfigurations.Select(d => d.doorID));

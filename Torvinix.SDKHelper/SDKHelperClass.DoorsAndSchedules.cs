@@ -400,13 +400,13 @@ namespace Torvinix.SDKHelper
                         newSchedule.isDaily = (byte)BS2EnumAndConstant.TRUE;
                         newSchedule.scheduleUnion.daily.startDate = argScheduleConf.scheduleUnion.dailySchedule.startDate;
                         newSchedule.scheduleUnion.daily.numDays = (byte)argScheduleConf.scheduleUnion.dailySchedule.numDays;
-                        for (byte dayOfWeek = 0; dayOfWeek < newSchedule.scheduleUnion.daily.numDays; dayOfWeek++)
+                        for (byte day = 0; day < newSchedule.scheduleUnion.daily.numDays; day++)
                         {
-                            newSchedule.scheduleUnion.daily.schedule[dayOfWeek].numPeriods = (byte)argScheduleConf.scheduleUnion.dailySchedule.schedules[dayOfWeek].numPeriods;
-                            for (byte period = 0; period < newSchedule.scheduleUnion.daily.schedule[dayOfWeek].numPeriods; period++)
+                            newSchedule.scheduleUnion.daily.schedule[day].numPeriods = (byte)argScheduleConf.scheduleUnion.dailySchedule.schedules[day].numPeriods;
+                            for (byte period = 0; period < newSchedule.scheduleUnion.daily.schedule[day].numPeriods; period++)
                             {
-                                newSchedule.scheduleUnion.daily.schedule[dayOfWeek].periods[period].startTime = argScheduleConf.scheduleUnion.dailySchedule.schedules[dayOfWeek].periods[period].startTime;
-                                newSchedule.scheduleUnion.daily.schedule[dayOfWeek].periods[period].endTime = argScheduleConf.scheduleUnion.dailySchedule.schedules[dayOfWeek].periods[period].endTime;
+                                newSchedule.scheduleUnion.daily.schedule[day].periods[period].startTime = argScheduleConf.scheduleUnion.dailySchedule.schedules[day].periods[period].startTime;
+                                newSchedule.scheduleUnion.daily.schedule[day].periods[period].endTime = argScheduleConf.scheduleUnion.dailySchedule.schedules[day].periods[period].endTime;
                             }
                         }
                     }

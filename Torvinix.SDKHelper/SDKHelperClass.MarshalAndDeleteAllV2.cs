@@ -17,7 +17,7 @@ namespace Torvinix.SDKHelper
 
 
         #region PreVersion2.0
-        public async Task DeleteAccessGroupsV2(uint deviceID, IEnumerable<uint> accessGroupId)
+        public async Task DeleteAccessGroupsV2(uint deviceID, IEnumerable<uint> accessGroupIds)
         {
             await Task.Run(() =>
             {
@@ -25,12 +25,12 @@ namespace Torvinix.SDKHelper
                 {
                     //Marshal the ints into an array to be sent to the SDK
                
-                    int accessGroupCount = accessGroupId.Count();
+                    int accessGroupCount = accessGroupIds.Count();
                     IntPtr unManagedAccessGroupId = Marshal.AllocHGlobal(4 * accessGroupCount);
                     IntPtr currentAccessGroupId = unManagedAccessGroupId;
-                    foreach (var accessGroup in accessGroupId)
+                    foreach (var accessGroupId in accessGroupIds)
                     {
-                        Marshal.WriteInt32(currentAccessGroupId, (int)accessGroup);
+                        Marshal.WriteInt32(currentAccessGroupId, (int)accessGroupId);
                         currentAccessGroupId = (IntPtr)((long)currentAccessGroupId + 4);
                     }
                     _logger.TraceDebug("Trying to remove access groups from device.");

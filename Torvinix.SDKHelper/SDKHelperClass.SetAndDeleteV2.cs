@@ -107,9 +107,9 @@ namespace Torvinix.SDKHelper
                     IntPtr ptr = Marshal.AllocHGlobal(accessGroupSize * accessGroupsToSet.Count);
                     IntPtr curAccessGroupObj = ptr;
 
-                    foreach (var al in accessGroupsToSet)
+                    foreach (var ag in accessGroupsToSet)
                     {
-                        Marshal.StructureToPtr(al, curAccessGroupObj, false);
+                        Marshal.StructureToPtr(ag, curAccessGroupObj, false);
                         curAccessGroupObj = (IntPtr)((long)curAccessGroupObj + accessGroupSize);
                     }
 

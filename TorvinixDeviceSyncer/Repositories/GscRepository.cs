@@ -151,14 +151,12 @@ namespace TorvinixDeviceSyncer.Repositories
 
         public uint GetTorvinixScheduleId(Guid genetecScheduleGuid)
         {
-            var scheduleId = _allEntities[genetecScheduleGuid].TorvinixId;
-            return scheduleId;
+            return _allEntities[genetecScheduleGuid].TorvinixId;
         }
 
         public uint GetTorvinixUserId(Guid genetecCardHolderGuid)
         {
-            var cardHolderId = _allEntities[genetecCardHolderGuid].TorvinixId;
-            return cardHolderId;
+            return _allEntities[genetecCardHolderGuid].TorvinixId;
         }
 
         public Device GetEntryDevice(Door door)

@@ -93,13 +93,13 @@ namespace TorvinixDeviceSyncer.Repositories
             try
             {
                 var resp = await this._sdkHelper.GetAllAccessGroupsV2(deviceId);
-                var curDoorObj = resp.Item1;
-                int door_struct_size = Marshal.SizeOf(typeof(BS2AccessGroup));
+                var curAccessGroupObj = resp.Item1;
+                int structSize = Marshal.SizeOf(typeof(BS2AccessGroup));
 
                 var result = Enumerable.Range(0, (int)resp.Item2).Select(idx =>
                 {
-                    var devAccessGroup = (BS2AccessGroup)Marshal.PtrToStructure(curDoorObj, typeof(BS2AccessGroup));
-                    curDoorObj = (IntPtr)((long)curDoorObj + door_struct_size);
+                    var devAccessGroup = (BS2AccessGroup)Marshal.PtrToStructure(curAccessGroupObj, typeof(BS2AccessGroup));
+                    curAccessGroupObj = (IntPtr)((long)curAccessGroupObj + structSize);
 
                     var deviceAccessGroup = new DeviceAccessGroup(devAccessGroup.id)
                     {

@@ -96,20 +96,17 @@ namespace TorvinixDeviceSyncer.Repositories
                 var curAccessGroupObj = resp.Item1;
                 int structSize = Marshal.SizeOf(typeof(BS2AccessGroup));
 
-                var result = Enumerable.Range(0, (int)resp.Item2).Select(idx =>
+                return Enumerable.Range(0, (int)resp.Item2).Select(idx =>
                 {
                     var devAccessGroup = (BS2AccessGroup)Marshal.PtrToStructure(curAccessGroupObj, typeof(BS2AccessGroup));
                     curAccessGroupObj = (IntPtr)((long)curAccessGroupObj + structSize);
 
-                    var deviceAccessGroup = new DeviceAccessGroup(devAccessGroup.id)
+                    return new DeviceAccessGroup(devAccessGroup.id)
                     {
                         Name = Util.RemoveControlCharactersFromString(System.Text.Encoding.UTF8.GetString(devAccessGroup.name)),
                         AccessLevels = devAccessGroup.levelUnion.accessLevels.Where(x => x != 0).ToArray(),
                     };
-
-                    return deviceAccessGroup;
                 }).ToList();
-                return result;
             }
             catch (Exception e)
             {

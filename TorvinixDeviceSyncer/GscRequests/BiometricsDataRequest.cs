@@ -179,13 +179,13 @@ namespace TorvinixDeviceSyncer.GscRequests
                                 }
                             }
 
-                            using (var faceReader = await fingerprintCommand.ExecuteReaderAsync())
+                            using (var fingerprintReader = await fingerprintCommand.ExecuteReaderAsync())
                             {
-                                while (await faceReader.ReadAsync())
+                                while (await fingerprintReader.ReadAsync())
                                 {
                                     for (int i = 1; i <= 10; i++)
                                     {
-                                        byte[] fingerScanTemp = faceReader[$"FINGERSCAN_TMPL_{i}"] is DBNull ? null : (byte[])faceReader[$"FINGERSCAN_TMPL_{i}"];
+                                        byte[] fingerScanTemp = fingerprintReader[$"FINGERSCAN_TMPL_{i}"] is DBNull ? null : (byte[])fingerprintReader[$"FINGERSCAN_TMPL_{i}"];
 
                                         if (fingerScanTemp != null)
                                         {
@@ -195,7 +195,7 @@ namespace TorvinixDeviceSyncer.GscRequests
                                             userRow["Flag"] = 0;
                                             userRow["Index"] = (byte)i;
                                             userRow["Data"] = fingerScanTemp;
-                                            userRow["LASTUPDATEDDATE"] = faceReader["LASTUPDATEDDATE"] is DBNull ? DateTime.MinValue : (DateTime)faceReader["LASTUPDATEDDATE"];
+                                            userRow["LASTUPDATEDDATE"] = fingerprintReader["LASTUPDATEDDATE"] is DBNull ? DateTime.MinValue : (DateTime)fingerprintReader["LASTUPDATEDDATE"];
                                             dataTable.Rows.Add(userRow);
                                         }
                                     }
@@ -252,19 +252,19 @@ namespace TorvinixDeviceSyncer.GscRequests
             BiometricsDataResponse biometricsDataResponse = new BiometricsDataResponse();
             try
             {
-                CustomQuery bme = (CustomQuery)engine.ReportManager.CreateReportQuery(ReportType.Custom);
+                CustomQuery customQuery = (CustomQuery)engine.ReportManager.CreateReportQuery(ReportType.Custom);
                 var serialized = request.Serialize();
-                bme.CustomReportId = Guid.Parse("5923ECF7-E8BF-42D7-9E30-F14EECC49DBA");
-                bme.FilterData = serialized;
-                var data = await bme.QueryAsync();
-                var _dataRow = data.Data.Rows;
+                customQuery.CustomReportId = Guid.Parse("5923ECF7-E8BF-42D7-9E30-F14EECC49DBA");
+                customQuery.FilterData = serialized;
+                var data = await customQuery.QueryAsync();
+                var dataRows = data.Data.Rows;
 
                 biometricsDataResponse.faces = new List<Tuple<Guid, UserFaces>>();
                 biometricsDataResponse.fingerprints = new List<Tuple<Guid, UserFingerprints>>();
 
-                if (_dataRow != null && _dataRow.Count > 0)
+                if (dataRows != null && dataRows.Count > 0)
                 {
-                    var groupedData = _dataRow.Cast<DataRow>().GroupBy(row => new { Guid = row.Field<Guid>("Guid"), Type = row.Field<int>("Type") });
+                    var groupedData = dataRows.Cast<DataRow>().GroupBy(row => new { Guid = row.Field<Guid>("Guid"), Type = row.Field<int>("Type") });
 
                     foreach (var group in groupedData)
                     {

@@ -254,7 +254,7 @@ namespace TorvinixDeviceSyncer.GscRequests
             {
                 CustomQuery customQuery = (CustomQuery)engine.ReportManager.CreateReportQuery(ReportType.Custom);
                 var serialized = request.Serialize();
-                customQuery.CustomReportId = Guid.Parse("5923ECF7-E8BF-42D7-9E30-F14EECC49DBA");
+                customQuery.CustomReportId = CustomReportId.Value;
                 customQuery.FilterData = serialized;
                 var data = await customQuery.QueryAsync();
                 var dataRows = data.Data.Rows;

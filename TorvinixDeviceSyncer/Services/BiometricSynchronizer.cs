@@ -34,9 +34,9 @@ namespace TorvinixDeviceSyncer.Services
             {
                 try
                 {
-                    foreach (var res in await _biometricsRepository.GetNewDeviceBiometricsAsync(_device.DeviceID, batch))
+                    foreach (var biometrics in await _biometricsRepository.GetNewDeviceBiometricsAsync(_device.DeviceID, batch))
                     {
-                        _device.CommitBiometrics(res);
+                        _device.CommitBiometrics(biometrics);
                     }
                 }
                 catch (Exception e)
@@ -51,9 +51,9 @@ namespace TorvinixDeviceSyncer.Services
             {
                 try
                 {
-                    foreach (var res in await _biometricsRepository.GetNewDeviceBiometricsAsync(_device.DeviceID, batch))
+                    foreach (var biometrics in await _biometricsRepository.GetNewDeviceBiometricsAsync(_device.DeviceID, batch))
                     {
-                        _device.CommitBiometrics(res);
+                        _device.CommitBiometrics(biometrics);
                     }
                 }
                 catch (Exception e)
@@ -63,13 +63,13 @@ namespace TorvinixDeviceSyncer.Services
             }
         }
 
-        private IEnumerable<List<DeviceBiometrics>> getUserBatch(IEnumerable<DeviceUser> biometrics, int batchSize)
+        private IEnumerable<List<DeviceBiometrics>> getUserBatch(IEnumerable<DeviceUser> users, int batchSize)
         {                        
             var batch = new List<DeviceBiometrics>();
 
-            foreach (var biometric in biometrics)
+            foreach (var user in users)
             {
-                batch.Add(biometric.Biometrics);
+                batch.Add(user.Biometrics);
 
                 // If our batch is full, yield it to the caller
                 if (batch.Count >= batchSize)

@@ -80,12 +80,12 @@ namespace TorvinixDeviceSyncer.Services
                     {
                         batch.ForEach(x =>
                         {
-                            var res = new DeviceBiometrics(x.Id)
+                            var biometrics = new DeviceBiometrics(x.Id)
                             {
                                 UserFaces = new UserFaces(x.UserFaces.Timestamp),
                                 UserFingerprints = new UserFingerprints(x.UserFingerprints.Timestamp)
                             };
-                            _syncDevice.OnBiometricsPulled(res);
+                            _syncDevice.OnBiometricsPulled(biometrics);
                         }
                            );
                     }

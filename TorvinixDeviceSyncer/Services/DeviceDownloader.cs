@@ -32,7 +32,7 @@ namespace TorvinixDeviceSyncer.Services
             {
                 try
                 {
-                    var deviceID = Convert.ToUInt32(_syncDevice.DeviceID);
+                    var deviceID = _syncDevice.DeviceID;
 
                     // Get door states
                     var doors = await _bioStarRepository.GetDoorsAsync(deviceID);                    

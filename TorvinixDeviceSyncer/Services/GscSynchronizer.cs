@@ -241,7 +241,7 @@ internal class GscSynchronizer : IGscSynchronizer
                                    };
 
             return deviceAccessRule;
-        }).Where(deviceDoor => deviceDoor != null);
+        }).Where(deviceAccessRule => deviceAccessRule != null);
     }
 
     public IEnumerable<IDictionary<Guid, Cardholder>> GetCardholdersInBatches(IReadOnlyDictionary<Guid, Cardholder> cardholders,
@@ -271,7 +271,7 @@ internal class GscSynchronizer : IGscSynchronizer
                 try
                 {
                     var id               = _repository.GetTorvinixUserId(kvpCardholder.Key);
-                    var accessRuleGuids  = _repository.GetGenetecCredentials(kvpCardholder.Key);
+                    var credentials  = _repository.GetGenetecCredentials(kvpCardholder.Key);
                     var userCardList = new List<UserCard>();
                     _logger.TraceDebug($"cardHolder {kvpCardholder.Value.Guid} - {kvpCardholder.Value.Name} - {kvpCardholder.Value.AccessRules.Select(x => x).ToArray()}");
                     var deviceUser = new DeviceUser(id)
@@ -298,18 +298,18 @@ internal class GscSynchronizer : IGscSynchronizer
                         _logger.TraceDebug($"Access Group: {deviceAccessGroupIdList.Count} Setted for {deviceUser.Name}");
                     }
 
-                    _logger.TraceDebug($"Credentail Count: {accessRuleGuids.Count}");
+                    _logger.TraceDebug($"Credentail Count: {credentials.Count}");
 
-                    if (accessRuleGuids.Count > 0)
+                    if (credentials.Count > 0)
                     {
-                        foreach (var genetecCredential in accessRuleGuids)
+                        foreach (var genetecCredential in credentials)
                         {
                             if (genetecCredential.Type == CredentialType.Pin && genetecCredential.Format is KeypadCredentialFormat keypadCredentialFormat)
                             {
                                 deviceUser.Pin = Encoding.UTF8.GetBytes(keypadCredentialFormat.Code);
                                 _logger.TraceDebug("Pin: set");
                             }
-                            else if (genetecCredential.Format is WiegandCredentialFormat wiegandCredentialFormat1)
+                            else if (genetecCredential.Format is WiegandCredentialFormat wiegandCredentialFormat)
                             {
                                 var userCard = ProcessWieGandFormat(genetecCredential);
                                 _logger.TraceDebug("Card: " + userCard.CardData);
@@ -448,9 +448,9 @@ internal class GscSynchronizer : IGscSynchronizer
         }
 
 
-        var idFielsArr = Convert.FromBase64String(wiegandFormats[argCredFormat]);
+        var idFieldsArr = Convert.FromBase64String(wiegandFormats[argCredFormat]);
         return Enumerable.Range(0, 4)
-                         .Select(i => CardIdToBitCount(idFielsArr.Skip(i * 32).Take(32).ToArray()))
+                         .Select(i => CardIdToBitCount(idFieldsArr.Skip(i * 32).Take(32).ToArray()))
                          .ToList();
     }
 
@@ -494,11 +494,11 @@ internal class GscSynchronizer : IGscSynchronizer
         uint bitCount = 0;
         for (var i = 0; i < 32; i++)
         {
-            var a = new BitArray(new[]
+            var bits = new BitArray(new[]
                                  {
                                      data[i]
                                  });
-            bitCount += (uint)a.Cast<bool>()
+            bitCount += (uint)bits.Cast<bool>()
                                .Count(bit => bit);
         }
 

@@ -100,10 +100,10 @@ internal class GscSynchronizer : IGscSynchronizer
             }
 
             var entryDeviceId = _repository.GetEntryDevice(doorKvp.Value) == null
-                                    ? (uint)0
+                                    ? 0
                                     : _repository.GetEntryDevice(doorKvp.Value)!.GetDeviceInfo().DeviceId;
             var exitDeviceId = _repository.GetExitDevice(doorKvp.Value) == null
-                                   ? (uint)0
+                                   ? 0
                                    : _repository.GetExitDevice(doorKvp.Value)!.GetDeviceInfo().DeviceId;
 
             var isExitDeviceOnDevice = exitDeviceId == _syncDevice.DeviceID;
@@ -189,7 +189,7 @@ internal class GscSynchronizer : IGscSynchronizer
             foreach (var genetecDoor in doors)
             {
                 var doorId = _repository.GetTorvinixDoorId(genetecDoor.Guid);
-                var scheId = _repository.GetTorvinixScheduleId((Guid)accessRuleKvp.Value.ScheduleGuid);
+                var scheId = _repository.GetTorvinixScheduleId(accessRuleKvp.Value.ScheduleGuid);
                 _logger.TraceDebug($"Door: {doorId} - {scheId}");
             }
 
@@ -213,7 +213,7 @@ internal class GscSynchronizer : IGscSynchronizer
                                                                {
                                                                    deviceScheduleId =
                                                                        _repository
-                                                                           .GetTorvinixScheduleId((Guid)accessRuleKvp
+                                                                           .GetTorvinixScheduleId(accessRuleKvp
                                                                                .Value.ScheduleGuid);
                                                                }
 

@@ -366,11 +366,10 @@ internal class GscSynchronizer : IGscSynchronizer
             else
             {
                 var idFieldsArr = Convert.FromBase64String(wiegandFormats[credFormat]);
-                var tmp         = idFieldsArr;
                 for (var i = 0; i < 4; i++)
                 {
                     var idFieldBytes = new byte[32];
-                    Array.Copy(tmp, i * 32, idFieldBytes, 0, 32);
+                    Array.Copy(idFieldsArr, i * 32, idFieldBytes, 0, 32);
                     var idCountBits = CardIdToBitCount(idFieldBytes);
                     idCounts.Add(idCountBits);
                 }
@@ -509,8 +508,7 @@ internal class GscSynchronizer : IGscSynchronizer
     {
         var strArray = argString.ToCharArray();
         Array.Reverse(strArray);
-        var newStr = new string(strArray);
-        return newStr;
+        return new string(strArray);
     }
 
     private string processCustomCredential(WiegandStandardCredentialFormat credentialFormat)

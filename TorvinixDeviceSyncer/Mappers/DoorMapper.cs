@@ -10,7 +10,7 @@ namespace TorvinixDeviceSyncer.Mappers
 {
     internal static class DoorMapper
     {
-        public static IEnumerable<DeviceDoor> MapFromBS2DeviceToDeviceDoor(this Tuple<IntPtr, uint> resultTuple)
+        public static IEnumerable<DeviceDoor> MapFromBS2DoorToDeviceDoor(this Tuple<IntPtr, uint> resultTuple)
         { 
             var resultingDeviceDoors = new List<DeviceDoor>();
 
@@ -52,7 +52,7 @@ namespace TorvinixDeviceSyncer.Mappers
             return Enumerable.Empty<DeviceDoor>();
         }
 
-        public static IEnumerable<BS2Door> MapFromDeviceDoorToBS2Device(this IEnumerable<DeviceDoor> deviceDoors)
+        public static IEnumerable<BS2Door> MapFromDeviceDoorToBS2Door(this IEnumerable<DeviceDoor> deviceDoors)
         {
             return deviceDoors.Select(door =>
             {

@@ -50,7 +50,7 @@ namespace TorvinixDeviceSyncer.Repositories
             try
             {
                 var devDoors = await this._sdkHelper.GetAllDoorsV2(deviceId);
-                return DoorMapper.MapFromBS2DeviceToDeviceDoor(devDoors);
+                return DoorMapper.MapFromBS2DoorToDeviceDoor(devDoors);
             }
             catch (Exception e)
             {
@@ -131,7 +131,7 @@ namespace TorvinixDeviceSyncer.Repositories
 
         public async Task UploadDoorsAsync(uint deviceId, IEnumerable<DeviceDoor> deviceDoors)
         {
-            var bs2DeviceDoors = DoorMapper.MapFromDeviceDoorToBS2Device(deviceDoors);
+            var bs2DeviceDoors = DoorMapper.MapFromDeviceDoorToBS2Door(deviceDoors);
             await this._sdkHelper.setDoorsV2(deviceId, bs2DeviceDoors);
         }
 

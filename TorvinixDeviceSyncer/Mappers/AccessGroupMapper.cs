@@ -12,16 +12,16 @@ namespace TorvinixDeviceSyncer.Mappers
     {
         public static IEnumerable<DeviceAccessGroup> MapFromBS2AccessGroupToDeviceAccessGroup(this Tuple<IntPtr, uint> resultTuple, IEnumerable<DeviceAccessLevel> deviceAccessLevels)
         {
-            var curDoorObj = resultTuple.Item1;
+            var curAccessGroupObj = resultTuple.Item1;
             var structSize = Marshal.SizeOf<BS2AccessGroup>();            
             return Enumerable.Range(0, (int)resultTuple.Item2).Select(idx =>
             {
-                var resultDoors = Marshal.PtrToStructure<BS2AccessGroup>(curDoorObj);
-                curDoorObj = curDoorObj + structSize;
-                return new DeviceAccessGroup(resultDoors.id)
+                var resultAccessGroup = Marshal.PtrToStructure<BS2AccessGroup>(curAccessGroupObj);
+                curAccessGroupObj = curAccessGroupObj + structSize;
+                return new DeviceAccessGroup(resultAccessGroup.id)
                 {
-                    Name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(resultDoors.name)),
-                    AccessLevels = resultDoors.levelUnion.accessLevels.Take(resultDoors.numOflevelUnion.numAccessLevels).ToArray()
+                    Name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(resultAccessGroup.name)),
+                    AccessLevels = resultAccessGroup.levelUnion.accessLevels.Take(resultAccessGroup.numOflevelUnion.numAccessLevels).ToArray()
                 };                
             }).ToList();
         }

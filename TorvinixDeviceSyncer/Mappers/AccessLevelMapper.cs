@@ -21,19 +21,19 @@ namespace TorvinixDeviceSyncer.Mappers
 
                 for (int i = 0; i < resultTuple.Item2; i++)
                 {
-                    var resultDeviceAccessLevels = (BS2AccessLevel)Marshal.PtrToStructure(curDeviceAccessLevelObj, typeof(BS2AccessLevel));                    
+                    var accessLevelResult = (BS2AccessLevel)Marshal.PtrToStructure(curDeviceAccessLevelObj, typeof(BS2AccessLevel));                    
                     
-                    var resultDeviceAccessLevel = new DeviceAccessLevel(resultDeviceAccessLevels.id);
+                    var resultDeviceAccessLevel = new DeviceAccessLevel(accessLevelResult.id);
 
-                    resultDeviceAccessLevel.Name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(resultDeviceAccessLevels.name));
+                    resultDeviceAccessLevel.Name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(accessLevelResult.name));
 
-                    resultDeviceAccessLevel.DoorSchedules = new DoorSchedule[resultDeviceAccessLevels.numDoorSchedules];
+                    resultDeviceAccessLevel.DoorSchedules = new DoorSchedule[accessLevelResult.numDoorSchedules];
 
-                    for (int j = 0; j < resultDeviceAccessLevels.numDoorSchedules; j++)
+                    for (int j = 0; j < accessLevelResult.numDoorSchedules; j++)
                     {                        
                         resultDeviceAccessLevel.DoorSchedules[j] = new DoorSchedule();
-                        resultDeviceAccessLevel.DoorSchedules[j].DoorId = deviceDoors.Where(x => x.Id == resultDeviceAccessLevels.doorSchedules[j].doorID).Select(y => y.Id).FirstOrDefault();
-                        resultDeviceAccessLevel.DoorSchedules[j].ScheduleId = resultDeviceAccessLevels.doorSchedules[j].scheduleID == 1 ? 1 : deviceSchedules.Where(x => x.Id == resultDeviceAccessLevels.doorSchedules[j].scheduleID).Select(y => y.Id).FirstOrDefault(); ;
+                        resultDeviceAccessLevel.DoorSchedules[j].DoorId = deviceDoors.Where(x => x.Id == accessLevelResult.doorSchedules[j].doorID).Select(y => y.Id).FirstOrDefault();
+                        resultDeviceAccessLevel.DoorSchedules[j].ScheduleId = accessLevelResult.doorSchedules[j].scheduleID == 1 ? 1 : deviceSchedules.Where(x => x.Id == accessLevelResult.doorSchedules[j].scheduleID).Select(y => y.Id).FirstOrDefault(); ;
                     }                    
                     resultingDeviceAccessLevels.Add(resultDeviceAccessLevel);
                     curDeviceAccessLevelObj = curDeviceAccessLevelObj + structSize;

@@ -23,24 +23,24 @@ namespace TorvinixDeviceSyncer.Mappers
                 {
                     var doorResult = (BS2Door)Marshal.PtrToStructure(curDeviceDoorObj, typeof(BS2Door));                    
                     
-                    var resultDeviceDoors = new DeviceDoor(doorResult.doorID);                    
+                    var resultDeviceDoor = new DeviceDoor(doorResult.doorID);                    
 
-                    resultDeviceDoors.Name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(doorResult.name));
-                    resultDeviceDoors.EntryDeviceID = doorResult.entryDeviceID;
-                    resultDeviceDoors.ExitDeviceID = doorResult.exitDeviceID;
+                    resultDeviceDoor.Name = Util.RemoveControlCharactersFromString(Encoding.UTF8.GetString(doorResult.name));
+                    resultDeviceDoor.EntryDeviceID = doorResult.entryDeviceID;
+                    resultDeviceDoor.ExitDeviceID = doorResult.exitDeviceID;
 
-                    if(doorResult.relay.deviceID > 0) resultDeviceDoors.Relay = new DeviceDoorRelay() { DeviceID = doorResult.relay.deviceID, Port = doorResult.relay.port };
-                    if(doorResult.sensor.deviceID > 0) resultDeviceDoors.Sensor = new DeviceDoorSensor() { DeviceID = doorResult.sensor.deviceID, Port = doorResult.sensor.port, SwitchType = doorResult.sensor.switchType };
-                    if(doorResult.button.deviceID > 0) resultDeviceDoors.ExitButton = new DeviceExitButton() { DeviceID = doorResult.button.deviceID, Port = doorResult.button.port, SwitchType = doorResult.button.switchType };
+                    if(doorResult.relay.deviceID > 0) resultDeviceDoor.Relay = new DeviceDoorRelay() { DeviceID = doorResult.relay.deviceID, Port = doorResult.relay.port };
+                    if(doorResult.sensor.deviceID > 0) resultDeviceDoor.Sensor = new DeviceDoorSensor() { DeviceID = doorResult.sensor.deviceID, Port = doorResult.sensor.port, SwitchType = doorResult.sensor.switchType };
+                    if(doorResult.button.deviceID > 0) resultDeviceDoor.ExitButton = new DeviceExitButton() { DeviceID = doorResult.button.deviceID, Port = doorResult.button.port, SwitchType = doorResult.button.switchType };
 
-                    resultDeviceDoors.AutoLockTimeout = doorResult.autoLockTimeout;
-                    resultDeviceDoors.HeldOpenTimeout = doorResult.heldOpenTimeout;
-                    resultDeviceDoors.InstantLock = doorResult.instantLock;
-                    resultDeviceDoors.LockFlags = doorResult.lockFlags;
-                    resultDeviceDoors.UnlockFlags = doorResult.unlockFlags;
-                    resultDeviceDoors.UnconditionalLock = doorResult.unconditionalLock;
+                    resultDeviceDoor.AutoLockTimeout = doorResult.autoLockTimeout;
+                    resultDeviceDoor.HeldOpenTimeout = doorResult.heldOpenTimeout;
+                    resultDeviceDoor.InstantLock = doorResult.instantLock;
+                    resultDeviceDoor.LockFlags = doorResult.lockFlags;
+                    resultDeviceDoor.UnlockFlags = doorResult.unlockFlags;
+                    resultDeviceDoor.UnconditionalLock = doorResult.unconditionalLock;
 
-                    resultingDeviceDoors.Add(resultDeviceDoors);                    
+                    resultingDeviceDoors.Add(resultDeviceDoor);                    
                     curDeviceDoorObj = curDeviceDoorObj + structSize;
                 }
             }

@@ -114,11 +114,11 @@ namespace TorvinixDeviceSyncer.Mappers
                     accessGroupId = deviceUser.AccessGroupId
                 };
 
-                var sizeOfBS2CardSNCard = Marshal.SizeOf(typeof(BS2CSNCard));
+                var sizeOfBS2CSNCard = Marshal.SizeOf(typeof(BS2CSNCard));
 
                 var cardObjs = IntPtr.Zero;
 
-                blob.cardObjs = Marshal.AllocHGlobal(sizeOfBS2CardSNCard * deviceUser.Cards.Length);
+                blob.cardObjs = Marshal.AllocHGlobal(sizeOfBS2CSNCard * deviceUser.Cards.Length);
                 cardObjs = blob.cardObjs;
 
                 for (int i = 0; i < deviceUser.NumCards; i++)
@@ -130,10 +130,10 @@ namespace TorvinixDeviceSyncer.Mappers
 
                     int byteArrayLength = cardDataString.Length / 2;
                     byte[] cardDataArray = new byte[byteArrayLength];
-                    for (int i2 = 0; i2 < byteArrayLength; i2++)
+                    for (int byteIndex = 0; byteIndex < byteArrayLength; byteIndex++)
                     {
-                        string hexPair = cardDataString.Substring(i2 * 2, 2);
-                        cardDataArray[i2] = Convert.ToByte(hexPair, 16);
+                        string hexPair = cardDataString.Substring(byteIndex * 2, 2);
+                        cardDataArray[byteIndex] = Convert.ToByte(hexPair, 16);
                     }
 
 
@@ -148,7 +148,7 @@ namespace TorvinixDeviceSyncer.Mappers
 
                     Marshal.Copy(bs2CSNCardBytes, 0, cardObjs, bs2CSNCardBytes.Length);
 
-                    cardObjs += sizeOfBS2CardSNCard;
+                    cardObjs += sizeOfBS2CSNCard;
                 }
 
                 var faces = deviceUser.Biometrics.UserFaces.Faces.Where(x => x.FaceFlag == 0).ToList();
@@ -230,11 +230,11 @@ namespace TorvinixDeviceSyncer.Mappers
                     settingEx.idAuthMode = 255;
                     blob.settingEx = settingEx;
 
-                    var sizeOfBS2CardSNCard = Marshal.SizeOf(typeof(BS2CSNCard));
+                    var sizeOfBS2CSNCard = Marshal.SizeOf(typeof(BS2CSNCard));
 
                     var cardObjs = IntPtr.Zero;
 
-                    blob.cardObjs = Marshal.AllocHGlobal(sizeOfBS2CardSNCard * deviceUser.Cards.Length);
+                    blob.cardObjs = Marshal.AllocHGlobal(sizeOfBS2CSNCard * deviceUser.Cards.Length);
                     cardObjs = blob.cardObjs;
 
                     for (int i = 0; i < deviceUser.NumCards; i++)
@@ -246,10 +246,10 @@ namespace TorvinixDeviceSyncer.Mappers
 
                         int byteArrayLength = cardDataString.Length / 2;
                         byte[] cardDataArray = new byte[byteArrayLength];
-                        for (int i2 = 0; i2 < byteArrayLength; i2++)
+                        for (int byteIndex = 0; byteIndex < byteArrayLength; byteIndex++)
                         {
-                            string hexPair = cardDataString.Substring(i2 * 2, 2);
-                            cardDataArray[i2] = Convert.ToByte(hexPair, 16);
+                            string hexPair = cardDataString.Substring(byteIndex * 2, 2);
+                            cardDataArray[byteIndex] = Convert.ToByte(hexPair, 16);
                         }
 
 
@@ -264,7 +264,7 @@ namespace TorvinixDeviceSyncer.Mappers
 
                         Marshal.Copy(bs2CSNCardBytes, 0, cardObjs, bs2CSNCardBytes.Length);
 
-                        cardObjs += sizeOfBS2CardSNCard;
+                        cardObjs += sizeOfBS2CSNCard;
                     }
 
                     var faces = biometrics.UserFaces.Faces.Where(x => x.FaceFlag == 1).ToList();

@@ -197,7 +197,7 @@ namespace TorvinixDeviceSyncer.Mappers
         #region BS2UserFaceExBlob
 
 
-        public static IList<BS2UserFaceExBlob> MapDeviceUserToBS2UserBlobEx(this IEnumerable<DeviceUser> deviceUsers, bool shouldIncludeBiometricData = true)
+        public static IList<BS2UserFaceExBlob> MapDeviceUserToBS2UserFaceExBlob(this IEnumerable<DeviceUser> deviceUsers, bool shouldIncludeBiometricData = true)
         {
             try
             {

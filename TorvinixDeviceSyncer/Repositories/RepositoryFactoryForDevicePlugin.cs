@@ -155,13 +155,13 @@ namespace TorvinixDeviceSyncer.Repositories
 
         public async Task UploadNewUsersAsync(uint deviceId, IEnumerable<DeviceUser> deviceUsers)
         {
-            var bs2UserBlobEx = UserMapper.MapDeviceUserToBS2UserBlobEx(deviceUsers, true);
+            var bs2UserBlobEx = UserMapper.MapDeviceUserToBS2UserFaceExBlob(deviceUsers, true);
             await this._sdkHelper.EnrollUserExV2(deviceId, bs2UserBlobEx);
         }
 
         public async Task UploadUpdatedUsersWithBiometricAsync(uint deviceId, IEnumerable<DeviceUser> deviceUsers)
         {
-            var bs2UserBlobEx = UserMapper.MapDeviceUserToBS2UserBlobEx(deviceUsers, true);
+            var bs2UserBlobEx = UserMapper.MapDeviceUserToBS2UserFaceExBlob(deviceUsers, true);
             await this._sdkHelper.PartialUpdateUsersFaceExV2(deviceId, bs2UserBlobEx);
         }
 

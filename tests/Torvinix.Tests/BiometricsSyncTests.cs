@@ -272,8 +272,8 @@ namespace Torvinix.Tests
             user.Biometrics.UserFaces.Faces = new[] { new UserFace { FaceFlag = 0, ImageData = new byte[16], TemplateData = new byte[512] }, new UserFace { FaceFlag = 1, ImageData = new byte[16], TemplateData = new byte[512] } };
             user.Biometrics.UserFingerprints.Fingerprints = new[] { new UserFingerprint { Index = 3, Data = new byte[768] }, new UserFingerprint { Index = 7, Data = new byte[768] } };
 
-            var blob = UserMapper.MapDeviceUserToBS2UserBlobEx(new[] { user }).Single();
-            var withoutBiometrics = UserMapper.MapDeviceUserToBS2UserBlobEx(new[] { user }, false).Single();
+            var blob = UserMapper.MapDeviceUserToBS2UserFaceExBlob(new[] { user }).Single();
+            var withoutBiometrics = UserMapper.MapDeviceUserToBS2UserFaceExBlob(new[] { user }, false).Single();
             var plain = UserMapper.MapDeviceUserToBS2UserBlob(new[] { user }, false).Single();
 
             Assert.Equal(1, blob.user.numFaces);

@@ -151,7 +151,7 @@ namespace Torvinix.Tests
             using var site = new DeviceSite();
             var id = site.Connected(BS2DeviceTypeEnum.VISUAL_FACE_READER);
             // A user enrolled at the device itself, with an ID that is not a number.
-            var blobs = UserMapper.MapDeviceUserToBS2UserBlobEx(new[] { new DeviceUser(1) { Name = "Guest" } });
+            var blobs = UserMapper.MapDeviceUserToBS2UserFaceExBlob(new[] { new DeviceUser(1) { Name = "Guest" } });
             var guest = blobs[0];
             guest.user.userID = Encoding.UTF8.GetBytes("guest");
             blobs[0] = guest;

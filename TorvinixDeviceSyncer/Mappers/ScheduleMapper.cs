@@ -82,7 +82,7 @@ namespace TorvinixDeviceSyncer.Mappers
                         schedule.scheduleUnion.daily.numDays = deviceSchedule.ScheduleUnion.DailySchedule.NumDays;
                         schedule.scheduleUnion.daily.schedule = deviceSchedule.ScheduleUnion.DailySchedule.Schedules.Select(daySchedule => new BS2DaySchedule
                         {
-                            numPeriods = (byte)daySchedule.NumPeriods,
+                            numPeriods = daySchedule.NumPeriods,
                             periods = daySchedule.Periods.Select(period => new BS2TimePeriod
                             {
                                 startTime = period.StartTime,
@@ -97,7 +97,7 @@ namespace TorvinixDeviceSyncer.Mappers
                     {
                         schedule.scheduleUnion.weekly.schedule = deviceSchedule.ScheduleUnion.WeeklySchedule.Schedules.Select(daySchedule => new BS2DaySchedule
                         {
-                            numPeriods = (byte)daySchedule.NumPeriods,
+                            numPeriods = daySchedule.NumPeriods,
                             periods = daySchedule.Periods.Select(period => new BS2TimePeriod
                             {
                                 startTime = period.StartTime,

@@ -319,7 +319,7 @@ namespace TorvinixDeviceSyncer.Mappers
                         BS2Fingerprint bs2fp = Util.AllocateStructure<BS2Fingerprint>();
 
                         bs2fp.index = userFingerPrints[i].Index;
-                        bs2fp.flag = (byte)0;
+                        bs2fp.flag = 0;
                         Array.Clear(bs2fp.data, 0, bs2fp.data.Length);
                         Array.Copy(userFingerPrints[i].Data, bs2fp.data, userFingerPrints[i].Data.Length);
 

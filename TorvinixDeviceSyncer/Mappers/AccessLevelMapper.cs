@@ -33,7 +33,7 @@ namespace TorvinixDeviceSyncer.Mappers
                     {                        
                         resultDeviceAccessLevel.DoorSchedules[j] = new DoorSchedule();
                         resultDeviceAccessLevel.DoorSchedules[j].DoorId = deviceDoors.Where(x => x.Id == accessLevelResult.doorSchedules[j].doorID).Select(y => y.Id).FirstOrDefault();
-                        resultDeviceAccessLevel.DoorSchedules[j].ScheduleId = accessLevelResult.doorSchedules[j].scheduleID == 1 ? 1 : deviceSchedules.Where(x => x.Id == accessLevelResult.doorSchedules[j].scheduleID).Select(y => y.Id).FirstOrDefault(); ;
+                        resultDeviceAccessLevel.DoorSchedules[j].ScheduleId = accessLevelResult.doorSchedules[j].scheduleID == 1 ? 1 : deviceSchedules.Where(x => x.Id == accessLevelResult.doorSchedules[j].scheduleID).Select(y => y.Id).FirstOrDefault();
                     }                    
                     resultingDeviceAccessLevels.Add(resultDeviceAccessLevel);
                     curDeviceAccessLevelObj = curDeviceAccessLevelObj + structSize;
@@ -50,7 +50,7 @@ namespace TorvinixDeviceSyncer.Mappers
                 var bs2AccessLevel = new BS2AccessLevel
                 {
                     id = deviceAccessLevel.Id,
-                    name = new byte[144],
+                    name = new byte[BS2Environment.BS2_ACCESS_LEVEL_NAME_LEN],
                     numDoorSchedules = (byte)deviceAccessLevel.DoorSchedules.Length,
                     doorSchedules = new BS2DoorSchedule[128],
                 };

@@ -15,7 +15,7 @@ namespace TorvinixDeviceSyncer
     // This class monitors the status of the Sync operations and reports it to the user.
     public class SyncStatusMonitor
     {
-        private class NullSynctatusMonitorReporter : ISyncManagerStatusReporter
+        private class NullSyncStatusMonitorReporter : ISyncManagerStatusReporter
         {
             public void SyncManager_ReportError(Exception e, string message)
             {
@@ -49,7 +49,7 @@ namespace TorvinixDeviceSyncer
         private readonly TimeSpan _syncInterval = TimeSpan.FromSeconds(10);
         public static readonly Guid TorvinixDeviceCustomEntityTypeGuid = new Guid("6D0B6DA5-F152-4490-B38E-5082B6C2B043");
         private readonly Logger _logger;
-        private readonly Thread _syncStatusMonitor;
+        private readonly Thread _monitorThread;
         private readonly ISyncManagerStatusReporter _statusReporter;
         private readonly SyncManager _syncManager;
         private readonly IEngine _engine;
@@ -60,15 +60,15 @@ namespace TorvinixDeviceSyncer
             _engine = engine;
             _logger = Logger.CreateInstanceLogger(this);
             _syncManager = syncManager;
-            _syncStatusMonitor = new Thread(syncStatusMonitorLoop);
-            _statusReporter = statusReporter ?? new NullSynctatusMonitorReporter();
+            _monitorThread = new Thread(syncStatusMonitorLoop);
+            _statusReporter = statusReporter ?? new NullSyncStatusMonitorReporter();
         }
 
         private void syncStatusMonitorLoop()
         {
             _logger.TraceInformation("Sync Status Monitor started. Initializing...");
             _statusReporter.SyncManager_ReportInformation("Initializing Sync Status Monitor...");
-            _syncStatusMonitor.Priority = ThreadPriority.Lowest;
+            _monitorThread.Priority = ThreadPriority.Lowest;
 
             while (!this._shutdownRequested)
             {
@@ -152,7 +152,7 @@ namespace TorvinixDeviceSyncer
 
         public void Start()
         {
-            _syncStatusMonitor.Start();
+            _monitorThread.Start();
         }
 
         public void Shutdown()

@@ -518,7 +518,7 @@ namespace TorvinixDeviceSyncer
                 };
             }
 
-            var info = new SyncTaskInfo()
+            return new SyncTaskInfo()
             {
                 DeviceId = deviceId,
                 DeviceGuid = Guid.Empty,
@@ -545,8 +545,6 @@ namespace TorvinixDeviceSyncer
                 FailedUserCount = task.SyncDevice.FailedUsers.Count,
                 FailedUserList = task.SyncDevice.FailedUsers.Select(x => x.Value.Name).ToList(),
             };
-
-            return info;
         }
         private class SyncDeviceTask
         {

@@ -562,7 +562,7 @@ namespace TorvinixDeviceSyncer
             private readonly ITorvinixDeviceRepository _torvinixRepository;
             private readonly IGscRepository _gscRepository;
 
-            private Thread _task;
+            private Thread _thread;
             private readonly CancellationTokenSource _cts = new CancellationTokenSource();
             private SyncTaskStatus _status;
             private bool _initialized;
@@ -726,7 +726,7 @@ namespace TorvinixDeviceSyncer
 
             public void Start()
             {
-                if (_task != null)
+                if (_thread != null)
                 {
                     throw new InvalidOperationException("Task is already running");
                 }
@@ -736,9 +736,9 @@ namespace TorvinixDeviceSyncer
                     throw new InvalidOperationException("Task has been cancelled already");
                 }
 
-                _task = new Thread(async () => await Sync());
-                _task.Priority = ThreadPriority.BelowNormal;
-                _task.Start();
+                _thread = new Thread(async () => await Sync());
+                _thread.Priority = ThreadPriority.BelowNormal;
+                _thread.Start();
             }
 
             public void Stop()

@@ -155,14 +155,14 @@ namespace TorvinixDeviceSyncer.Repositories
 
         public async Task UploadNewUsersAsync(uint deviceId, IEnumerable<DeviceUser> deviceUsers)
         {
-            var bs2UserBlobEx = UserMapper.MapDeviceUserToBS2UserFaceExBlob(deviceUsers, true);
-            await this._sdkHelper.EnrollUserExV2(deviceId, bs2UserBlobEx);
+            var bs2UserFaceExBlobs = UserMapper.MapDeviceUserToBS2UserFaceExBlob(deviceUsers, true);
+            await this._sdkHelper.EnrollUserExV2(deviceId, bs2UserFaceExBlobs);
         }
 
         public async Task UploadUpdatedUsersWithBiometricAsync(uint deviceId, IEnumerable<DeviceUser> deviceUsers)
         {
-            var bs2UserBlobEx = UserMapper.MapDeviceUserToBS2UserFaceExBlob(deviceUsers, true);
-            await this._sdkHelper.PartialUpdateUsersFaceExV2(deviceId, bs2UserBlobEx);
+            var bs2UserFaceExBlobs = UserMapper.MapDeviceUserToBS2UserFaceExBlob(deviceUsers, true);
+            await this._sdkHelper.PartialUpdateUsersFaceExV2(deviceId, bs2UserFaceExBlobs);
         }
 
         public async Task UploadUpdatedUsersWithoutBiometricAsync(uint deviceId, IEnumerable<DeviceUser> deviceUsers)
